@@ -24,6 +24,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using Callaren;
+using Scripting = extnet;
 
 internal partial class Module1 {
 	#region Unmanaged Symbols
@@ -611,7 +612,7 @@ internal partial class Module1 {
 
 	#region Internal
 
-	internal static unsafe Native.ComGuard* SetComGuard(Native.ComGuard* p, IUnknown* value)
+	internal static unsafe Interop.ComGuard* SetComGuard(Interop.ComGuard* p, IUnknown* value)
 	{
 		*(long*)p = (long)value;
 		return p;
@@ -1648,16 +1649,16 @@ internal partial class Module1 {
 	internal static unsafe int CheckIndex(int index, int begin, int end)
     {
 		if (index < 0 || index + begin >= end) 
-			aaq(qf);
+			Error(qf);
 		return index + begin;
     }
 
 	internal static unsafe int CheckIndex2D(int x, int y, int cx, int cy)
     {
 		if (x < 0 || x >= cx) 
-			aaq(qf);
+			Error(qf);
 		if (y < 0 || y >= cy) 
-			aaq(qf);
+			Error(qf);
 		return y * cx + x;
     }
 
@@ -1730,7 +1731,7 @@ internal partial class Module1 {
 
 	internal static unsafe int CheckType(int type)
     {
-		if (type < 0) aaq(qc);
+		if (type < 0) Error(qc);
 		return type;
     }
 
@@ -2693,4 +2694,551 @@ internal partial class Module1 {
 		GC.Collect();
 	}
 	#endregion
+
+	#region Errors and Type Names
+
+	static Module1()
+	{
+		InitTypeMap();
+	}
+
+	// The errors that Error raises, each as the framework exception that fits it.
+	internal const int qf = 1;
+	internal const int qc = 2;
+	internal const int MSG_ERR_EMPTY_NAME = 3;
+	internal const int MSG_ERR_ALREADY_EXISTS = 4;
+	internal const int MSG_ERR_VALUESET_READONLY = 5;
+
+	internal static void Error(int error)
+	{
+		switch (error)
+		{
+		case qf: throw new ArgumentOutOfRangeException();
+		case MSG_ERR_EMPTY_NAME: throw new ArgumentNullException();
+		case MSG_ERR_ALREADY_EXISTS: throw new DuplicateNameException();
+		case MSG_ERR_VALUESET_READONLY: throw new ReadOnlyException();
+		}
+		throw new ArgumentException();
+	}
+
+	internal static readonly string[] TypeNames = { null, "binary", "text", "text", "float32", "float64", "int8", "uint8", "int16", "uint16", "int32", "uint32", "int64", "uint64", "boolean", "datetime", "uuid", "tile", "geom", "geom", "geomwkb" };
+
+	internal static readonly string[] IndexTypeNames = { null, "btree", "btreedup", "rtree" };
+
+	internal static string GetName(string[] names, int raw, bool throwIfInvalid)
+	{
+		string name = raw > 0 && raw < names.Length ? names[raw] : null;
+		if (name == null && throwIfInvalid) Error(qc);
+		return name;
+	}
+
+	internal static int GetRaw(string[] names, string name, bool throwIfInvalid)
+	{
+		for (int i = 1; i < names.Length; ++i)
+			if (EqualsIgnoreCase(names[i], name)) return i;
+		if (throwIfInvalid) Error(qc);
+		return -1;
+	}
+
+	internal static string TypeRawToName(int type, bool throwIfInvalid)
+	{
+		int size = GetValueSize(type);
+		string name = GetTypeById(type) == null ? null : GetName(TypeNames, type & ~768, false);
+		if (name == null && throwIfInvalid) Error(qc);
+		return name == null || size <= 1 ? name : name + "x" + size;
+	}
+
+	internal static int TypeNameToRaw(string name, bool throwIfInvalid)
+	{
+		foreach (int type in Types.TypeMap._types.Values)
+			if (EqualsIgnoreCase(TypeRawToName(type, false), name)) return type;
+		if (throwIfInvalid) Error(qc);
+		return -1;
+	}
+
+	internal static string IndexTypeRawToName(int type, bool throwIfInvalid)
+	{
+		return GetName(IndexTypeNames, type, throwIfInvalid);
+	}
+
+	internal static int IndexTypeToRaw(string name, bool throwIfInvalid)
+	{
+		return GetRaw(IndexTypeNames, name, throwIfInvalid);
+	}
+
+	// Collation 0 compares binary; any other is the 16-bit culture id whose rules it follows.
+	internal static string CollationTypeRawToName(int collation, bool throwIfInvalid)
+	{
+		try
+		{
+			return collation == 0 ? "binary" : System.Globalization.CultureInfo.GetCultureInfo(collation).Name;
+		}
+		catch (ArgumentException)
+		{
+			if (throwIfInvalid) Error(qc);
+		}
+		return null;
+	}
+
+	internal static int CollationTypeNameToRaw(string name, bool throwIfInvalid)
+	{
+		try
+		{
+			return EqualsIgnoreCase(name, "binary") ? 0 : System.Globalization.CultureInfo.GetCultureInfo(name).LCID & 0xffff;
+		}
+		catch (ArgumentException)
+		{
+			if (throwIfInvalid) Error(qc);
+		}
+		return -1;
+	}
+
+	#endregion
+
+	#region Native Memory
+
+	internal static unsafe T[] ReadArray<T>(void* data, int size) where T : unmanaged
+	{
+		if (data == null || size <= 0) return null;
+
+		T[] result = new T[size / sizeof(T)];
+		fixed (T* p = result)
+			Buffer.MemoryCopy(data, p, result.Length * sizeof(T), result.Length * sizeof(T));
+		return result;
+	}
+
+	internal static unsafe object yu(void* data, int size) { return ReadArray<sbyte>(data, size); }
+	internal static unsafe object yv(void* data, int size) { return ReadArray<byte>(data, size); }
+	internal static unsafe object yw(void* data, int size) { return ReadArray<short>(data, size); }
+	internal static unsafe object yx(void* data, int size) { return ReadArray<ushort>(data, size); }
+	internal static unsafe object yy(void* data, int size) { return ReadArray<int>(data, size); }
+	internal static unsafe object yz(void* data, int size) { return ReadArray<uint>(data, size); }
+	internal static unsafe object za(void* data, int size) { return ReadArray<long>(data, size); }
+	internal static unsafe object zb(void* data, int size) { return ReadArray<ulong>(data, size); }
+	internal static unsafe object zc(void* data, int size) { return ReadArray<float>(data, size); }
+	internal static unsafe object zd(void* data, int size) { return ReadArray<double>(data, size); }
+
+	internal static unsafe byte[] abi(void* data, int size)
+	{
+		return ReadArray<byte>(data, size);
+	}
+
+	internal static byte[] ToBytes(Array values)
+	{
+		byte[] result = new byte[Buffer.ByteLength(values)];
+		Buffer.BlockCopy(values, 0, result, 0, result.Length);
+		return result;
+	}
+
+	internal static TypeCode zh(object type)
+	{
+		return Type.GetTypeCode(type as Type);
+	}
+
+	// A date crosses as the host's system time: year, month, day of week, day, hour, minute,
+	// second and millisecond, each an unsigned 16-bit number (as WriteRecord writes it).
+	internal static DateTime ReadDate(BinaryReader reader)
+	{
+		ushort[] t = new ushort[8];
+		for (int i = 0; i < 8; ++i) t[i] = reader.ReadUInt16();
+		return new DateTime(t[0], t[1], t[3], t[4], t[5], t[6], t[7]);
+	}
+
+	internal static byte[] WriteDate(DateTime value)
+	{
+		ushort[] t = { (ushort)value.Year, (ushort)value.Month, (ushort)value.DayOfWeek, (ushort)value.Day, (ushort)value.Hour, (ushort)value.Minute, (ushort)value.Second, (ushort)value.Millisecond };
+		return ToBytes(t);
+	}
+
+	// A parameter crosses as WriteRecord writes a field: a byte, 0 for null, then the value.
+	internal static object zr(DbType type, BinaryReader reader)
+	{
+		if (reader.ReadByte() == 0) return DBNull.Value;
+
+		switch (type)
+		{
+		case DbType.Binary: return reader.ReadBytes(reader.ReadInt32());
+		case DbType.Single: return reader.ReadSingle();
+		case DbType.Double: return reader.ReadDouble();
+		case DbType.SByte: return reader.ReadSByte();
+		case DbType.Byte: return reader.ReadByte();
+		case DbType.Int16: return reader.ReadInt16();
+		case DbType.UInt16: return reader.ReadUInt16();
+		case DbType.Int32: return reader.ReadInt32();
+		case DbType.UInt32: return reader.ReadUInt32();
+		case DbType.Int64: return reader.ReadInt64();
+		case DbType.UInt64: return reader.ReadUInt64();
+		case DbType.Boolean: return reader.ReadByte() != 0;
+		case DbType.DateTime: return ReadDate(reader);
+		case DbType.Guid: return new Guid(reader.ReadBytes(16));
+		}
+		return ReadString(reader);
+	}
+
+	internal static unsafe char* CreateAdoNetCommand(long context, long connection, char* commandRaw, void* parametersRaw, int parametersSize, void** schemaRaw, int* schemaSizeRaw)
+	{
+		if (schemaRaw == null || schemaSizeRaw == null) return ToBstr("Result buffer is invalid.");
+
+		*(long*)schemaRaw = 0;
+		*schemaSizeRaw = 0;
+
+		string text = FromBstr(commandRaw);
+		AdoNet.Session session = (AdoNet.Session)GetHandleTarget(connection);
+		session.CloseReader();
+
+		try
+		{
+			bool isActionQuery;
+			System.Data.Common.DbCommand command = session._connection.CreateCommand();
+			command.CommandText = PrepareCommand(text, &isActionQuery);
+
+			if (parametersRaw != null && parametersSize > 0)
+			{
+				ArrayList names, vals;
+				DbType[] types;
+				ReadParameters(new BinaryReader(new UnmanagedMemoryStream((byte*)parametersRaw, parametersSize), Encoding.Unicode), out names, out types, out vals);
+				for (int i = 0; i < types.Length; ++i)
+				{
+					IDbDataParameter parameter = command.CreateParameter();
+					parameter.ParameterName = (string)names[i];
+					parameter.DbType = types[i];
+					parameter.Value = vals[i];
+					command.Parameters.Add(parameter);
+				}
+			}
+
+			session._command = command;
+			if (isActionQuery)
+			{
+				command.ExecuteNonQuery();
+				return ToBstr("");
+			}
+
+			session._reader = command.ExecuteReader();
+
+			MemoryStream stream = new MemoryStream();
+			BinaryWriter writer = new BinaryWriter(stream, Encoding.Unicode);
+			WriteSchema(session._reader.GetSchemaTable(), writer);
+			writer.Close();
+
+			byte[] output = stream.ToArray();
+			if (output.Length > 0)
+			{
+				void* data = Marshal.AllocCoTaskMem(output.Length).ToPointer();
+				*(long*)schemaRaw = (long)data;
+				*schemaSizeRaw = output.Length;
+				Marshal.Copy(output, 0, new IntPtr(data), output.Length);
+			}
+		}
+		catch (Exception exception)
+		{
+			session.CloseReader();
+			return ToBstr(exception.Message);
+		}
+
+		return ToBstr("");
+	}
+
+	#endregion
+
+	#region Values of Host Contexts
+
+	internal static void agc(ValueSet values, long context)
+	{
+		Wrappers.Callback callback = values.GetCallback();
+		int count = callback.GetValueCount(context);
+		for (int i = 0; i < count; ++i)
+			values.AddValue(callback.GetValueName(context, i));
+	}
+
+	internal static Type abe(Wrappers.Callback callback, long context, int index)
+	{
+		return GetTypeById(callback.GetValueType(context, index));
+	}
+
+	internal static unsafe object abd(Wrappers.Callback callback, long context, int index)
+	{
+		int type = callback.GetValueType(context, index);
+		int size;
+		void* data = callback.GetValueData(context, index, out size).ToPointer();
+		if (data == null || size <= 0) return null;
+
+		switch (type)
+		{
+		case 1: return ReadBinary(callback, data, size);
+		case 2: return ReadStringAnsi(callback, data, size);
+		case 3: return ReadStringUnicode(callback, data, size);
+		case 4: return ReadFloat32(callback, data, size);
+		case 5: return ReadFloat64(callback, data, size);
+		case 6: return ReadInt8(callback, data, size);
+		case 7: return ReadUInt8(callback, data, size);
+		case 8: return ReadInt16(callback, data, size);
+		case 9: return ReadUInt16(callback, data, size);
+		case 10: return ReadInt32(callback, data, size);
+		case 11: return ReadUInt32(callback, data, size);
+		case 12: return ReadInt64(callback, data, size);
+		case 13: return ReadUInt64(callback, data, size);
+		case 14: return ReadBool(callback, data, size);
+		case 15: return ReadDate(new BinaryReader(new MemoryStream(abi(data, size))));
+		case 16: return new Guid(abi(data, size));
+		case 17: return ReadTile(callback, data, size);
+		case 18: case 19: return ReadGeom(callback, data, size);
+		case 20: return ReadGeomWkb(callback, data, size);
+		case -2: return size != 8 ? null : CreateTable(callback, *(long*)data);
+		}
+
+		Type point = GetTypeById(type);
+		if (point == null) return null;
+
+		Array values = Array.CreateInstance(GetTypeById(type & ~768), GetValueSize(type));
+		Buffer.BlockCopy(abi(data, size), 0, values, 0, Buffer.ByteLength(values));
+		object[] args = new object[values.Length];
+		values.CopyTo(args, 0);
+		return Activator.CreateInstance(point, args);
+	}
+
+	internal static void abg(Wrappers.Callback callback, int type, long context, int index, object data)
+	{
+		byte[] bytes = null;
+		Type dataType = data == null ? null : data.GetType();
+
+		if (data is Geom) { WriteGeom(callback, type, context, index, data); return; }
+		if (data is GeomWkb) { WriteGeomWkb(callback, type, context, index, data); return; }
+		if (data is Tile) { WriteTile(callback, type, context, index, data); return; }
+
+		if (data is byte[]) bytes = (byte[])data;
+		else if (data is string) bytes = (type == 2 ? Encoding.Default : Encoding.Unicode).GetBytes((string)data + "\0");
+		else if (data is DateTime) bytes = WriteDate((DateTime)data);
+		else if (data is Guid) bytes = ((Guid)data).ToByteArray();
+		else if (data is Table) bytes = BitConverter.GetBytes(GetTableHandle((Table)data));
+		else if (dataType != null && dataType.IsPrimitive)
+		{
+			Array one = Array.CreateInstance(dataType, 1);
+			one.SetValue(data, 0);
+			bytes = ToBytes(one);
+		}
+		else if (dataType != null && GetValueSize(GetTypeId(dataType)) > 1)
+		{
+			Array parts = Array.CreateInstance(dataType.GetGenericArguments()[0], GetValueSize(GetTypeId(dataType)));
+			for (int i = 0; i < parts.Length; ++i)
+				parts.SetValue(dataType.GetProperty("XYZW".Substring(i, 1)).GetValue(data), i);
+			bytes = ToBytes(parts);
+		}
+
+		aai(callback, type, context, index, bytes);
+	}
+
+	internal static unsafe void aai(Wrappers.Callback callback, int type, long context, int index, byte[] data)
+	{
+		fixed (byte* p = data)
+			callback.SetValueData(context, index, type, new IntPtr(p), data == null ? 0 : data.Length);
+	}
+
+	internal static Point<double> ReadPoint(BinaryReader reader)
+	{
+		return new Point<double>(reader.ReadDouble(), reader.ReadDouble());
+	}
+
+	internal static Point3<double> ReadPoint3(BinaryReader reader)
+	{
+		return new Point3<double>(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble());
+	}
+
+	internal static Curve ReadCurve(Wrappers.Callback callback, byte[] glues, int[] shifts, int index)
+	{
+		int shift = shifts[index];
+		if (shift < 0) return null;
+
+		BinaryReader reader = new BinaryReader(new MemoryStream(glues, shift, glues.Length - shift));
+		switch (reader.ReadByte())
+		{
+		case 1: return new CurveCircle(ReadPoint(reader));
+		case 2: return new CurveCircle3(ReadPoint3(reader));
+		case 3: return new CurveEllipse(ReadPoint(reader), ReadPoint(reader), reader.ReadDouble(), reader.ReadDouble());
+		case 4: return new CurveEllipse3(ReadPoint3(reader), ReadPoint3(reader), reader.ReadDouble(), reader.ReadDouble());
+		case 5:
+		{
+			int order = reader.ReadInt32();
+			Point<double>[] coords = new Point<double>[reader.ReadInt32()];
+			for (int i = 0; i < coords.Length; ++i) coords[i] = ReadPoint(reader);
+			return new CurveSpline(order, coords, GeomDesc.ReadDoubles(reader, reader.ReadInt32()), GeomDesc.ReadDoubles(reader, reader.ReadInt32()));
+		}
+		case 6:
+		{
+			int order = reader.ReadInt32();
+			Point3<double>[] coords = new Point3<double>[reader.ReadInt32()];
+			for (int i = 0; i < coords.Length; ++i) coords[i] = ReadPoint3(reader);
+			return new CurveSpline3(order, coords, GeomDesc.ReadDoubles(reader, reader.ReadInt32()), GeomDesc.ReadDoubles(reader, reader.ReadInt32()));
+		}
+		}
+		return null;
+	}
+
+	#endregion
+
+	#region Script Engines
+
+	internal static string ahe(Wrappers.Callback callback, string name)
+	{
+		return callback == null ? null : callback.ResolveAlias(name);
+	}
+
+	internal static unsafe string ahq(string lang, string code, string comment, bool* compiled, Wrappers.Callback callback)
+	{
+		Assembly assembly;
+		string error = CompileScript(lang, code, comment, callback, out assembly);
+		if (compiled != null) *compiled = assembly != null;
+		return assembly == null ? error : RunScriptEntry(assembly, callback);
+	}
+
+	internal static string aib(string lang, string code, string comment, string entry, long ins, long outs, Wrappers.Callback callback, ref Scripting.Expression expression)
+	{
+		Assembly assembly;
+		string error = CompileScript(lang, code, comment, callback, out assembly);
+		return assembly == null ? error : CreateAssemblyExpression(assembly, entry, ins, outs, callback, ref expression);
+	}
+
+	internal static object CallMethod(object target, string name, params object[] args)
+	{
+		Type[] types = Array.ConvertAll(args, arg => arg == null ? typeof(object) : arg.GetType());
+		return FindMethod(target.GetType(), name, types).Invoke(target, args);
+	}
+
+	// The runtime of a language is made once for each context, with the assemblies that the code's
+	// reference comments name; the engine of the language comes from it.
+	internal static unsafe object GetScriptEngine(Scripting.Context context, string lang, string code, string comment, Wrappers.Callback callback, delegate*<string, object> runtimeFactory)
+	{
+		object runtime = null;
+		if (context == null || !context.Data.TryGetValue(lang.ToLowerInvariant(), out runtime))
+		{
+			runtime = runtimeFactory(ResolveAssemblyName(callback, GetRuntimeAssemblyName(lang)));
+			if (runtime != null && context != null) context.Data[lang.ToLowerInvariant()] = runtime;
+		}
+		if (runtime == null) return null;
+
+		foreach (string file in GetScriptReferences(code, comment, callback))
+			CallMethod(runtime, "LoadAssembly", LoadAssembly(file));
+
+		return CallMethod(runtime, "GetEngine", lang.Substring(4).ToLowerInvariant());
+	}
+
+	internal static object CreateScriptScope(object engine, Wrappers.Callback callback)
+	{
+		object scope = CallMethod(engine, "CreateScope");
+		CallMethod(scope, "SetVariable", "Callaren", CreateCallarenContext(callback));
+		return scope;
+	}
+
+	internal static object ExecuteScriptCode(object engine, object scope, string code)
+	{
+		object source = CallMethod(engine, "CreateScriptSourceFromString", code);
+		return CallMethod(CallMethod(source, "Compile"), "Execute", scope);
+	}
+
+	internal static unsafe string ahw(Scripting.Context context, string lang, string code, string comment, bool* compiled, Wrappers.Callback callback, delegate*<string, object> runtimeFactory)
+	{
+		try
+		{
+			object engine = GetScriptEngine(context, lang, code, comment, callback, runtimeFactory);
+			if (engine == null) return "Can't create script engine.";
+
+			object scope = CreateScriptScope(engine, callback);
+			object source = CallMethod(engine, "CreateScriptSourceFromString", code);
+			object compiledCode = CallMethod(source, "Compile");
+			if (compiled != null) *compiled = true;
+			CallMethod(compiledCode, "Execute", scope);
+		}
+		catch (TargetInvocationException exception)
+		{
+			return GetExceptionMessage(exception.InnerException);
+		}
+		catch (Exception exception)
+		{
+			return GetExceptionMessage(exception);
+		}
+		return "";
+	}
+
+	internal static unsafe string aid(Scripting.Context context, string lang, string code, string comment, string entry, long ins, long outs, Wrappers.Callback callback, ref Scripting.Expression expression, delegate*<string, object> runtimeFactory)
+	{
+		try
+		{
+			object engine = GetScriptEngine(context, lang, code, comment, callback, runtimeFactory);
+			if (engine == null) return "Can't create script engine.";
+
+			object scope = CreateScriptScope(engine, callback);
+			ExecuteScriptCode(engine, scope, code);
+			return CreateDynamicExpression(scope, engine.GetType().GetProperty("Operations").GetValue(engine), entry, ins, outs, callback, ref expression);
+		}
+		catch (TargetInvocationException exception)
+		{
+			return GetExceptionMessage(exception.InnerException);
+		}
+		catch (Exception exception)
+		{
+			return GetExceptionMessage(exception);
+		}
+	}
+
+	internal static unsafe string aig(Scripting.Context context, string lang, Wrappers.Callback callback, ref Scripting.Session session, delegate*<string, object> runtimeFactory)
+	{
+		try
+		{
+			object engine = GetScriptEngine(context, lang, null, null, callback, runtimeFactory);
+			if (engine == null) return "Can't create script engine.";
+
+			Type listenerType = CreateErrorListenerType(engine.GetType().Assembly);
+			object listener = listenerType == null ? null : Activator.CreateInstance(listenerType);
+			StringBuilder builder = listener == null ? null : (StringBuilder)listenerType.GetField("Builder").GetValue(listener);
+
+			session = new Scripting.Session(engine, engine.GetType().GetProperty("Operations").GetValue(engine), CreateScriptScope(engine, callback), listener, listenerType, builder);
+			session._callback = callback;
+		}
+		catch (TargetInvocationException exception)
+		{
+			return GetExceptionMessage(exception.InnerException);
+		}
+		catch (Exception exception)
+		{
+			return GetExceptionMessage(exception);
+		}
+		return "";
+	}
+
+	#endregion
+}
+
+namespace AdoNet
+{
+	internal class Session
+	{
+		public System.Data.Common.DbConnection _connection;
+
+		public System.Data.Common.DbCommand _command;
+
+		public System.Data.Common.DbDataReader _reader;
+
+		public void CloseReader()
+		{
+			if (_reader != null) _reader.Close();
+			_reader = null;
+		}
+
+		public void Close()
+		{
+			CloseReader();
+			_command = null;
+			_connection.Close();
+		}
+	}
+}
+
+namespace Types
+{
+	internal static class TypeMap
+	{
+		internal static Dictionary<Type, int> _types;
+
+		internal static Dictionary<int, Type> _typesRev;
+	}
 }

@@ -3,8 +3,6 @@ using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 
-using h = Callaren.InternalHandles;
-
 namespace Callaren {
 
 public class Geom {
@@ -231,14 +229,14 @@ public class Geom {
                 int begin = _begin;
                 // The index is relative to this set, and the underlying point range is the
                 // half-open [_begin, _end).
-                if (index < 0 || begin + index >= _end) InternalUtil.Throw(InternalUtil.MessageIndexOutOfRange);
+                if (index < 0 || begin + index >= _end) Module1.Error(Module1.qf);
 
                 GeomDesc desc = _desc;
                 int[] shifts = desc._gluesShifts;
                 byte[] glues = desc._glues;
                 // The lookup uses the absolute point index, so a branch's curves line up with the
                 // same points as its coordinates.
-                Curve result = InternalUtil.ReadCurve(desc._callback, glues, shifts, begin + index);
+                Curve result = Module1.ReadCurve(desc._callback, glues, shifts, begin + index);
 
                 GC.KeepAlive(this);
                 return result;
@@ -267,9 +265,9 @@ public class Geom {
         public unsafe Point<double> this[int index] {
             get {
                 int begin = _begin;
-                if (index < 0 || begin + index >= _end) InternalUtil.Throw(InternalUtil.MessageIndexOutOfRange);
+                if (index < 0 || begin + index >= _end) Module1.Error(Module1.qf);
 
-                Point<double> result = InternalUtil.ReadPoint<double>(_desc._coords, begin + index);
+                Point<double> result = Module1.GetPoint<double>(_desc._coords, begin + index);
                 GC.KeepAlive(this);
                 return result;
             }
@@ -322,10 +320,10 @@ public class Geom {
         public unsafe Point3<double> this[int index] {
             get {
                 int begin = _begin;
-                if (index < 0 || begin + index >= _end) InternalUtil.Throw(InternalUtil.MessageIndexOutOfRange);
+                if (index < 0 || begin + index >= _end) Module1.Error(Module1.qf);
 
                 GeomDesc desc = _desc;
-                Point3<double> result = InternalUtil.ReadPoint3<double>(desc._coords, desc._zs, begin + index);
+                Point3<double> result = Module1.GetPoint3<double>(desc._coords, desc._zs, begin + index);
 
                 GC.KeepAlive(this);
                 return result;
@@ -504,7 +502,7 @@ public partial class GeomBuilder : IDisposable {
     /// overloads are hidden from COM.
     /// </summary>
     public void AddCoord(object coord) {
-        Point<double> p = InternalUtil.ToPoint(coord);
+        Point<double> p = Module1.ToPoint(coord);
         AddCoordCore(p);
         // Keeps this builder reachable until the core call has returned.
         GC.KeepAlive(this);
@@ -515,7 +513,7 @@ public partial class GeomBuilder : IDisposable {
     }
 
     public void AddCoord3(object coord) {
-        Point3<double> p = InternalUtil.ToPoint3(coord);
+        Point3<double> p = Module1.ToPoint3(coord);
         AddCoord3Core(p);
         GC.KeepAlive(this);
     }
@@ -525,7 +523,7 @@ public partial class GeomBuilder : IDisposable {
     }
 
     public void AddCurveCircle(object coord) {
-        Point<double> p = InternalUtil.ToPoint(coord);
+        Point<double> p = Module1.ToPoint(coord);
         AddCurveCore(new CurveCircle(p));
         GC.KeepAlive(this);
     }
@@ -535,7 +533,7 @@ public partial class GeomBuilder : IDisposable {
     }
 
     public void AddCurveCircle3(object coord) {
-        Point3<double> p = InternalUtil.ToPoint3(coord);
+        Point3<double> p = Module1.ToPoint3(coord);
         AddCurveCore(new CurveCircle3(p));
         GC.KeepAlive(this);
     }
@@ -548,8 +546,8 @@ public partial class GeomBuilder : IDisposable {
     /// The center is converted before the coordinate, so a bad center is reported first.
     /// </summary>
     public void AddCurveEllipse(object coord, object center, double axis, double axisRot) {
-        Point<double> c = InternalUtil.ToPoint(center);
-        Point<double> p = InternalUtil.ToPoint(coord);
+        Point<double> c = Module1.ToPoint(center);
+        Point<double> p = Module1.ToPoint(coord);
         AddCurveCore(new CurveEllipse(p, c, axis, axisRot));
         GC.KeepAlive(this);
     }
@@ -561,8 +559,8 @@ public partial class GeomBuilder : IDisposable {
     }
 
     public void AddCurveEllipse3(object coord, object center, double axis, double axisRot) {
-        Point3<double> c = InternalUtil.ToPoint3(center);
-        Point3<double> p = InternalUtil.ToPoint3(coord);
+        Point3<double> c = Module1.ToPoint3(center);
+        Point3<double> p = Module1.ToPoint3(coord);
         AddCurveCore(new CurveEllipse3(p, c, axis, axisRot));
         GC.KeepAlive(this);
     }
@@ -574,8 +572,8 @@ public partial class GeomBuilder : IDisposable {
     }
 
     public void AddCurveSpline(int order, object coords, object weights, object knots) {
-        AddCurveCore(new CurveSpline(order, InternalUtil.ToPointArray(coords),
-            InternalUtil.ToDoubleArray(weights), InternalUtil.ToDoubleArray(knots)));
+        AddCurveCore(new CurveSpline(order, Module1.ToPointArray(coords),
+            Module1.ToDoubleArray(weights), Module1.ToDoubleArray(knots)));
         GC.KeepAlive(this);
     }
 
@@ -586,8 +584,8 @@ public partial class GeomBuilder : IDisposable {
     }
 
     public void AddCurveSpline3(int order, object coords, object weights, object knots) {
-        AddCurveCore(new CurveSpline3(order, InternalUtil.ToPoint3Array(coords),
-            InternalUtil.ToDoubleArray(weights), InternalUtil.ToDoubleArray(knots)));
+        AddCurveCore(new CurveSpline3(order, Module1.ToPoint3Array(coords),
+            Module1.ToDoubleArray(weights), Module1.ToDoubleArray(knots)));
         GC.KeepAlive(this);
     }
 

@@ -1,5 +1,5 @@
-using Callaren.Wrappers;
-using Native;
+using Wrappers;
+using h;
 using System;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
@@ -207,7 +207,7 @@ namespace Callaren
         public Sequence Search(string index, object keys, object fields)
         {
             ValueSet valueSet;
-            string[] strArrays = Helpers.ToStringArray(fields);
+            string[] strArrays = Module1.ToStringArray(fields);
             // A keys object that is not a ValueSet becomes null through "as" rather than throwing,
             // so COM callers get the same behaviour as passing no keys.
             valueSet = keys as ValueSet;
@@ -226,7 +226,7 @@ namespace Callaren
 
         public Sequence SearchAll(object fields)
         {
-            Sequence sequence = this.SearchAllCore(Helpers.ToStringArray(fields));
+            Sequence sequence = this.SearchAllCore(Module1.ToStringArray(fields));
             GC.KeepAlive(this);
             return sequence;
         }
@@ -308,7 +308,7 @@ namespace Callaren
         public Sequence SearchBatch(string index, object keys, object fields)
         {
             ValueSet valueSet;
-            string[] strArrays = Helpers.ToStringArray(fields);
+            string[] strArrays = Module1.ToStringArray(fields);
             valueSet = keys as ValueSet;
             Sequence sequence = this.SearchBatchCore(index, valueSet, strArrays, null);
             GC.KeepAlive(this);
@@ -328,7 +328,7 @@ namespace Callaren
             // The options are built before the fields and keys are converted. Each conversion is
             // independent, so changing the order has no effect on the result.
             ValueSet valueSet1 = this.GetSearchOptsBTree(ascending);
-            strArrays = Helpers.ToStringArray(fields);
+            strArrays = Module1.ToStringArray(fields);
             valueSet = keys as ValueSet;
             Sequence sequence = this.SearchBatchCore(index, valueSet, strArrays, valueSet1);
             GC.KeepAlive(this);
@@ -346,7 +346,7 @@ namespace Callaren
             ValueSet valueSet;
             string[] strArrays;
             ValueSet valueSet1 = this.GetSearchOptsRTree(touching);
-            strArrays = Helpers.ToStringArray(fields);
+            strArrays = Module1.ToStringArray(fields);
             valueSet = keys as ValueSet;
             Sequence sequence = this.SearchBatchCore(index, valueSet, strArrays, valueSet1);
             GC.KeepAlive(this);
@@ -364,7 +364,7 @@ namespace Callaren
             ValueSet valueSet;
             string[] strArrays;
             ValueSet valueSet1 = this.GetSearchOptsRTreeThin(touching, cx, cy, allowReduce);
-            strArrays = Helpers.ToStringArray(fields);
+            strArrays = Module1.ToStringArray(fields);
             valueSet = keys as ValueSet;
             Sequence sequence = this.SearchBatchCore(index, valueSet, strArrays, valueSet1);
             GC.KeepAlive(this);
@@ -845,7 +845,7 @@ namespace Callaren
             PropertySet propertySet = new PropertySet(this._callback);
             propertySet.SetPropertyCore("Source", path, (ushort)3);
             string json = propertySet.ToJson();
-            string str = Helpers.GetTechnologyForFile(path, false);
+            string str = this._callback.GetTechnologyForFile(path, false);
             this.Export(name, str, json);
             GC.KeepAlive(this);
         }
@@ -855,8 +855,8 @@ namespace Callaren
             byte num;
             // A missing forceDiscover or connect argument counts as true, which matches the
             // single-argument overload.
-            byte num1 = (byte)(Helpers.ToBoolean(forceDiscover, true) ? 1 : 0);
-            num = (byte)(Helpers.ToBoolean(connect, true) ? 1 : 0);
+            byte num1 = (byte)(Module1.GetArgumentBool(forceDiscover, true) ? 1 : 0);
+            num = (byte)(Module1.GetArgumentBool(connect, true) ? 1 : 0);
             Database childCore = this.GetChildCore(name, num != 0, num1 != 0);
             GC.KeepAlive(this);
             return childCore;
@@ -1057,9 +1057,9 @@ namespace Callaren
         {
             string str;
             string str1;
-            byte num = (byte)(Helpers.ToBoolean(forceDiscover, true) ? 1 : 0);
-            str1 = Helpers.ToStringValue(connection, "");
-            str = Helpers.ToStringValue(technology, "callaren");
+            byte num = (byte)(Module1.GetArgumentBool(forceDiscover, true) ? 1 : 0);
+            str1 = Module1.GetArgumentString(connection, "");
+            str = Module1.GetArgumentString(technology, "callaren");
             Database database = this.CreateDatabaseCore(str, str1, num != 0);
             GC.KeepAlive(this);
             return database;
@@ -1107,7 +1107,7 @@ namespace Callaren
         {
             // Missing or unconvertible coordinates default to 0. For example, CreatePointObj(5)
             // gives the point (5, 0).
-            PointWrapper _Wrapper = new PointWrapper(Helpers.ToDouble(x, 0d), Helpers.ToDouble(y, 0d));
+            PointWrapper _Wrapper = new PointWrapper(Module1.GetArgumentDouble(x, 0d), Module1.GetArgumentDouble(y, 0d));
             GC.KeepAlive(this);
             return _Wrapper;
         }
@@ -1120,7 +1120,7 @@ namespace Callaren
 
         public Point3Wrapper CreatePoint3Obj([Optional] object x, [Optional] object y, [Optional] object z)
         {
-            Point3Wrapper _Wrapper = new Point3Wrapper(Helpers.ToDouble(x, 0d), Helpers.ToDouble(y, 0d), Helpers.ToDouble(z, 0d));
+            Point3Wrapper _Wrapper = new Point3Wrapper(Module1.GetArgumentDouble(x, 0d), Module1.GetArgumentDouble(y, 0d), Module1.GetArgumentDouble(z, 0d));
             GC.KeepAlive(this);
             return _Wrapper;
         }
@@ -1133,7 +1133,7 @@ namespace Callaren
 
         public Point4Wrapper CreatePoint4Obj([Optional] object x, [Optional] object y, [Optional] object z, [Optional] object w)
         {
-            Point4Wrapper _Wrapper = new Point4Wrapper(Helpers.ToDouble(x, 0d), Helpers.ToDouble(y, 0d), Helpers.ToDouble(z, 0d), Helpers.ToDouble(w, 0d));
+            Point4Wrapper _Wrapper = new Point4Wrapper(Module1.GetArgumentDouble(x, 0d), Module1.GetArgumentDouble(y, 0d), Module1.GetArgumentDouble(z, 0d), Module1.GetArgumentDouble(w, 0d));
             GC.KeepAlive(this);
             return _Wrapper;
         }
@@ -1147,7 +1147,7 @@ namespace Callaren
         {
             PropertySet propertySet;
             // Parsing is not strict unless the caller asks for strict mode.
-            bool flag = Helpers.ToBoolean(strict, false);
+            bool flag = Module1.GetArgumentBool(strict, false);
             propertySet = new PropertySet(this._callback);
             propertySet.SetPropertiesParse(packed, flag);
             GC.KeepAlive(this);
@@ -1184,7 +1184,7 @@ namespace Callaren
 
         public string GetTechnologyForFile(string file, [MarshalAs(UnmanagedType.U1)] bool mayOpen)
         {
-            string technologyForFile = Helpers.GetTechnologyForFile(file, mayOpen);
+            string technologyForFile = this._callback.GetTechnologyForFile(file, mayOpen);
             GC.KeepAlive(this);
             return technologyForFile;
         }
@@ -1219,7 +1219,7 @@ namespace Callaren
         /// </summary>
         private void Release()
         {
-            Helpers.Shutdown();
+            this._callback.Shutdown();
             GC.KeepAlive(this);
         }
 
@@ -1237,7 +1237,7 @@ namespace Callaren
             {
                 // Shutdown runs only when disposing is true. Root has no finalizer that would shut
                 // down the engine.
-                Helpers.Shutdown();
+                this._callback.Shutdown();
                 GC.KeepAlive(this);
             }
         }

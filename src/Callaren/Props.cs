@@ -1,8 +1,11 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Text;
+using System.Web.Script.Serialization;
 using Wrappers;
 
 namespace Callaren;
@@ -196,7 +199,7 @@ public partial class PropertySet : IEnumerable<Property>
 
             // A null or empty name is rejected. An unknown name is ignored.
             if (string.IsNullOrEmpty(name))
-                Err.Fail(Err.STR_ERR_EMPTY_NAME);
+                Module1.Error(Module1.MSG_ERR_EMPTY_NAME);
 
             prop = null;
             if (_names.TryGetValue(name, out prop))
@@ -302,7 +305,7 @@ public partial class PropertySet : IEnumerable<Property>
             Property? prop = null;
 
             if (string.IsNullOrEmpty(name))
-                Err.Fail(Err.STR_ERR_EMPTY_NAME);
+                Module1.Error(Module1.MSG_ERR_EMPTY_NAME);
 
             // Null data is stored as "", so Data is never null.
             if (data == null)
@@ -407,6 +410,53 @@ public partial class PropertySet : IEnumerable<Property>
         {
             GC.KeepAlive(this);
         }
+    }
+
+    /// <summary>
+    /// Returns the set as a JSON object. Text is quoted; literals, numbers, vectors and nested
+    /// sets are already in their JSON form.
+    /// </summary>
+    internal string ToJson()
+    {
+        var serializer = new JavaScriptSerializer();
+        var builder = new StringBuilder("{");
+        foreach (var prop in _items)
+        {
+            if (builder.Length > 1)
+                builder.Append(',');
+            builder.Append(serializer.Serialize(prop.Name)).Append(':');
+            builder.Append(prop.Tag == TagString ? serializer.Serialize(prop.Data) : prop.Data);
+        }
+        GC.KeepAlive(this);
+        return builder.Append('}').ToString();
+    }
+
+    /// <summary>
+    /// Sets the properties of a JSON object. A value of no property kind (null, a list that is not
+    /// a vector of 2 to 4 numbers) fails when strict, otherwise it is kept as its text.
+    /// </summary>
+    internal void SetPropertiesParse(string packed, bool strict)
+    {
+        var serializer = new JavaScriptSerializer();
+        foreach (var pair in serializer.Deserialize<Dictionary<string, object>>(packed))
+        {
+            var data = pair.Value;
+            if (data is bool literal)
+                SetPropertyCore(pair.Key, literal ? "true" : "false", TagLiteral);
+            else if (data is string text)
+                SetPropertyCore(pair.Key, text, TagString);
+            else if (data is int || data is long || data is decimal || data is double)
+                SetPropertyCore(pair.Key, Convert.ToDouble(data).ToString(), TagNumber);
+            else if (data is Dictionary<string, object>)
+                SetPropertyCore(pair.Key, serializer.Serialize(data), TagObject);
+            else if (data is ArrayList list && list.Count >= 2 && list.Count <= 4 && list.ToArray().All(v => v is int || v is long || v is decimal))
+                SetPropertyCore(pair.Key, serializer.Serialize(data), TagVector);
+            else if (strict)
+                Module1.Error(Module1.qc);
+            else
+                SetPropertyCore(pair.Key, serializer.Serialize(data), TagString);
+        }
+        GC.KeepAlive(this);
     }
 
     /// <summary>

@@ -1,8 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
 
-using m = Callaren.Module1;
-using w = Callaren.Wrappers;
+using m = global::Module1;
+using w = global::Wrappers;
 
 namespace Callaren
 {
@@ -134,7 +134,7 @@ namespace Callaren
       {
          // Plain fields get an empty expression and an empty context.
          AddFieldCore(
-            name, m.TypeClrToRaw(type), "", "");
+            name, m.GetTypeId(type), "", "");
          GC.KeepAlive(this);
       }
 
@@ -157,7 +157,7 @@ namespace Callaren
          string expressionContext)
       {
          AddFieldCore(
-            name, m.TypeClrToRaw(type), expression, expressionContext);
+            name, m.GetTypeId(type), expression, expressionContext);
          GC.KeepAlive(this);
       }
 
@@ -167,7 +167,7 @@ namespace Callaren
          string expression)
       {
          AddFieldCore(
-            name, m.TypeClrToRaw(type), expression, "");
+            name, m.GetTypeId(type), expression, "");
          GC.KeepAlive(this);
       }
 
@@ -210,7 +210,7 @@ namespace Callaren
          CheckNewItem(name);
          // A negative raw type is treated as invalid.
          if (type < 0)
-            m.Error(m.MSG_ERR_INVALID_TYPE);
+            m.Error(m.qc);
          if (expressionContext == null)
             expressionContext = "";
          _fields.Add(new Schema.Field(
@@ -229,7 +229,7 @@ namespace Callaren
          string type,
          [Optional] object fields)
       {
-         string[] fieldNames = m.RefToStringArray(fields);
+         string[] fieldNames = m.ToStringArray(fields);
          AddIndexCore(
             name, m.IndexTypeToRaw(type, true), fieldNames);
          GC.KeepAlive(this);
@@ -260,7 +260,7 @@ namespace Callaren
       {
          CheckNewItem(name);
          if (type < 0)
-            m.Error(m.MSG_ERR_INVALID_TYPE);
+            m.Error(m.qc);
          int i,
              n;
          Schema.Index index;
@@ -512,16 +512,16 @@ namespace Callaren
          {
             get
             {
-               System.Type result = m.TypeRawToClr(_type);
+               System.Type result = m.GetTypeById(_type);
                GC.KeepAlive(this);
                return result;
             }
             set
             {
                // A negative raw type is rejected before _type is written.
-               int i = m.TypeClrToRaw(value);
+               int i = m.GetTypeId(value);
                if (i < 0)
-                  m.Error(m.MSG_ERR_INVALID_TYPE);
+                  m.Error(m.qc);
                _type = i;
                GC.KeepAlive(this);
             }
@@ -770,14 +770,14 @@ namespace Callaren
             // the raw type code.
             get
             {
-               System.Type result = (_tileType != null) ? m.TypeRawToClr(
+               System.Type result = (_tileType != null) ? m.GetTypeById(
                   m.TypeNameToRaw(_tileType, false)) : null;
                GC.KeepAlive(this);
                return result;
             }
             set
             {
-               _tileType = (value != null) ? m.TypeRawToName(m.TypeClrToRaw(value), false) : null;
+               _tileType = (value != null) ? m.TypeRawToName(m.GetTypeId(value), false) : null;
                GC.KeepAlive(this);
             }
          }

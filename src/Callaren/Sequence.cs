@@ -64,8 +64,8 @@ public partial class Sequence : IDisposable
     public Sequence? Recompose(object? fields, [Optional] object? fieldsSec)
     {
         // fieldsSec is optional. Each argument may be one string or an array of strings.
-        var aFieldsSec = Arrays.UnpackVariantOfStrings(fieldsSec.unBoxIfBoxed());
-        var aFields = Arrays.UnpackVariantOfStrings(fields);
+        var aFieldsSec = Module1.ToStringArray(Module1.GetArgument(fieldsSec));
+        var aFields = Module1.ToStringArray(fields);
 
         var result = RecomposeCore(aFields, aFieldsSec);
         GC.KeepAlive(this);

@@ -2,8 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 
-using h = Callaren.InternalHandles;
-
 namespace Callaren {
 
 public class Tile {
@@ -21,7 +19,7 @@ public class Tile {
     /// dimension is read as a single number.
     /// </summary>
     private static Tile.PixelSetObject CreatePixelSetPartial<T>(TileDesc desc) {
-        switch (InternalUtil.GetTypeDimension(desc._type)) {
+        switch (Module1.GetValueSize(desc._type)) {
             default     : return new Tile.PixelSetNumber<T>(desc);
             case 2      : return new Tile.PixelSetPoint<T>(desc);
             case 3      : return new Tile.PixelSetPoint3<T>(desc);
@@ -128,7 +126,7 @@ public class Tile {
     public string Type {
         get {
             Unpack();
-            string type = InternalUtil.FormatTypeName(Volatile.Read(ref _desc._type), true);
+            string type = Module1.TypeRawToName(Volatile.Read(ref _desc._type), true);
             GC.KeepAlive(this);
             return type;
         }
@@ -137,7 +135,7 @@ public class Tile {
     [ComVisible(false)] public System.Type TypeClr {
         get {
             Unpack();
-            System.Type value = InternalUtil.GetClrType(Volatile.Read(ref _desc._type));
+            System.Type value = Module1.GetTypeById(Volatile.Read(ref _desc._type));
             GC.KeepAlive(this);
             return value;
         }
@@ -176,7 +174,7 @@ public class Tile {
                 int cx = _cx;
                 // Each axis is checked on its own. Checking only the flat index would let an x
                 // beyond the width wrap into the next row.
-                if (((x < 0) || (x >= cx)) || ((y < 0) || (y >= _cy))) InternalUtil.Throw(InternalUtil.MessageIndexOutOfRange);
+                if (((x < 0) || (x >= cx)) || ((y < 0) || (y >= _cy))) Module1.Error(Module1.qf);
 
                 // Uses a row-major flat index, so with a width of 256, pixel (3, 2) is element
                 // 515. A non-zero byte marks the pixel as missing.
@@ -201,7 +199,7 @@ public class Tile {
         public virtual unsafe T this[int x, int y] {
             get {
                 int cx = _cx;
-                if (((x < 0) || (x >= cx)) || ((y < 0) || (y >= _cy))) InternalUtil.Throw(InternalUtil.MessageIndexOutOfRange);
+                if (((x < 0) || (x >= cx)) || ((y < 0) || (y >= _cy))) Module1.Error(Module1.qf);
 
                 ref T refToValue = ref _values[(cx * y) + x];
                 T result = refToValue;
@@ -231,10 +229,10 @@ public class Tile {
         public virtual unsafe Point<T> this[int x, int y] {
             get {
                 int cx = _cx;
-                if (((x < 0) || (x >= cx)) || ((y < 0) || (y >= _cy))) InternalUtil.Throw(InternalUtil.MessageIndexOutOfRange);
+                if (((x < 0) || (x >= cx)) || ((y < 0) || (y >= _cy))) Module1.Error(Module1.qf);
 
                 // Passes the pixel index, the same flat index used for scalar pixels.
-                Point<T> result = InternalUtil.ReadPoint<T>(_values, (cx * y) + x);
+                Point<T> result = Module1.GetPoint<T>(_values, (cx * y) + x);
                 GC.KeepAlive(this);
                 return result;
             }
@@ -264,9 +262,9 @@ public class Tile {
         public virtual unsafe Point3<T> this[int x, int y] {
             get {
                 int cx = _cx;
-                if (((x < 0) || (x >= cx)) || ((y < 0) || (y >= _cy))) InternalUtil.Throw(InternalUtil.MessageIndexOutOfRange);
+                if (((x < 0) || (x >= cx)) || ((y < 0) || (y >= _cy))) Module1.Error(Module1.qf);
 
-                Point3<T> result = InternalUtil.ReadPoint3<T>(_values, (cx * y) + x);
+                Point3<T> result = Module1.GetPoint3<T>(_values, (cx * y) + x);
                 GC.KeepAlive(this);
                 return result;
             }
@@ -295,9 +293,9 @@ public class Tile {
         public virtual unsafe Point4<T> this[int x, int y] {
             get {
                 int cx = _cx;
-                if (((x < 0) || (x >= cx)) || ((y < 0) || (y >= _cy))) InternalUtil.Throw(InternalUtil.MessageIndexOutOfRange);
+                if (((x < 0) || (x >= cx)) || ((y < 0) || (y >= _cy))) Module1.Error(Module1.qf);
 
-                Point4<T> result = InternalUtil.ReadPoint4<T>(_values, (cx * y) + x);
+                Point4<T> result = Module1.GetPoint4<T>(_values, (cx * y) + x);
                 GC.KeepAlive(this);
                 return result;
             }

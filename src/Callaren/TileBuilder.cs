@@ -25,7 +25,7 @@ public class TileBuilder : IDisposable
     /// </summary>
     static PixelSetObject? CreatePixelSetPartial<T>(TileDesc? desc)
     {
-        var ct = TileType.ComponentCount(desc._type);
+        var ct = Module1.GetValueSize(desc._type);
         if (ct == 2)
             return new PixelSetPoint<T>(desc);
         if (ct == 3)
@@ -114,7 +114,7 @@ public class TileBuilder : IDisposable
                 if (_desc == null)
                     return null;
 
-                return TileType.StringFromType(_desc._type, true);
+                return Module1.TypeRawToName(_desc._type, true);
             }
             finally
             {
@@ -139,7 +139,7 @@ public class TileBuilder : IDisposable
                 if (_desc == null)
                     return null;
 
-                return TileType.TypeFromType(_desc._type);
+                return Module1.GetTypeById(_desc._type);
             }
             finally
             {
@@ -189,13 +189,13 @@ public class TileBuilder : IDisposable
     public void StartTile(int width, int height, Type? type)
     {
         // The CLR type is mapped to the integer type code. StartTileCore rejects negative codes.
-        StartTileCore(width, height, TileType.TypeToType(type));
+        StartTileCore(width, height, Module1.GetTypeId(type));
         GC.KeepAlive(this);
     }
 
     public void StartTile(int width, int height, string? type)
     {
-        StartTileCore(width, height, TileType.StringToType(type, true));
+        StartTileCore(width, height, Module1.TypeNameToRaw(type, true));
         GC.KeepAlive(this);
     }
 
@@ -203,7 +203,7 @@ public class TileBuilder : IDisposable
     {
         // Negative type codes are rejected before the descriptor and the pixel sets are replaced.
         if (type < 0)
-            Err.Fail(Err.STR_ERR_TILE_NULL);
+            Module1.Error(Module1.qc);
 
         // The descriptor is created first. Both pixel sets copy its size and write into its
         // arrays, so EndTile packs whatever was written through them.
@@ -329,7 +329,7 @@ public class TileBuilder : IDisposable
                 // Both axes are checked separately. Checking only the flat index would let x >=
                 // width wrap silently into the next row.
                 if (x < 0 || x >= cx || y < 0 || y >= _cy)
-                    Err.Fail(Err.STR_ERR_PIXEL_RANGE);
+                    Module1.Error(Module1.qf);
 
                 // Flat index is width * y + x. For example, with width 4, pixel (1, 2) is element
                 // 9.
@@ -345,7 +345,7 @@ public class TileBuilder : IDisposable
 
                 var cx = _cx;
                 if (x < 0 || x >= cx || y < 0 || y >= _cy)
-                    Err.Fail(Err.STR_ERR_PIXEL_RANGE);
+                    Module1.Error(Module1.qf);
 
                 _masks[cx * y + x] = val;
             }
@@ -387,7 +387,7 @@ public class TileBuilder : IDisposable
             {
                 var cx = _cx;
                 if (x < 0 || x >= cx || y < 0 || y >= _cy)
-                    Err.Fail(Err.STR_ERR_PIXEL_RANGE);
+                    Module1.Error(Module1.qf);
 
                 var result = _values[cx * y + x];
                 GC.KeepAlive(this);
@@ -398,7 +398,7 @@ public class TileBuilder : IDisposable
             {
                 var cx = _cx;
                 if (x < 0 || x >= cx || y < 0 || y >= _cy)
-                    Err.Fail(Err.STR_ERR_PIXEL_RANGE);
+                    Module1.Error(Module1.qf);
 
                 _values[cx * y + x] = value;
             }
@@ -419,7 +419,7 @@ public class TileBuilder : IDisposable
         public virtual void SetPixel(int x, int y, object value)
         {
             // GetNumber converts the boxed argument to T before the range check and the store.
-            this[x, y] = value.GetNumber<T>();
+            this[x, y] = Module1.ChangeType<T>(value);
         }
     }
 
@@ -442,9 +442,9 @@ public class TileBuilder : IDisposable
             {
                 var cx = _cx;
                 if (x < 0 || x >= cx || y < 0 || y >= _cy)
-                    Err.Fail(Err.STR_ERR_PIXEL_RANGE);
+                    Module1.Error(Module1.qf);
 
-                var result = _values.GetPoint<T>(cx * y + x);
+                var result = Module1.GetPoint<T>(_values, cx * y + x);
                 GC.KeepAlive(this);
                 return result;
             }
@@ -452,9 +452,9 @@ public class TileBuilder : IDisposable
             {
                 var cx = _cx;
                 if (x < 0 || x >= cx || y < 0 || y >= _cy)
-                    Err.Fail(Err.STR_ERR_PIXEL_RANGE);
+                    Module1.Error(Module1.qf);
 
-                _values.SetPoint(cx * y + x, value);
+                Module1.SetPoint(_values, cx * y + x, value);
             }
         }
 
@@ -477,7 +477,7 @@ public class TileBuilder : IDisposable
 
         public virtual void SetPixel(int x, int y, object value)
         {
-            var pt = value.GetPoint<T>();
+            var pt = Module1.ToPointOf<T>(value);
             this[x, y] = pt;
         }
     }
@@ -497,9 +497,9 @@ public class TileBuilder : IDisposable
             {
                 var cx = _cx;
                 if (x < 0 || x >= cx || y < 0 || y >= _cy)
-                    Err.Fail(Err.STR_ERR_PIXEL_RANGE);
+                    Module1.Error(Module1.qf);
 
-                var result = _values.GetPoint3<T>(cx * y + x);
+                var result = Module1.GetPoint3<T>(_values, cx * y + x);
                 GC.KeepAlive(this);
                 return result;
             }
@@ -507,9 +507,9 @@ public class TileBuilder : IDisposable
             {
                 var cx = _cx;
                 if (x < 0 || x >= cx || y < 0 || y >= _cy)
-                    Err.Fail(Err.STR_ERR_PIXEL_RANGE);
+                    Module1.Error(Module1.qf);
 
-                _values.SetPoint3(cx * y + x, value);
+                Module1.SetPoint3(_values, cx * y + x, value);
             }
         }
 
@@ -530,7 +530,7 @@ public class TileBuilder : IDisposable
 
         public virtual void SetPixel(int x, int y, object value)
         {
-            var pt = value.GetPoint3<T>();
+            var pt = Module1.ToPoint3Of<T>(value);
             this[x, y] = pt;
         }
     }
@@ -550,9 +550,9 @@ public class TileBuilder : IDisposable
             {
                 var cx = _cx;
                 if (x < 0 || x >= cx || y < 0 || y >= _cy)
-                    Err.Fail(Err.STR_ERR_PIXEL_RANGE);
+                    Module1.Error(Module1.qf);
 
-                var result = _values.GetPoint4<T>(cx * y + x);
+                var result = Module1.GetPoint4<T>(_values, cx * y + x);
                 GC.KeepAlive(this);
                 return result;
             }
@@ -560,9 +560,9 @@ public class TileBuilder : IDisposable
             {
                 var cx = _cx;
                 if (x < 0 || x >= cx || y < 0 || y >= _cy)
-                    Err.Fail(Err.STR_ERR_PIXEL_RANGE);
+                    Module1.Error(Module1.qf);
 
-                _values.SetPoint4(cx * y + x, value);
+                Module1.SetPoint4(_values, cx * y + x, value);
             }
         }
 
@@ -583,7 +583,7 @@ public class TileBuilder : IDisposable
 
         public virtual void SetPixel(int x, int y, object value)
         {
-            var pt = value.GetPoint4<T>();
+            var pt = Module1.ToPoint4Of<T>(value);
             this[x, y] = pt;
         }
     }

@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using Wrappers;
+using h;
 
 namespace Callaren;
 
@@ -131,7 +132,7 @@ public class Value
                 if (type == null)
                     return null;
 
-                return TileType.StringFromType(TileType.TypeToType(type), false);
+                return Module1.TypeRawToName(Module1.GetTypeId(type), false);
             }
             finally
             {
@@ -176,7 +177,7 @@ public class Value
         {
             try
             {
-                return TileType.TypeToType(TypeClr);
+                return Module1.GetTypeId(TypeClr);
             }
             finally
             {
@@ -311,7 +312,7 @@ public class ValueSet : IEnumerable<Value>
         try
         {
             if (_sync != null)
-                Err.Fail(Err.STR_ERR_VALUESET_READONLY);
+                Module1.Error(Module1.MSG_ERR_VALUESET_READONLY);
         }
         finally
         {
@@ -326,7 +327,7 @@ public class ValueSet : IEnumerable<Value>
     {
         // The data is stored without ConverterNative conversion. AddValueObj performs that
         // conversion.
-        AddValueCore(name, data.unBoxIfBoxed(), null);
+        AddValueCore(name, Module1.GetArgument(data), null);
         GC.KeepAlive(this);
     }
 
@@ -350,7 +351,7 @@ public class ValueSet : IEnumerable<Value>
     {
         try
         {
-            var obj = data.unBoxIfBoxed();
+            var obj = Module1.GetArgument(data);
 
             object? material = obj;
             if (material != null)
@@ -380,7 +381,7 @@ public class ValueSet : IEnumerable<Value>
 
     public void AddValueType(string name, string? type)
     {
-        AddValueCore(name, null, TileType.TypeFromType(TileType.StringToType(type, true)));
+        AddValueCore(name, null, Module1.GetTypeById(Module1.TypeNameToRaw(type, true)));
         GC.KeepAlive(this);
     }
 
@@ -393,13 +394,13 @@ public class ValueSet : IEnumerable<Value>
         try
         {
             if (string.IsNullOrEmpty(name))
-                Err.Fail(Err.STR_ERR_EMPTY_NAME);
+                Module1.Error(Module1.MSG_ERR_EMPTY_NAME);
 
             if (FindValue(name) >= 0)
-                Err.Fail(Err.STR_ERR_VALUE_DUPLICATE);
+                Module1.Error(Module1.MSG_ERR_ALREADY_EXISTS);
 
             if (_sync != null)
-                Err.Fail(Err.STR_ERR_VALUESET_READONLY);
+                Module1.Error(Module1.MSG_ERR_VALUESET_READONLY);
 
             _items.Add(new Value(name, data, type));
         }
@@ -417,7 +418,7 @@ public class ValueSet : IEnumerable<Value>
         try
         {
             if (_sync != null)
-                Err.Fail(Err.STR_ERR_VALUESET_READONLY);
+                Module1.Error(Module1.MSG_ERR_VALUESET_READONLY);
 
             _items.Clear();
         }
@@ -532,7 +533,7 @@ public class ValueSet : IEnumerable<Value>
         try
         {
             if (_sync != null)
-                Err.Fail(Err.STR_ERR_VALUESET_READONLY);
+                Module1.Error(Module1.MSG_ERR_VALUESET_READONLY);
 
             // The name must exist. Otherwise FindValue returns -1 and RemoveAt throws
             // ArgumentOutOfRangeException.

@@ -49,3 +49,13 @@ namespace Threading
 		private long _data;
 	}
 }
+
+/// <summary>
+/// The native COM interface, only ever used through a pointer.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 8)]
+[NativeCppClass]
+internal struct IUnknown
+{
+	private long _data;
+}
