@@ -3085,17 +3085,31 @@ internal partial class Module1 {
 
 	internal static unsafe string ahq(string lang, string code, string comment, bool* compiled, Wrappers.Callback callback)
 	{
-		Assembly assembly;
-		string error = CompileScript(lang, code, comment, callback, out assembly);
-		if (compiled != null) *compiled = assembly != null;
-		return assembly == null ? error : RunScriptEntry(assembly, callback);
+		try
+		{
+			Assembly assembly;
+			string error = CompileScript(lang, code, comment, callback, out assembly);
+			if (compiled != null) *compiled = assembly != null;
+			return assembly == null ? error : RunScriptEntry(assembly, callback);
+		}
+		catch (Exception exception)
+		{
+			return GetExceptionMessage(exception);
+		}
 	}
 
 	internal static string aib(string lang, string code, string comment, string entry, long ins, long outs, Wrappers.Callback callback, ref Scripting.Expression expression)
 	{
-		Assembly assembly;
-		string error = CompileScript(lang, code, comment, callback, out assembly);
-		return assembly == null ? error : CreateAssemblyExpression(assembly, entry, ins, outs, callback, ref expression);
+		try
+		{
+			Assembly assembly;
+			string error = CompileScript(lang, code, comment, callback, out assembly);
+			return assembly == null ? error : CreateAssemblyExpression(assembly, entry, ins, outs, callback, ref expression);
+		}
+		catch (Exception exception)
+		{
+			return GetExceptionMessage(exception);
+		}
 	}
 
 	internal static object CallMethod(object target, string name, params object[] args)
