@@ -2715,8 +2715,8 @@ internal partial class Module1 {
 		{
 		case qf: throw new ArgumentOutOfRangeException();
 		case MSG_ERR_EMPTY_NAME: throw new ArgumentNullException();
-		case MSG_ERR_ALREADY_EXISTS: throw new DuplicateNameException();
-		case MSG_ERR_VALUESET_READONLY: throw new ReadOnlyException();
+		case MSG_ERR_ALREADY_EXISTS: throw new InvalidOperationException();
+		case MSG_ERR_VALUESET_READONLY: throw new NotSupportedException();
 		}
 		throw new ArgumentException();
 	}

@@ -13,22 +13,22 @@ namespace Host
 {
 	public class Engine : Wrappers.Callback
 	{
-		readonly Dictionary<long, object> _objects = new Dictionary<long, object>();
+		public readonly Dictionary<long, object> Objects = new Dictionary<long, object>();
 		long _next;
 
 		public readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
 
 		public long Add(object target)
 		{
-			_objects[++_next] = target;
+			Objects[++_next] = target;
 			return _next;
 		}
 
-		public T Get<T>(long handle) => (T)_objects[handle];
+		public T Get<T>(long handle) => (T)Objects[handle];
 
-		public override void ReleaseHandle(long handle) => _objects.Remove(handle);
+		public override void ReleaseHandle(long handle) => Objects.Remove(handle);
 
-		public override void Shutdown() => _objects.Clear();
+		public override void Shutdown() => Objects.Clear();
 
 		/// <summary>An alias is a file of that name beside the host.</summary>
 		public override string ResolveAlias(string name)
