@@ -769,7 +769,7 @@ internal partial class Module1 {
             }
         }
 
-		if (names[0] == null)
+		if (names.Count > 0 && names[0] == null)
         {
 			names.RemoveAt(0);
 			types.RemoveAt(0);

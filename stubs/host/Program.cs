@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 namespace Host
@@ -23,8 +24,15 @@ namespace Host
 				case "assembly": Console.WriteLine(RunAssembly(args[1])); return 0;
 				case "function": Console.WriteLine(RunFunction(args[1], File.ReadAllText(args[2]), args[3], args[4], args[5])); return 0;
 				case "session": RunSession(args[1], Console.In, Console.Out); return 0;
+				case "regex": Console.WriteLine(Services.Regex(args[1], args[2], int.Parse(args[3]), args.Contains("nocase"), args.Contains("nolinebreak"))); return 0;
+				case "base64": Console.WriteLine(Services.Base64(args[1])); return 0;
+				case "xml": Console.Write(Services.Xml(args[1], false)); return 0;
+				case "web": Console.WriteLine(Services.Web(args[1], args[2], args[3], args[4], int.Parse(args[5]))); return 0;
+				case "array": Console.WriteLine(Services.Array(args[1], args.Skip(2).ToArray())); return 0;
+				case "adonet": DataSources.Run(args[1], args[2], args[3], args.Skip(4).ToArray(), Console.Out); return 0;
+				case "control": Console.WriteLine(DataSources.Control(args[1], args[2], args.Length > 3 ? int.Parse(args[3]) : 1000)); return 0;
 				}
-				Console.Error.WriteLine("usage: host run LANG FILE | assembly FILE | function LANG FILE ENTRY INS OUT | session LANG");
+				Console.Error.WriteLine("usage: host run LANG FILE | assembly FILE | function LANG FILE ENTRY INS OUT | session LANG | regex TEXT PATTERN START [nocase] [nolinebreak] | base64 TEXT | xml FILE | web URL USER PASSWORD AGENT TIMEOUT | array TYPE NUMBERS... | adonet ASSEMBLY TYPE CONNECTION SQL[|PARAMS]... | control ASSEMBLY TYPE [MS]");
 				return 2;
 			}
 			catch (Exception e)
