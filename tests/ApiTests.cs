@@ -70,20 +70,28 @@ public class ApiTests
 			"s.Indexes[\"mfd_id_x\"].Fields[0].Collation = \"en-US\"; s.Indexes[\"mfd_id_x\"].Fields[0].Descending = true; " +
 			"Check(s.Indexes[\"mfd_id_x\"].Fields[0].Collation == \"en-US\" && s.Indexes[\"mfd_id_x\"].Fields[0].Descending, \"collation\"); " +
 			"try { s.AddField(\"NAME\", \"text\"); Check(false, \"dupfield\"); } catch (InvalidOperationException) { } " +
-			"try { s.AddField(\"X\", \"nonsense\"); Check(false, \"type\"); } catch (ArgumentException) { } ");
+			"try { s.AddField(\"X\", \"nonsense\"); Check(false, \"type\"); } catch (ArgumentException) { } " +
+			"s.AddConstraint(\"Positive\", \"mfd_id > 0\"); " +
+			"try { s.AddIndex(\"positive\", \"btree\"); Check(false, \"namespace\"); } catch (InvalidOperationException) { } " +
+			"try { s.AddConstraint(\"\", \"x\"); Check(false, \"empty\"); } catch (ArgumentNullException) { } " +
+			"Check(s.Constraints[\"positive\"].Expression == \"mfd_id > 0\" && s.Fields[\"Calc\"].Expression == \"mfd_id * 2\" && s.Fields[\"name\"].Type == \"text\" " +
+			"&& s.Fields[\"mfd_id\"].TypeClr == typeof(long) && s.Indexes[\"Geom_x\"].Type == \"rtree\" && s.Indexes[\"mfd_id_x\"].Fields[0].Collation != \"binary\", \"read back\"); ");
 	}
 
-	[Fact]
-	public void Database()
-	{
-		Ok(
+	const string Tables =
 			"var db = app.CreateDatabase(); " +
 			"Check(db.Technology == \"callaren\" && db.CanInsert && db.CanRun && !db.IsReadOnly, \"db \" + db.Technology); " +
 			"var s = app.CreateSchema(); " +
 			"s.AddField(\"mfd_id\", \"int64\"); s.AddField(\"Name\", \"text\"); s.AddField(\"Geom\", \"geom\"); " +
 			"s.AddIndex(\"mfd_id_x\", \"btree\", \"mfd_id\"); s.AddIndex(\"Geom_x\", \"rtree\", \"Geom\"); " +
 			"Check(db.Insert(\"T\", \"table\", s) == \"T\", \"insert\"); " +
-			"Check(db.Insert(\"T\", \"table\", s) == \"T 2\", \"insert2\"); " +
+			"Check(db.Insert(\"T\", \"table\", s) == \"T 2\", \"insert2\"); ";
+
+	[Fact]
+	public void Database()
+	{
+		Ok(
+			Tables +
 			"db.Insert(\"Child\", \"database\"); " +
 			"Check(db.GetChild(\"Child\") != null && db.GetChild(\"Nope\") == null, \"child\"); " +
 			"db.SetProperty(\"T\", \"Color\", \"red\"); " +
@@ -106,17 +114,7 @@ public class ApiTests
 	public void TableAndSequence()
 	{
 		Ok(
-			"var db = app.CreateDatabase(); " +
-			"Check(db.Technology == \"callaren\" && db.CanInsert && db.CanRun && !db.IsReadOnly, \"db \" + db.Technology); " +
-			"var s = app.CreateSchema(); " +
-			"s.AddField(\"mfd_id\", \"int64\"); s.AddField(\"Name\", \"text\"); s.AddField(\"Geom\", \"geom\"); " +
-			"s.AddIndex(\"mfd_id_x\", \"btree\", \"mfd_id\"); s.AddIndex(\"Geom_x\", \"rtree\", \"Geom\"); " +
-			"Check(db.Insert(\"T\", \"table\", s) == \"T\", \"insert\"); " +
-			"Check(db.Insert(\"T\", \"table\", s) == \"T 2\", \"insert2\"); " +
-			"db.Insert(\"Child\", \"database\"); " +
-			"Check(db.GetChild(\"Child\") != null && db.GetChild(\"Nope\") == null, \"child\"); " +
-			"db.SetProperty(\"T\", \"Color\", \"red\"); " +
-			"Check(db.GetProperty(\"T\", \"Color\") == \"red\" && db.GetProperties(\"T\").Count == 1, \"props\"); " +
+			Tables +
 			"var t = db.Run(\"TABLE [T]\"); " +
 			"Check(t.CanInsert && t.CanGetVersions, \"table can\"); " +
 			"var v = app.CreateValueSet(); v.AddValue(\"Name\", \"a\"); " +

@@ -75,6 +75,8 @@ public class ScriptTests
 	[InlineData("binary", "AQID")]
 	[InlineData("geom", "AQAAAAEAAAABAAAAAQAAAAAAAAAAAPA/AAAAAAAAAEA=")]
 	[InlineData("tile", "AQAAAAEAAAAKAAAAAAcAAAA=")]
+	[InlineData("geomwkb", "AQID")]
+	[InlineData("table", "BQAAAAAAAAA=")]
 	public void ValuesCrossBothWays(string type, string value)
 	{
 		Assert.Equal("r = " + value, Program.RunFunction("ironpython", "def same(v):\n    return v\n", "same", "v:" + type + "=" + value, "r:" + type));
@@ -102,6 +104,7 @@ public class ScriptTests
 	{
 		Assert.Equal("not compiled: Can't create script engine.", Run("ironruby", "puts 1"));
 		Assert.Equal("not compiled: Can't create script engine.", Run("fs", "1"));
+		Assert.StartsWith("not compiled: ", Run("vb", "Module Script\nEnd Module"));
 		var output = new StringWriter();
 		Program.RunSession("c#", new StringReader(""), output);
 		Assert.Equal("Script engine doesn't support interactive mode.", output.ToString().Trim());
