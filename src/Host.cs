@@ -102,8 +102,8 @@ namespace h
 
 		public void Dispose()
 		{
-			long data = Interlocked.Exchange(ref _data, 0);
-			if (data != 0) _callback.ReleaseHandle(data);
+			if (_data != 0) _callback.ReleaseHandle(_data);
+			_data = 0;
 		}
 	}
 

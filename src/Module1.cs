@@ -2723,7 +2723,7 @@ internal partial class Module1 {
 
 	internal static readonly string[] TypeNames = { null, "binary", "text", "text", "float32", "float64", "int8", "uint8", "int16", "uint16", "int32", "uint32", "int64", "uint64", "boolean", "datetime", "uuid", "tile", "geom", "geom", "geomwkb" };
 
-	internal static readonly string[] IndexTypeNames = { null, "btree", "btreedup", "rtree" };
+	internal static readonly string[] IndexTypeNames = { null, "btree", "rtree" };
 
 	internal static string GetName(string[] names, int raw, bool throwIfInvalid)
 	{
@@ -2807,16 +2807,55 @@ internal partial class Module1 {
 		return result;
 	}
 
-	internal static unsafe object yu(void* data, int size) { return ReadArray<sbyte>(data, size); }
-	internal static unsafe object yv(void* data, int size) { return ReadArray<byte>(data, size); }
-	internal static unsafe object yw(void* data, int size) { return ReadArray<short>(data, size); }
-	internal static unsafe object yx(void* data, int size) { return ReadArray<ushort>(data, size); }
-	internal static unsafe object yy(void* data, int size) { return ReadArray<int>(data, size); }
-	internal static unsafe object yz(void* data, int size) { return ReadArray<uint>(data, size); }
-	internal static unsafe object za(void* data, int size) { return ReadArray<long>(data, size); }
-	internal static unsafe object zb(void* data, int size) { return ReadArray<ulong>(data, size); }
-	internal static unsafe object zc(void* data, int size) { return ReadArray<float>(data, size); }
-	internal static unsafe object zd(void* data, int size) { return ReadArray<double>(data, size); }
+	internal static unsafe object yu(void* data, int size)
+	{
+		return ReadArray<sbyte>(data, size);
+	}
+
+	internal static unsafe object yv(void* data, int size)
+	{
+		return ReadArray<byte>(data, size);
+	}
+
+	internal static unsafe object yw(void* data, int size)
+	{
+		return ReadArray<short>(data, size);
+	}
+
+	internal static unsafe object yx(void* data, int size)
+	{
+		return ReadArray<ushort>(data, size);
+	}
+
+	internal static unsafe object yy(void* data, int size)
+	{
+		return ReadArray<int>(data, size);
+	}
+
+	internal static unsafe object yz(void* data, int size)
+	{
+		return ReadArray<uint>(data, size);
+	}
+
+	internal static unsafe object za(void* data, int size)
+	{
+		return ReadArray<long>(data, size);
+	}
+
+	internal static unsafe object zb(void* data, int size)
+	{
+		return ReadArray<ulong>(data, size);
+	}
+
+	internal static unsafe object zc(void* data, int size)
+	{
+		return ReadArray<float>(data, size);
+	}
+
+	internal static unsafe object zd(void* data, int size)
+	{
+		return ReadArray<double>(data, size);
+	}
 
 	internal static unsafe byte[] abi(void* data, int size)
 	{
@@ -3143,12 +3182,6 @@ internal partial class Module1 {
 		return scope;
 	}
 
-	internal static object ExecuteScriptCode(object engine, object scope, string code)
-	{
-		object source = CallMethod(engine, "CreateScriptSourceFromString", code);
-		return CallMethod(CallMethod(source, "Compile"), "Execute", scope);
-	}
-
 	internal static unsafe string ahw(Scripting.Context context, string lang, string code, string comment, bool* compiled, Wrappers.Callback callback, delegate*<string, object> runtimeFactory)
 	{
 		try
@@ -3181,7 +3214,8 @@ internal partial class Module1 {
 			if (engine == null) return "Can't create script engine.";
 
 			object scope = CreateScriptScope(engine, callback);
-			ExecuteScriptCode(engine, scope, code);
+			object source = CallMethod(engine, "CreateScriptSourceFromString", code);
+			CallMethod(CallMethod(source, "Compile"), "Execute", scope);
 			return CreateDynamicExpression(scope, engine.GetType().GetProperty("Operations").GetValue(engine), entry, ins, outs, callback, ref expression);
 		}
 		catch (TargetInvocationException exception)

@@ -79,13 +79,13 @@ public class ApiTests
 	}
 
 	const string Tables =
-			"var db = app.CreateDatabase(); " +
-			"Check(db.Technology == \"callaren\" && db.CanInsert && db.CanRun && !db.IsReadOnly, \"db \" + db.Technology); " +
-			"var s = app.CreateSchema(); " +
-			"s.AddField(\"mfd_id\", \"int64\"); s.AddField(\"Name\", \"text\"); s.AddField(\"Geom\", \"geom\"); " +
-			"s.AddIndex(\"mfd_id_x\", \"btree\", \"mfd_id\"); s.AddIndex(\"Geom_x\", \"rtree\", \"Geom\"); " +
-			"Check(db.Insert(\"T\", \"table\", s) == \"T\", \"insert\"); " +
-			"Check(db.Insert(\"T\", \"table\", s) == \"T 2\", \"insert2\"); ";
+		"var db = app.CreateDatabase(); " +
+		"Check(db.Technology == \"callaren\" && db.CanInsert && db.CanRun && !db.IsReadOnly, \"db \" + db.Technology); " +
+		"var s = app.CreateSchema(); " +
+		"s.AddField(\"mfd_id\", \"int64\"); s.AddField(\"Name\", \"text\"); s.AddField(\"Geom\", \"geom\"); " +
+		"s.AddIndex(\"mfd_id_x\", \"btree\", \"mfd_id\"); s.AddIndex(\"Geom_x\", \"rtree\", \"Geom\"); " +
+		"Check(db.Insert(\"T\", \"table\", s) == \"T\", \"insert\"); " +
+		"Check(db.Insert(\"T\", \"table\", s) == \"T 2\", \"insert2\"); ";
 
 	[Fact]
 	public void Database()

@@ -117,10 +117,12 @@ namespace Host
 		public override void ControlBlank(long database, string action)
 		{
 			Database db = Get<Database>(database);
-			if (action == "ActionMigrate" && db.Version < Database.CurrentVersion) db.Version = Database.CurrentVersion;
-			else if (action == "ActionRefresh") db.Modified = db.Modified;
-			else throw new InvalidOperationException("Can't run " + action + ".");
-			db.Modified = true;
+			if (action == "ActionMigrate" && db.Version < Database.CurrentVersion)
+			{
+				db.Version = Database.CurrentVersion;
+				db.Modified = true;
+			}
+			else if (action != "ActionRefresh") throw new InvalidOperationException("Can't run " + action + ".");
 		}
 
 		public override void ControlSave(long database, string action, string path)

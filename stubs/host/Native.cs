@@ -69,7 +69,7 @@ namespace Host
 	/// <summary>
 	/// A value context of the host's own: names, type ids and raw data in unmanaged memory.
 	/// </summary>
-	public class HostValues : IDisposable
+	public class HostValues
 	{
 		public readonly List<string> Names = new List<string>();
 		public readonly List<int> Types = new List<int>();
@@ -106,11 +106,6 @@ namespace Host
 			_sizes[index] = data == null ? 0 : data.Length;
 			_data[index] = data == null ? IntPtr.Zero : Marshal.AllocHGlobal(Math.Max(1, data.Length));
 			if (data != null) Marshal.Copy(data, 0, _data[index], data.Length);
-		}
-
-		public void Dispose()
-		{
-			for (int i = 0; i < _data.Count; i++) Set(i, Types[i], null);
 		}
 	}
 
@@ -158,7 +153,6 @@ namespace Host
 			if (data == null) return "(null)";
 			int size = (type >> 8) + 1, kind = type & 255;
 			if (type == 3) return Encoding.Unicode.GetString(data).TrimEnd('\0');
-			if (type == 2) return Encoding.Default.GetString(data).TrimEnd('\0');
 			if (type == 15)
 			{
 				ushort[] t = new ushort[8];
