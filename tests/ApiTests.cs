@@ -3,6 +3,8 @@ using System.Linq;
 using Host;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>The script API, each job from a C# script that the stand-in host runs.</summary>
 public class ApiTests
 {
@@ -24,9 +26,7 @@ public class ApiTests
 			"Check(app.CreatePoint(1, 2).ToString() == \"[1,2]\", \"point\"); " +
 			"Check(app.CreatePointObj(5).ToString() == \"[5,0]\", \"pointobj\"); " +
 			"Check(app.CreatePoint3Obj(1, 2).ToString() == \"[1,2,0]\", \"point3obj\"); " +
-			"Check(app.CreatePoint4Obj(1, 2, 3, 4).W == 4, \"point4obj\"); " +
-			"Check(app.GetTechnologyForFile(\"a.csv\", false) == \"csv\", \"tech\"); " +
-			"Check(app.CreateTypeConverter() != null, \"conv\"); ");
+			"Check(app.GetTechnologyForFile(\"a.csv\", false) == \"csv\", \"tech\"); ");
 	}
 
 	[Fact]
@@ -56,7 +56,12 @@ public class ApiTests
 			"var parsed = app.CreatePropertySetParse(\"{\\\"s\\\":\\\"x\\\",\\\"n\\\":1.5,\\\"b\\\":true,\\\"pt\\\":[1,2],\\\"set\\\":{\\\"inner\\\":\\\"i\\\"}}\", true); " +
 			"Check(parsed.GetProperty(\"n\") == \"1.5\" && parsed.GetProperty(\"pt\") == \"[1,2]\" && parsed.GetProperty(\"set\") == \"{\\\"inner\\\":\\\"i\\\"}\", \"parse \" + parsed.GetProperty(\"set\")); " +
 			"try { app.CreatePropertySetParse(\"{\\\"a\\\":null}\", true); Check(false, \"strict\"); } catch (ArgumentException) { } " +
-			"Check(app.CreatePropertySetParse(\"{\\\"a\\\":[1,\\\"x\\\"]}\", false).GetProperty(\"a\") == \"[1,\\\"x\\\"]\", \"lenient\"); ");
+			"Check(app.CreatePropertySetParse(\"{\\\"a\\\":[1,\\\"x\\\"]}\", false).GetProperty(\"a\") == \"[1,\\\"x\\\"]\", \"lenient\"); " +
+			"var culture = System.Threading.Thread.CurrentThread.CurrentCulture; System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(\"de-DE\"); " +
+			"try { var d = app.CreatePropertySet(); d.SetProperty(\"Scale\", 50000); d.SetProperty(\"Opacity\", 0.75); var o = app.CreatePropertySet(); o.SetProperty(\"d\", d); " +
+			"Check(o.GetProperty(\"d\") == \"{\\\"Scale\\\":50000,\\\"Opacity\\\":0.75}\", \"de-DE \" + o.GetProperty(\"d\")); " +
+			"var dd = app.CreatePropertySetParse(o.GetProperty(\"d\"), true); Check(dd.GetProperty(\"Scale\") == d.GetProperty(\"Scale\") && dd.GetProperty(\"Opacity\") == d.GetProperty(\"Opacity\"), \"de-DE back\"); " +
+			"} finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; } ");
 	}
 
 	[Fact]

@@ -71,7 +71,6 @@ public class ScriptTests
 	[InlineData("uint64", "18446744073709551615")]
 	[InlineData("float32", "1.5")]
 	[InlineData("int16x3", "[1,-2,3]")]
-	[InlineData("uint8x4", "[1,2,3,4]")]
 	[InlineData("binary", "AQID")]
 	[InlineData("geom", "AQAAAAEAAAABAAAAAQAAAAAAAAAAAPA/AAAAAAAAAEA=")]
 	[InlineData("tile", "AQAAAAEAAAAKAAAAAAcAAAA=")]

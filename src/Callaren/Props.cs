@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -413,8 +414,8 @@ public partial class PropertySet : IEnumerable<Property>
     }
 
     /// <summary>
-    /// Returns the set as a JSON object. Text is quoted; literals, numbers, vectors and nested
-    /// sets are already in their JSON form.
+    /// Returns the set as a JSON object. Text is quoted; numbers, kept in the current culture, are
+    /// written invariant; literals, vectors and nested sets are already in their JSON form.
     /// </summary>
     internal string ToJson()
     {
@@ -425,7 +426,8 @@ public partial class PropertySet : IEnumerable<Property>
             if (builder.Length > 1)
                 builder.Append(',');
             builder.Append(serializer.Serialize(prop.Name)).Append(':');
-            builder.Append(prop.Tag == TagString ? serializer.Serialize(prop.Data) : prop.Data);
+            builder.Append(prop.Tag == TagString ? serializer.Serialize(prop.Data)
+                : prop.Tag == TagNumber ? double.Parse(prop.Data).ToString("R", CultureInfo.InvariantCulture) : prop.Data);
         }
         GC.KeepAlive(this);
         return builder.Append('}').ToString();
