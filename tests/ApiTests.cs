@@ -3,8 +3,6 @@ using System.Linq;
 using Host;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 /// <summary>The script API, each job from a C# script that the stand-in host runs.</summary>
 public class ApiTests
 {
