@@ -150,7 +150,7 @@ internal partial class Module1 {
 
 	internal static WebRequest CreateWebRequest(string url, string user, string password, string proxy, string proxyUser, string proxyPassword, string agent, int timeout)
 	{
-		System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+		System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 		
 		WebRequest request = WebRequest.Create(url);
 

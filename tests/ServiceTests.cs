@@ -44,6 +44,7 @@ public unsafe class ServiceTests
 		Assert.Contains("User-Agent: agent/1\nX-Custom: v", headers);
 		Assert.Contains("Authorization: Basic dTpw", Services.Web("http://u:p@{echo}/", "", "", "", 5000));
 		Assert.Equal("error: Timeout", Services.Web("http://{echo}/slow", "", "", "", 500));
+		Assert.Equal(0, (int)(System.Net.ServicePointManager.SecurityProtocol & System.Net.SecurityProtocolType.Ssl3));
 	}
 
 	[Fact]
