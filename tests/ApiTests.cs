@@ -49,6 +49,7 @@ public class ApiTests
 			"var p = app.CreatePropertySet(); " +
 			"p.SetProperty(\"s\", \"x\\\"y\"); p.SetProperty(\"n\", 1.5); p.SetProperty(\"b\", true); p.SetProperty(\"pt\", (object)app.CreatePointObj(1, 2)); " +
 			"var q = app.CreatePropertySet(); q.SetProperty(\"inner\", \"i\"); p.SetProperty(\"set\", q); " +
+			"p.SetProperty(\"none\", (object)null); Check(p.GetProperty(\"none\") == \"0\", \"null \" + p.GetProperty(\"none\")); " +
 			"var w = app.CreatePropertySet(); w.SetProperty(\"p\", p); var back = app.CreatePropertySetParse(w.GetProperty(\"p\"), true); " +
 			"Check(back.GetProperty(\"s\") == \"x\\\"y\" && back.GetProperty(\"n\") == \"1.5\" && back.GetProperty(\"b\") == \"true\" && back.GetProperty(\"pt\") == \"[1,2]\" && app.CreatePropertySetParse(back.GetProperty(\"set\")).GetProperty(\"inner\") == \"i\", \"json\"); " +
 			"var parsed = app.CreatePropertySetParse(\"{\\\"s\\\":\\\"x\\\",\\\"n\\\":1.5,\\\"b\\\":true,\\\"pt\\\":[1,2],\\\"set\\\":{\\\"inner\\\":\\\"i\\\"}}\", true); " +
@@ -57,6 +58,7 @@ public class ApiTests
 			"Check(app.CreatePropertySetParse(\"{\\\"a\\\":[1,\\\"x\\\"]}\", false).GetProperty(\"a\") == \"[1,\\\"x\\\"]\", \"lenient\"); " +
 			"var culture = System.Threading.Thread.CurrentThread.CurrentCulture; System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(\"de-DE\"); " +
 			"try { var d = app.CreatePropertySet(); d.SetProperty(\"Scale\", 50000); d.SetProperty(\"Opacity\", 0.75); var o = app.CreatePropertySet(); o.SetProperty(\"d\", d); " +
+			"o.SetProperty(\"h\", (object)0.5); Check(d.GetProperty(\"Opacity\") == \"0.75\" && o.GetProperty(\"h\") == \"0.5\", \"de-DE data \" + d.GetProperty(\"Opacity\") + o.GetProperty(\"h\")); " +
 			"Check(o.GetProperty(\"d\") == \"{\\\"Scale\\\":50000,\\\"Opacity\\\":0.75}\", \"de-DE \" + o.GetProperty(\"d\")); " +
 			"var dd = app.CreatePropertySetParse(o.GetProperty(\"d\"), true); Check(dd.GetProperty(\"Scale\") == d.GetProperty(\"Scale\") && dd.GetProperty(\"Opacity\") == d.GetProperty(\"Opacity\"), \"de-DE back\"); " +
 			"} finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; } ");

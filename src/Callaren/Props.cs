@@ -276,7 +276,7 @@ public partial class PropertySet : IEnumerable<Property>
     [ComVisible(false)]
     public void SetProperty(string name, double data)
     {
-        SetPropertyCore(name, data.ToString(), TagNumber);
+        SetPropertyCore(name, data.ToString(CultureInfo.InvariantCulture), TagNumber);
         GC.KeepAlive(this);
     }
 
@@ -383,8 +383,8 @@ public partial class PropertySet : IEnumerable<Property>
                     material = co.ToObject();
             }
 
-            // obj must not be null, because GetType is called on the unwrapped value.
-            var materialObjType = material!.GetType();
+            // A null value has no type and falls through to the numeric branch, which reads it as 0.
+            var materialObjType = material?.GetType();
 
             // Types are matched exactly. Subclasses of the listed types fall through to the
             // numeric branch.
@@ -404,7 +404,7 @@ public partial class PropertySet : IEnumerable<Property>
             {
                 // At this point we assume that argument is a number
                 var valNum = Convert.ToDouble(material);
-                SetPropertyCore(name, valNum.ToString(), TagNumber);
+                SetPropertyCore(name, valNum.ToString(CultureInfo.InvariantCulture), TagNumber);
             }
         }
         finally
@@ -414,8 +414,8 @@ public partial class PropertySet : IEnumerable<Property>
     }
 
     /// <summary>
-    /// Returns the set as a JSON object. Text is quoted; numbers, kept in the current culture, are
-    /// written invariant; literals, vectors and nested sets are already in their JSON form.
+    /// Returns the set as a JSON object. Text is quoted; numbers, literals, vectors and nested sets
+    /// are already in their JSON form.
     /// </summary>
     internal string ToJson()
     {
@@ -426,8 +426,7 @@ public partial class PropertySet : IEnumerable<Property>
             if (builder.Length > 1)
                 builder.Append(',');
             builder.Append(serializer.Serialize(prop.Name)).Append(':');
-            builder.Append(prop.Tag == TagString ? serializer.Serialize(prop.Data)
-                : prop.Tag == TagNumber ? double.Parse(prop.Data).ToString("R", CultureInfo.InvariantCulture) : prop.Data);
+            builder.Append(prop.Tag == TagString ? serializer.Serialize(prop.Data) : prop.Data);
         }
         GC.KeepAlive(this);
         return builder.Append('}').ToString();
@@ -448,7 +447,7 @@ public partial class PropertySet : IEnumerable<Property>
             else if (data is string text)
                 SetPropertyCore(pair.Key, text, TagString);
             else if (data is int || data is long || data is decimal || data is double)
-                SetPropertyCore(pair.Key, Convert.ToDouble(data).ToString(), TagNumber);
+                SetPropertyCore(pair.Key, Convert.ToDouble(data).ToString(CultureInfo.InvariantCulture), TagNumber);
             else if (data is Dictionary<string, object>)
                 SetPropertyCore(pair.Key, serializer.Serialize(data), TagObject);
             else if (data is ArrayList list && list.Count >= 2 && list.Count <= 4 && list.ToArray().All(v => v is int || v is long || v is decimal))

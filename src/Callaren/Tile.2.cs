@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Runtime.InteropServices;
 
 namespace Callaren
@@ -697,9 +698,9 @@ namespace Callaren
 			}
 
 			// Each branch stores the value as text with a tag saying how to read it back: bools as
-			// "true"/"false", points as their string form, property sets as JSON, anything else
-			// converted to double.
-			Type type = obj.GetType();
+			// "true"/"false", points as their string form, property sets as JSON, anything else,
+			// null too, converted to double.
+			Type type = obj?.GetType();
 			if (type == typeof(bool)) {
 				if ((bool)obj)
 					data = "true";
@@ -718,8 +719,7 @@ namespace Callaren
 				SetPropertyCore(name, ((PropertySet)obj).ToJson(), TagObject);
 			} else {
 				double val = Convert.ToDouble(obj);
-				// Formatting uses the current culture.
-				SetPropertyCore(name, val.ToString(), TagNumber);
+				SetPropertyCore(name, val.ToString(CultureInfo.InvariantCulture), TagNumber);
 			}
 			GC.KeepAlive(this);
 		}
@@ -751,7 +751,7 @@ namespace Callaren
 		[ComVisible(false)]
 		public void SetProperty(string name, double data)
 		{
-			SetPropertyCore(name, data.ToString(), TagNumber);
+			SetPropertyCore(name, data.ToString(CultureInfo.InvariantCulture), TagNumber);
 		}
 
 		[ComVisible(false)]
