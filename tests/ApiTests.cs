@@ -144,6 +144,7 @@ public class ApiTests
 			"Check(t2.InsertBatch(all) == 2 && t2.SearchAll(new[] { \"Name\" }).GetValues()[\"Name\"].Data.Equals(\"a\"), \"insertbatch\"); " +
 			"Check(t.UpdateBatch(\"mfd_id_x\", all) == 2 && t.UpdateBatch(\"mfd_id_x\", t2.SearchAll(new[] { \"Name\" })) < 0, \"updatebatch\"); " +
 			"Check(t2.DeleteBatch(\"mfd_id_x\", all) == 2, \"deletebatch\"); " +
+			"Check(t2.Insert(v.CreateLocked()) == 1 && t2.SearchAll(new[] { \"Name\" }).GetValues()[\"Name\"].Data == null, \"locked copy\"); " +
 			"long version = t.GetVersionScope(\"VersionTable\"); " +
 			"Check(t.Delete(\"mfd_id_x\", k1) == 1 && t.GetVersionScope(\"VersionTable\") == version + 1, \"delete version\"); " +
 			"s.AddField(\"Extra\", \"int32\"); t.Design(s); " +

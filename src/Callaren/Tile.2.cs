@@ -1130,7 +1130,7 @@ namespace Callaren
 			try {
 				context = context2;
 				context.AssignNew();
-				Interop.mfwImmGetHandleContext(this, context.Data);
+				Interop.mfwImmGetHandleContext(copy, context.Data);
 				// Setting _sync marks the copy as locked, so AddValueCore, Clear and DeleteValue
 				// on it throw Result.InUse from here on.
 				copy._sync = new object();

@@ -512,7 +512,7 @@ public class ValueSet : IEnumerable<Value>
 
             context = new h.HandleContext();
             context.AssignNew();
-            HandleUtil.SetTarget(this, context.Data);
+            HandleUtil.SetTarget(result, context.Data);
             result._sync = new object();
 
             result.GetLockedContext().AssignBorrow(context);
