@@ -198,10 +198,12 @@ public class ApiTests
 		"if (g.HasZ) r += \" z\" + g.Coord3s[1]; " +
 		"if (g.HasCurves) for (int i = 0; i < g.Curves.Count; i++) r += \" \" + (g.Curves[i] is CurveCircle c ? \"circle\" + c.Coord : \"-\"); " +
 		"try { var x = g.Coords[g.Coords.Count]; } catch (ArgumentOutOfRangeException) { r += \" out\"; } return r; } " +
-		"public static long R(Geom g) { var app = Callaren.Application; var db = app.CreateDatabase(); var s = app.CreateSchema(); " +
+		"static Table Stored(Geom g) { var app = Callaren.Application; var db = app.CreateDatabase(); var s = app.CreateSchema(); " +
 		"s.AddField(\"Geom\", \"geom\"); s.AddIndex(\"Geom_x\", \"rtree\", \"Geom\"); var t = db.Run(\"TABLE [\" + db.Insert(\"T\", \"table\", s) + \"]\"); " +
-		"var v = app.CreateValueSet(); v.AddValue(\"Geom\", g); t.Insert(v); " +
-		"return t.SearchBatchRTree(\"Geom_x\", v, new[] { \"Geom\" }, true).GetValues()[\"Geom\"].Data == null ? 0 : 1; } " +
+		"t.Insert(Key(g)); return t; } " +
+		"static ValueSet Key(Geom g) { var v = Callaren.Application.CreateValueSet(); v.AddValue(\"Geom\", g); return v; } " +
+		"public static long R(Geom g) { return Stored(g).SearchBatchRTree(\"Geom_x\", Key(g), new[] { \"Geom\" }, true).GetValues()[\"Geom\"].Data == null ? 0 : 1; } " +
+		"public static long T(Geom g, Geom k) { return Stored(g).SearchBatchRTreeThin(\"Geom_x\", Key(k), new[] { \"Geom\" }, false, 4, 0, false).GetValues()[\"Geom\"].Data == null ? 0 : 1; } " +
 		"public static Callaren.Context Callaren; }";
 
 	[Theory]
@@ -218,5 +220,6 @@ public class ApiTests
 	public void RTreeBatchSearchFindsTheGeom()
 	{
 		Assert.Equal("r = 1", Program.RunFunction("c#", Geoms, "F.R", "g:geom=AgAAAAIAAAACAAAABAAAAAQAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA8D8AAAAAAADwPwAAAAAAAABAAAAAAAAAAEAAAAAAAAAIQAAAAAAAAAhA", "r:int64"));
+		Assert.Equal("r = 0", Program.RunFunction("c#", Geoms, "F.T", "g:geom=AgAAAAIAAAACAAAABAAAAAQAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA8D8AAAAAAADwPwAAAAAAAABAAAAAAAAAAEAAAAAAAAAIQAAAAAAAAAhA;k:geom=AQAAAAEAAAABAAAAAQAAAAAAAAAAAPA/AAAAAAAAAEA=", "r:int64"));
 	}
 }

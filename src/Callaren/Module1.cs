@@ -276,12 +276,14 @@ namespace Callaren
         }
 
         /// <summary>
-        /// Grid options are sent only when both cell counts are positive. If either cx or cy is
-        /// zero or negative, null is returned, so touching and allowReduce are also ignored.
+        /// Grid options are sent only when both cell counts are positive; a cy of zero takes cx. If
+        /// either is still zero or negative, null is returned, so touching and allowReduce are also
+        /// ignored.
         /// </summary>
         private ValueSet GetSearchOptsRTreeThin([MarshalAs(UnmanagedType.U1)] bool touching, int cx, int cy, [MarshalAs(UnmanagedType.U1)] bool allowReduce)
         {
             ValueSet valueSet;
+            if (cy == 0) cy = cx;
             if (cx <= 0 || cy <= 0)
             {
                 valueSet = null;

@@ -658,10 +658,11 @@ namespace Callaren
         /// </returns>
         private ValueSet GetSearchOptsRTreeThin([MarshalAsAttribute(UnmanagedType.U1)] bool touching, int cx, int cy, [MarshalAsAttribute(UnmanagedType.U1)] bool allowReduce)
         {
-            // Options are built only when both grid sizes are positive. If cx or cy is zero or
-            // negative, nothing is built, so touching and allowReduce are dropped as well. The
-            // search then runs unthinned with no options, which is the same as a touching search
-            // in GetSearchOptsRTree.
+            // Options are built only when both grid sizes are positive; a cy of zero takes cx. If
+            // either is still zero or negative, nothing is built, so touching and allowReduce are
+            // dropped as well. The search then runs unthinned with no options, which is the same
+            // as a touching search in GetSearchOptsRTree.
+            if (cy == 0) cy = cx;
             if (cx > 0 && cy > 0)
             {
                 ValueSet ret = new ValueSet(this._callback);
