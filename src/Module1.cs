@@ -740,6 +740,7 @@ internal partial class Module1 {
 
 			if (row.IsNull(posType))
             {
+                types[i] = 101;
                 if (posTypeName > -1 && !row.IsNull(posTypeName))
                 {
                     string name_ = (string)row[posTypeName];
