@@ -325,7 +325,15 @@ internal partial class Module1 {
 
 		string text = FromBstr(textRaw);
 
-		byte[] bytes = Convert.FromBase64String(text);
+		byte[] bytes;
+		try
+		{
+			bytes = Convert.FromBase64String(text);
+		}
+		catch (Exception)
+		{
+			return false;
+		}
 
 		int size = bytes.Length;
 		if (size != 0)
@@ -1049,10 +1057,10 @@ internal partial class Module1 {
 			return commandMarked;
 		}
 
-		if (commandType.StartsWith("CREATE") || 
+		if (commandType != null && (commandType.StartsWith("CREATE") || 
 			commandType.StartsWith("ALTER") ||
 			commandType.StartsWith("DROP") ||
-			commandType.StartsWith("RENAME"))
+			commandType.StartsWith("RENAME")))
 			*isActionQuery = true;
 
 		return command_;
@@ -1096,6 +1104,7 @@ internal partial class Module1 {
 		catch (Exception e)
 		{
 			exception = e;
+			session._connection.Dispose();
 		}
 
 		if (error != null) *(long*)error = (long)ToBstr(exception.Message);

@@ -468,6 +468,8 @@ namespace Callaren
 		}
 		internal void StartTileCopyCore(Tile tile)
 		{
+			if (tile == null)
+				Interop.ThrowError(Result.Parameter);
 			TileDesc desc =
 				new TileDesc(_callback, tile.GetData());
 			_desc = desc;

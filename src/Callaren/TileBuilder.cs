@@ -241,10 +241,13 @@ public class TileBuilder : IDisposable
     }
 
     /// <summary>
-    /// The tile must not be null, because GetData is called on it directly.
+    /// A null tile is rejected before the descriptor and the pixel sets are replaced.
     /// </summary>
     internal void StartTileCopyCore(Tile? tile)
     {
+        if (tile == null)
+            Module1.Error(Module1.qc);
+
         var desc = new TileDesc(_callback, tile.GetData());
 
         _desc = desc;
