@@ -9,7 +9,7 @@ namespace Wrappers
 	/// The host's side of the plug-in: one member per host operation that the library calls. The
 	/// host hands its implementation in as a GCHandle in a long (the callback context). Host
 	/// objects are opaque long handles; value sets cross as contexts (see ValueSet.CreateContext,
-	/// Module1.agc), property sets as JSON text, schemas as the managed object.
+	/// Module1.AddContextValues), property sets as JSON text, schemas as the managed object.
 	/// </summary>
 	public abstract class Callback
 	{

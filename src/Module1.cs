@@ -559,60 +559,60 @@ internal partial class Module1 {
 
 	internal static unsafe long CreateArrayInt8(void* data, int size)
 	{
-		object t = yu(data, size);
+		object t = ReadArrayInt8(data, size);
 		return t == null ? 0 : GCHandle.ToIntPtr(GCHandle.Alloc(t)).ToInt64();
 	}
 
 	internal static unsafe long CreateArrayInt8Unsigned(void* data, int size)
 	{
-		object t = yv(data, size);
+		object t = ReadArrayInt8Unsigned(data, size);
 		return t == null ? 0 : GCHandle.ToIntPtr(GCHandle.Alloc(t)).ToInt64();
 	}
 
 	internal static unsafe long CreateArrayInt16(void* data, int size)
 	{
-		object t = yw(data, size);
+		object t = ReadArrayInt16(data, size);
 		return t == null ? 0 : GCHandle.ToIntPtr(GCHandle.Alloc(t)).ToInt64();
 	}
 
 	internal static unsafe long CreateArrayInt16Unsigned(void* data, int size)
 	{
-		object t = yx(data, size);
+		object t = ReadArrayInt16Unsigned(data, size);
 		return t == null ? 0 : GCHandle.ToIntPtr(GCHandle.Alloc(t)).ToInt64();
 	}
 
 	internal static unsafe long CreateArrayInt32(void* data, int size)
 	{
-		object t = yy(data, size);
+		object t = ReadArrayInt32(data, size);
 		return t == null ? 0 : GCHandle.ToIntPtr(GCHandle.Alloc(t)).ToInt64();
 	}
 
 	internal static unsafe long CreateArrayInt32Unsigned(void* data, int size)
 	{
-		object t = yz(data, size);
+		object t = ReadArrayInt32Unsigned(data, size);
 		return t == null ? 0 : GCHandle.ToIntPtr(GCHandle.Alloc(t)).ToInt64();
 	}
 
 	internal static unsafe long CreateArrayInt64(void* data, int size)
 	{
-		object t = za(data, size);
+		object t = ReadArrayInt64(data, size);
 		return t == null ? 0 : GCHandle.ToIntPtr(GCHandle.Alloc(t)).ToInt64();
 	}
 
 	internal static unsafe long CreateArrayInt64Unsigned(void* data, int size)
 	{
-		object t = zb(data, size);
+		object t = ReadArrayInt64Unsigned(data, size);
 		return t == null ? 0 : GCHandle.ToIntPtr(GCHandle.Alloc(t)).ToInt64();
 	}
 	internal static unsafe long CreateArrayFloat32(void* data, int size)
 	{
-		object t = zc(data, size);
+		object t = ReadArrayFloat32(data, size);
 		return t == null ? 0 : GCHandle.ToIntPtr(GCHandle.Alloc(t)).ToInt64();
 	}
 
 	internal static unsafe long CreateArrayFloat64(void* data, int size)
 	{
-		object t = zd(data, size);
+		object t = ReadArrayFloat64(data, size);
 		return t == null ? 0 : GCHandle.ToIntPtr(GCHandle.Alloc(t)).ToInt64();
 	}
 
@@ -760,7 +760,7 @@ internal partial class Module1 {
 				continue;
             }
 
-			TypeCode t = zh(row[posType]);
+			TypeCode t = GetColumnTypeCode(row[posType]);
 			if (t == TypeCode.Object)
             {
 				if (IsSqlGeographyType(row[posType]))
@@ -1001,7 +1001,7 @@ internal partial class Module1 {
 
 			DbType dbType = ToDbType(reader.ReadInt32());
 			types[i] = dbType;
-			vals.Add(zr(dbType, reader));
+			vals.Add(ReadParameter(dbType, reader));
 		}
 	}
 
@@ -1221,19 +1221,19 @@ internal partial class Module1 {
 
 	internal static unsafe object ReadBinary(Wrappers.Callback callback, void* data, int size)
 	{
-		return abi(data, size);
+		return ReadNativeBytes(data, size);
 	}
 
 	internal static unsafe object ReadGeom(Wrappers.Callback callback, void* data, int size)
 	{
-		byte[] data_ = abi(data, size);
-		return data_ == null ? null : CreateGeom(callback, data_);
+		byte[] bytes = ReadNativeBytes(data, size);
+		return bytes == null ? null : CreateGeom(callback, bytes);
 	}
 
 	internal static unsafe object ReadGeomWkb(Wrappers.Callback callback, void* data, int size)
 	{
-		byte[] data_ = abi(data, size);
-		return data_ == null ? null : CreateGeomWkb(callback, data_);
+		byte[] bytes = ReadNativeBytes(data, size);
+		return bytes == null ? null : CreateGeomWkb(callback, bytes);
 	}
 
 	internal static unsafe object ReadStringUnicode(Wrappers.Callback callback, void* data, int size)
@@ -1248,23 +1248,23 @@ internal partial class Module1 {
 
 	internal static unsafe object ReadTile(Wrappers.Callback callback, void* data, int size)
 	{
-		byte[] data_ = abi(data, size);
-		return data_ == null ? null : CreateTile(callback, data_);
+		byte[] bytes = ReadNativeBytes(data, size);
+		return bytes == null ? null : CreateTile(callback, bytes);
 	}
 
 	internal static void WriteGeom(Wrappers.Callback callback, int type, long context, int index, object value)
 	{
-		aai(callback, type, context, index, GetGeomData((Geom)value));
+		SetContextValueBytes(callback, type, context, index, GetGeomData((Geom)value));
 	}
 
 	internal static void WriteGeomWkb(Wrappers.Callback callback, int type, long context, int index, object value)
 	{
-		aai(callback, type, context, index, GetGeomWkbData((GeomWkb)value));
+		SetContextValueBytes(callback, type, context, index, GetGeomWkbData((GeomWkb)value));
 	}
 
 	internal static void WriteTile(Wrappers.Callback callback, int type, long context, int index, object value)
 	{
-		aai(callback, type, context, index, GetTileData((Tile)value));
+		SetContextValueBytes(callback, type, context, index, GetTileData((Tile)value));
 	}
 
 	internal static unsafe void ThrowError(char* value)
@@ -1752,7 +1752,7 @@ internal partial class Module1 {
 	internal static ValueSet ReadValueSet(Wrappers.Callback callback, long context)
     {
 		ValueSet values = new ValueSet(callback);
-		agc(values, context);
+		AddContextValues(values, context);
 		return values;
     }
 
@@ -1762,7 +1762,7 @@ internal partial class Module1 {
 		for (int i = 0; i < size; ++i)
         {
 			Value value = values[i];
-			object data = abd(values.GetCallback(), context, i);
+			object data = GetContextValueData(values.GetCallback(), context, i);
 			value.Data = data;
         }
     }
@@ -1773,11 +1773,11 @@ internal partial class Module1 {
 		for (int i = 0; i < size; ++i)
         {
 			Value value = values[i];
-			Type type = abe(values.GetCallback(), context, i);
+			Type type = GetContextValueType(values.GetCallback(), context, i);
 			value.SetType(type);
 			if (type == typeof(Table) && readTables)
 			{
-                value.Data = abd(values.GetCallback(), context, i);
+                value.Data = GetContextValueData(values.GetCallback(), context, i);
 			}
 		}
     }
@@ -1790,7 +1790,7 @@ internal partial class Module1 {
 			Value value = values[i];
 			object data = value.Data;
 			int type = value.TypeRaw;
-			abg(values.GetCallback(), type, context, i, data);
+			SetContextValueData(values.GetCallback(), type, context, i, data);
 		}
 	}
 
@@ -1928,7 +1928,7 @@ internal partial class Module1 {
 
 	internal static string ResolveAssemblyName(Wrappers.Callback callback, string name)
     {
-		string assemblyAlias = ahe(callback, name);
+		string assemblyAlias = ResolveAlias(callback, name);
 		return assemblyAlias == null || assemblyAlias.Length <= 0 ? name : assemblyAlias;
     }
 
@@ -1952,7 +1952,7 @@ internal partial class Module1 {
 					string fileName = line.Substring(key.Length + pos).Trim();
 					if (fileName.Length > 0)
 					{
-                        string fileNameAlias = ahe(callback, fileName);
+                        string fileNameAlias = ResolveAlias(callback, fileName);
 
                         string fileNameEx; 
 						if (fileNameAlias != null && fileNameAlias.Length > 0)
@@ -2144,7 +2144,7 @@ internal partial class Module1 {
 				if (provider != null) break;
             }
 
-			if (provider == null) provider = CreateFSharpProvider(ahe(callback, "fsharp.compiler.codedom.dll"));
+			if (provider == null) provider = CreateFSharpProvider(ResolveAlias(callback, "fsharp.compiler.codedom.dll"));
 		}
 		else
         {
@@ -2231,7 +2231,7 @@ internal partial class Module1 {
 
 	internal static string RunScriptFromAssembly(string name, Wrappers.Callback callback)
     {
-		string name_alias = ahe(callback, name);
+		string name_alias = ResolveAlias(callback, name);
 		return RunScriptEntry(LoadAssembly(name_alias == null || name_alias.Length <= 0 ? name : name_alias), callback);
 	}
 
@@ -2313,9 +2313,9 @@ internal partial class Module1 {
 
 		delegate*<string, object> initializer = GetRuntimeFactory(lang);
 		if (initializer != null)
-			return ahw(context, lang, code, comment, compiled, callback, initializer);
+			return RunDynamicScriptCode(context, lang, code, comment, compiled, callback, initializer);
 
-        return ahq(lang, code, comment, compiled, callback);
+        return RunCompiledScriptCode(lang, code, comment, compiled, callback);
     }
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -2403,7 +2403,7 @@ internal partial class Module1 {
 		ValueSet result = CreateValueSet(callback);
 		if (context != 0)
         {
-			agc(result, context);
+			AddContextValues(result, context);
 			ReadValueTypes(result, context, false);
         }
 		return result;
@@ -2511,7 +2511,7 @@ internal partial class Module1 {
 
 	internal static string CreateNamedAssemblyExpression(string name, string entry, long ins, long outs, Wrappers.Callback callback, ref Scripting.Expression expression)
     {
-		string name_alias = ahe(callback, name);
+		string name_alias = ResolveAlias(callback, name);
 		return CreateAssemblyExpression(LoadAssembly(name_alias == null || name_alias.Length <= 0 ? name : name_alias), entry, ins, outs, callback, ref expression);
 	}
 
@@ -2560,9 +2560,9 @@ internal partial class Module1 {
 
 		delegate*<string, object> initializer = GetRuntimeFactory(lang);
 		if (initializer != null)
-			return aid(context, lang, code, comment, entry, ins, outs, callback, ref expression, initializer);
+			return CreateDynamicScriptExpression(context, lang, code, comment, entry, ins, outs, callback, ref expression, initializer);
 
-        return aib(lang, code, comment, entry, ins, outs, callback, ref expression);
+        return CreateCompiledScriptExpression(lang, code, comment, entry, ins, outs, callback, ref expression);
     }
 
 	internal static void EvaluateExpression(Scripting.Expression expression, long insContext, long outsContext)
@@ -2623,7 +2623,7 @@ internal partial class Module1 {
 
         delegate*<string, object> initializer = GetRuntimeFactory(lang);
 		if (initializer != null)
-			return aig(context, lang, callback, ref session, initializer);
+			return CreateDynamicScriptSession(context, lang, callback, ref session, initializer);
 
         return "Script engine doesn't support interactive mode.";
     }
@@ -2817,57 +2817,57 @@ internal partial class Module1 {
 		return result;
 	}
 
-	internal static unsafe object yu(void* data, int size)
+	internal static unsafe object ReadArrayInt8(void* data, int size)
 	{
 		return ReadArray<sbyte>(data, size);
 	}
 
-	internal static unsafe object yv(void* data, int size)
+	internal static unsafe object ReadArrayInt8Unsigned(void* data, int size)
 	{
 		return ReadArray<byte>(data, size);
 	}
 
-	internal static unsafe object yw(void* data, int size)
+	internal static unsafe object ReadArrayInt16(void* data, int size)
 	{
 		return ReadArray<short>(data, size);
 	}
 
-	internal static unsafe object yx(void* data, int size)
+	internal static unsafe object ReadArrayInt16Unsigned(void* data, int size)
 	{
 		return ReadArray<ushort>(data, size);
 	}
 
-	internal static unsafe object yy(void* data, int size)
+	internal static unsafe object ReadArrayInt32(void* data, int size)
 	{
 		return ReadArray<int>(data, size);
 	}
 
-	internal static unsafe object yz(void* data, int size)
+	internal static unsafe object ReadArrayInt32Unsigned(void* data, int size)
 	{
 		return ReadArray<uint>(data, size);
 	}
 
-	internal static unsafe object za(void* data, int size)
+	internal static unsafe object ReadArrayInt64(void* data, int size)
 	{
 		return ReadArray<long>(data, size);
 	}
 
-	internal static unsafe object zb(void* data, int size)
+	internal static unsafe object ReadArrayInt64Unsigned(void* data, int size)
 	{
 		return ReadArray<ulong>(data, size);
 	}
 
-	internal static unsafe object zc(void* data, int size)
+	internal static unsafe object ReadArrayFloat32(void* data, int size)
 	{
 		return ReadArray<float>(data, size);
 	}
 
-	internal static unsafe object zd(void* data, int size)
+	internal static unsafe object ReadArrayFloat64(void* data, int size)
 	{
 		return ReadArray<double>(data, size);
 	}
 
-	internal static unsafe byte[] abi(void* data, int size)
+	internal static unsafe byte[] ReadNativeBytes(void* data, int size)
 	{
 		return ReadArray<byte>(data, size);
 	}
@@ -2879,7 +2879,7 @@ internal partial class Module1 {
 		return result;
 	}
 
-	internal static TypeCode zh(object type)
+	internal static TypeCode GetColumnTypeCode(object type)
 	{
 		return Type.GetTypeCode(type as Type);
 	}
@@ -2900,7 +2900,7 @@ internal partial class Module1 {
 	}
 
 	// A parameter crosses as WriteRecord writes a field: a byte, 0 for null, then the value.
-	internal static object zr(DbType type, BinaryReader reader)
+	internal static object ReadParameter(DbType type, BinaryReader reader)
 	{
 		if (reader.ReadByte() == 0) return DBNull.Value;
 
@@ -2992,7 +2992,7 @@ internal partial class Module1 {
 
 	#region Values of Host Contexts
 
-	internal static void agc(ValueSet values, long context)
+	internal static void AddContextValues(ValueSet values, long context)
 	{
 		Wrappers.Callback callback = values.GetCallback();
 		int count = callback.GetValueCount(context);
@@ -3000,12 +3000,12 @@ internal partial class Module1 {
 			values.AddValue(callback.GetValueName(context, i));
 	}
 
-	internal static Type abe(Wrappers.Callback callback, long context, int index)
+	internal static Type GetContextValueType(Wrappers.Callback callback, long context, int index)
 	{
 		return GetTypeById(callback.GetValueType(context, index));
 	}
 
-	internal static unsafe object abd(Wrappers.Callback callback, long context, int index)
+	internal static unsafe object GetContextValueData(Wrappers.Callback callback, long context, int index)
 	{
 		int type = callback.GetValueType(context, index);
 		int size;
@@ -3028,8 +3028,8 @@ internal partial class Module1 {
 		case 12: return ReadInt64(callback, data, size);
 		case 13: return ReadUInt64(callback, data, size);
 		case 14: return ReadBool(callback, data, size);
-		case 15: return ReadDate(new BinaryReader(new MemoryStream(abi(data, size))));
-		case 16: return new Guid(abi(data, size));
+		case 15: return ReadDate(new BinaryReader(new MemoryStream(ReadNativeBytes(data, size))));
+		case 16: return new Guid(ReadNativeBytes(data, size));
 		case 17: return ReadTile(callback, data, size);
 		case 18: case 19: return ReadGeom(callback, data, size);
 		case 20: return ReadGeomWkb(callback, data, size);
@@ -3040,13 +3040,13 @@ internal partial class Module1 {
 		if (point == null) return null;
 
 		Array values = Array.CreateInstance(GetTypeById(type & ~768), GetValueSize(type));
-		Buffer.BlockCopy(abi(data, size), 0, values, 0, Buffer.ByteLength(values));
+		Buffer.BlockCopy(ReadNativeBytes(data, size), 0, values, 0, Buffer.ByteLength(values));
 		object[] args = new object[values.Length];
 		values.CopyTo(args, 0);
 		return Activator.CreateInstance(point, args);
 	}
 
-	internal static void abg(Wrappers.Callback callback, int type, long context, int index, object data)
+	internal static void SetContextValueData(Wrappers.Callback callback, int type, long context, int index, object data)
 	{
 		byte[] bytes = null;
 		Type dataType = data == null ? null : data.GetType();
@@ -3074,10 +3074,10 @@ internal partial class Module1 {
 			bytes = ToBytes(parts);
 		}
 
-		aai(callback, type, context, index, bytes);
+		SetContextValueBytes(callback, type, context, index, bytes);
 	}
 
-	internal static unsafe void aai(Wrappers.Callback callback, int type, long context, int index, byte[] data)
+	internal static unsafe void SetContextValueBytes(Wrappers.Callback callback, int type, long context, int index, byte[] data)
 	{
 		fixed (byte* p = data)
 			callback.SetValueData(context, index, type, new IntPtr(p), data == null ? 0 : data.Length);
@@ -3127,12 +3127,12 @@ internal partial class Module1 {
 
 	#region Script Engines
 
-	internal static string ahe(Wrappers.Callback callback, string name)
+	internal static string ResolveAlias(Wrappers.Callback callback, string name)
 	{
 		return callback == null ? null : callback.ResolveAlias(name);
 	}
 
-	internal static unsafe string ahq(string lang, string code, string comment, bool* compiled, Wrappers.Callback callback)
+	internal static unsafe string RunCompiledScriptCode(string lang, string code, string comment, bool* compiled, Wrappers.Callback callback)
 	{
 		try
 		{
@@ -3147,7 +3147,7 @@ internal partial class Module1 {
 		}
 	}
 
-	internal static string aib(string lang, string code, string comment, string entry, long ins, long outs, Wrappers.Callback callback, ref Scripting.Expression expression)
+	internal static string CreateCompiledScriptExpression(string lang, string code, string comment, string entry, long ins, long outs, Wrappers.Callback callback, ref Scripting.Expression expression)
 	{
 		try
 		{
@@ -3192,7 +3192,7 @@ internal partial class Module1 {
 		return scope;
 	}
 
-	internal static unsafe string ahw(Scripting.Context context, string lang, string code, string comment, bool* compiled, Wrappers.Callback callback, delegate*<string, object> runtimeFactory)
+	internal static unsafe string RunDynamicScriptCode(Scripting.Context context, string lang, string code, string comment, bool* compiled, Wrappers.Callback callback, delegate*<string, object> runtimeFactory)
 	{
 		try
 		{
@@ -3216,7 +3216,7 @@ internal partial class Module1 {
 		return "";
 	}
 
-	internal static unsafe string aid(Scripting.Context context, string lang, string code, string comment, string entry, long ins, long outs, Wrappers.Callback callback, ref Scripting.Expression expression, delegate*<string, object> runtimeFactory)
+	internal static unsafe string CreateDynamicScriptExpression(Scripting.Context context, string lang, string code, string comment, string entry, long ins, long outs, Wrappers.Callback callback, ref Scripting.Expression expression, delegate*<string, object> runtimeFactory)
 	{
 		try
 		{
@@ -3238,7 +3238,7 @@ internal partial class Module1 {
 		}
 	}
 
-	internal static unsafe string aig(Scripting.Context context, string lang, Wrappers.Callback callback, ref Scripting.Session session, delegate*<string, object> runtimeFactory)
+	internal static unsafe string CreateDynamicScriptSession(Scripting.Context context, string lang, Wrappers.Callback callback, ref Scripting.Session session, delegate*<string, object> runtimeFactory)
 	{
 		try
 		{
