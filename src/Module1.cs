@@ -83,10 +83,10 @@ internal partial class Module1 {
 	{
 		if (path == null || path.Length <= 0 || name == null || name.Length <= 0) return false;
 
-		string path_ = path.Replace('/', '\\');
-		int i = path_.LastIndexOf('\\');
-		if (i >= 0) path_ = path_.Substring(i + 1);
-		return path_.Equals(name, StringComparison.OrdinalIgnoreCase);
+		string fileName = path.Replace('/', '\\');
+		int i = fileName.LastIndexOf('\\');
+		if (i >= 0) fileName = fileName.Substring(i + 1);
+		return fileName.Equals(name, StringComparison.OrdinalIgnoreCase);
 	}
 
 	internal static Assembly LoadAssembly(string name)
@@ -297,8 +297,7 @@ internal partial class Module1 {
 				groupList = new List<string>();
 				for (int i = 1; i < match.Groups.Count; i++)
 				{
-					GroupCollection Groups = match.Groups;
-					groupList.Add(Groups[i].Value);
+					groupList.Add(match.Groups[i].Value);
 				}
 				*groups = groupList.Count;
 			}
@@ -503,8 +502,8 @@ internal partial class Module1 {
 			@object = target.Target;
 		}
 
-		XmlReader reader_ = (XmlReader)@object;
-		return reader_.NodeType == XmlNodeType.Text || reader_.NodeType == XmlNodeType.CDATA;
+		XmlReader xmlReader = (XmlReader)@object;
+		return xmlReader.NodeType == XmlNodeType.Text || xmlReader.NodeType == XmlNodeType.CDATA;
 	}
 
 	internal static void MoveXmlToAttribute(long context, long reader, int index)
@@ -751,10 +750,10 @@ internal partial class Module1 {
                 types[i] = 101;
                 if (posTypeName > -1 && !row.IsNull(posTypeName))
                 {
-                    string name_ = (string)row[posTypeName];
-                    if (string.Equals(name_, "master.sys.geometry"))
+                    string typeName = (string)row[posTypeName];
+                    if (string.Equals(typeName, "master.sys.geometry"))
                         types[i] = 115;
-                    else if (string.Equals(name_, "master.sys.geography"))
+                    else if (string.Equals(typeName, "master.sys.geography"))
                         types[i] = 116;
                 }
 				continue;
@@ -878,14 +877,14 @@ internal partial class Module1 {
                     {
                         DateTime value = reader.GetDateTime(i);
                         writer.Write((byte)1);
-                        writer.Write((ushort)Convert.ChangeType(value.Year, TypeCode.UInt16));
-                        writer.Write((ushort)Convert.ChangeType(value.Month, TypeCode.UInt16));
-                        writer.Write((ushort)Convert.ChangeType(value.DayOfWeek, TypeCode.UInt16));
-                        writer.Write((ushort)Convert.ChangeType(value.Day, TypeCode.UInt16));
-                        writer.Write((ushort)Convert.ChangeType(value.Hour, TypeCode.UInt16));
-                        writer.Write((ushort)Convert.ChangeType(value.Minute, TypeCode.UInt16));
-                        writer.Write((ushort)Convert.ChangeType(value.Second, TypeCode.UInt16));
-                        writer.Write((ushort)Convert.ChangeType(value.Millisecond, TypeCode.UInt16));
+                        writer.Write((ushort)value.Year);
+                        writer.Write((ushort)value.Month);
+                        writer.Write((ushort)value.DayOfWeek);
+                        writer.Write((ushort)value.Day);
+                        writer.Write((ushort)value.Hour);
+                        writer.Write((ushort)value.Minute);
+                        writer.Write((ushort)value.Second);
+                        writer.Write((ushort)value.Millisecond);
                     }
                     continue;
                 case TypeCode.String:
@@ -1007,14 +1006,14 @@ internal partial class Module1 {
 
 	internal static unsafe string PrepareCommand(string command, bool* isActionQuery)
     {
-		string command_ = command.Trim();
+		string trimmed = command.Trim();
 		const string commentInit = "--";
 		const string actionMarker = "$action$";
 
 		string commandType = null;
 		*isActionQuery = false;
 
-		string[] lines = command_.Split(new char[] { '\r', '\n' });
+		string[] lines = trimmed.Split(new char[] { '\r', '\n' });
 		int linesCount = lines.GetLength(0);
 		int[] lineMarks = new int[linesCount];
 
@@ -1063,7 +1062,7 @@ internal partial class Module1 {
 			commandType.StartsWith("RENAME")))
 			*isActionQuery = true;
 
-		return command_;
+		return trimmed;
     }
 
 	internal static unsafe long CreateAdoNetConnection(long context, char* assemblyRaw, char* typeRaw, char* connectionRaw, char** error)
@@ -1440,28 +1439,24 @@ internal partial class Module1 {
 
 	internal static object GetArgument(object obj)
 	{
-		Type missing = typeof(Missing);
-		return (obj != null && obj.GetType() != missing) ? obj : null;
+		return (obj != null && obj.GetType() != typeof(Missing)) ? obj : null;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool GetArgumentBool(object obj, bool missing)
 	{
-		Type missing_ = typeof(Missing);
-		return (obj != null && obj.GetType() != missing_) ? (bool)obj : missing;
+		return (obj != null && obj.GetType() != typeof(Missing)) ? (bool)obj : missing;
 	}
 
 	internal static double GetArgumentDouble(object obj, double missing)
 	{
-		Type missing_ = typeof(Missing);
-		return (obj != null && obj.GetType() != missing_) ? 
+		return (obj != null && obj.GetType() != typeof(Missing)) ? 
 			Convert.ToDouble(obj) : missing;
 	}
 
 	internal static string GetArgumentString(object obj, string missing)
 	{
-		Type missing_ = typeof(Missing);
-		return (obj != null && obj.GetType() != missing_) ? 
+		return (obj != null && obj.GetType() != typeof(Missing)) ? 
 			(string)obj : missing;
 	}
 
@@ -1474,13 +1469,11 @@ internal partial class Module1 {
 	{
 		if (obj == null) return null;
 
-		Type doubles = typeof(double[]);
-		if (obj.GetType() == doubles)
+		if (obj.GetType() == typeof(double[]))
 			return (double[])obj;
 		
-		Type values = typeof(object[]);
-		if (obj.GetType() == values)
-			return Array.ConvertAll((object[])obj, (Converter<object, double>)new Converter<object, double>(ToDouble));
+		if (obj.GetType() == typeof(object[]))
+			return Array.ConvertAll((object[])obj, new Converter<object, double>(ToDouble));
 
 		return null;
 	}
@@ -1505,13 +1498,11 @@ internal partial class Module1 {
 	{
 		if (obj == null) return null;
 
-		Type points = typeof(Point<double>[]);
-		if (obj.GetType() == points)
+		if (obj.GetType() == typeof(Point<double>[]))
 			return (Point<double>[])obj;
 
-		Type values = typeof(object[]);
-		if (obj.GetType() == values)
-			return Array.ConvertAll((object[])obj, (Converter<object, Point<double>>)new Converter<object, Point<double>>(ToPoint));
+		if (obj.GetType() == typeof(object[]))
+			return Array.ConvertAll((object[])obj, new Converter<object, Point<double>>(ToPoint));
 
 		return null;
 	}
@@ -1536,13 +1527,11 @@ internal partial class Module1 {
 	{
 		if (obj == null) return null;
 
-		Type points = typeof(Point3<double>[]);
-		if (obj.GetType() == points)
+		if (obj.GetType() == typeof(Point3<double>[]))
 			return (Point3<double>[])obj;
 
-		Type values = typeof(object[]);
-		if (obj.GetType() == values)
-			return Array.ConvertAll((object[])obj, (Converter<object, Point3<double>>)new Converter<object, Point3<double>>(ToPoint3));
+		if (obj.GetType() == typeof(object[]))
+			return Array.ConvertAll((object[])obj, new Converter<object, Point3<double>>(ToPoint3));
 
 		return null;
 	}
@@ -1572,20 +1561,14 @@ internal partial class Module1 {
 	{
 		if (obj == null) return null;
 
-		Type strings = typeof(string[]);
-		if (obj.GetType() == strings)
+		if (obj.GetType() == typeof(string[]))
 			return (string[])obj;
 
-		Type values = typeof(object[]);
-		if (obj.GetType() == values)
-			return Array.ConvertAll((object[])obj, (Converter<object, string>)new Converter<object, string>(ToStringValue));
+		if (obj.GetType() == typeof(object[]))
+			return Array.ConvertAll((object[])obj, new Converter<object, string>(ToStringValue));
 
-		Type str = typeof(string);
-		if (obj.GetType() == str)
-		{
-			string[] result = new string[] { (string)obj };
-			return result;
-		}
+		if (obj.GetType() == typeof(string))
+			return new string[] { (string)obj };
 
 		return null;
 	}
@@ -1600,41 +1583,29 @@ internal partial class Module1 {
 
 	internal static Point<T> ToPointOf<T>(object obj)
     {
-		Point<T> result;
-
 		Point<double> value = ToPoint(obj);
 		T y = ChangeType<T>(value.Y);
 		T x = ChangeType<T>(value.X);
-		result = new Point<T>(x, y);
-
-		return result;
+		return new Point<T>(x, y);
 	}
 
 	internal static Point3<T> ToPoint3Of<T>(object obj)
 	{
-		Point3<T> result;
-
 		Point3<double> value = ToPoint3(obj);
 		T z = ChangeType<T>(value.Z);
 		T y = ChangeType<T>(value.Y);
 		T x = ChangeType<T>(value.X);
-		result = new Point3<T>(x, y, z);
-
-		return result;
+		return new Point3<T>(x, y, z);
 	}
 
 	internal static Point4<T> ToPoint4Of<T>(object obj)
 	{
-		Point4<T> result;
-
 		Point4<double> value = ToPoint4(obj);
 		T w = ChangeType<T>(value.W);
 		T z = ChangeType<T>(value.Z);
 		T y = ChangeType<T>(value.Y);
 		T x = ChangeType<T>(value.X);
-		result = new Point4<T>(x, y, z, w);
-
-		return result;
+		return new Point4<T>(x, y, z, w);
 	}
 
 	internal static object TakeHandleTarget(long handle)
@@ -1675,68 +1646,49 @@ internal partial class Module1 {
 	internal static Point<T> GetPoint<T>(T[] values, int index)
     {
 		index *= 2;
-		Point<T> value = new Point<T>(values[index], values[index + 1]);
-		return value;
+		return new Point<T>(values[index], values[index + 1]);
     }
 
 	internal static void SetPoint<T>(T[] values, int index, Point<T> value)
     {
 		index *= 2;
-		{
-			T next = value.X;
-			values[index] = next;
-			next = value.Y;
-			values[index + 1] = next;
-		}
+		values[index] = value.X;
+		values[index + 1] = value.Y;
 	}
 
 	internal static Point3<T> GetPoint3<T>(T[] values, int index)
 	{ 
 		index *= 3;
-		Point3<T> value = new Point3<T>(values[index], values[index + 1], values[index + 2]);
-		return value;
+		return new Point3<T>(values[index], values[index + 1], values[index + 2]);
 	}
 
 	internal static Point3<T> GetPoint3<T>(T[] values, T[] zs, int index)
     {
-		int index_ = index * 2;
-		Point3<T> value = new Point3<T>(values[index_], values[index_ + 1], zs[index]);
-		return value;
+		int xyIndex = index * 2;
+		return new Point3<T>(values[xyIndex], values[xyIndex + 1], zs[index]);
 	}
 
 	internal static void SetPoint3<T>(T[] values, int index, Point3<T> value)
     {
 		index *= 3;
-		{
-			T next = value.X;
-			values[index] = next;
-			next = value.Y;
-			values[index + 1] = next;
-			next = value.Z;
-			values[index + 2] = next;
-		}
+		values[index] = value.X;
+		values[index + 1] = value.Y;
+		values[index + 2] = value.Z;
 	}
 
 	internal static Point4<T> GetPoint4<T>(T[] values, int index)
 	{
 		index *= 4;
-		Point4<T> value = new Point4<T>(values[index], values[index + 1], values[index + 2], values[index + 3]);
-		return value;
+		return new Point4<T>(values[index], values[index + 1], values[index + 2], values[index + 3]);
 	}
 
 	internal static void SetPoint4<T>(T[] values, int index, Point4<T> value)
     {
 		index *= 4;
-		{
-			T next = value.X;
-			values[index] = next;
-			next = value.Y;
-			values[index + 1] = next;
-			next = value.Z;
-			values[index + 2] = next;
-			next = value.W;
-			values[index + 3] = next;
-		}
+		values[index] = value.X;
+		values[index + 1] = value.Y;
+		values[index + 2] = value.Z;
+		values[index + 3] = value.W;
 	}
 
 	internal static unsafe int CheckType(int type)
@@ -1761,9 +1713,7 @@ internal partial class Module1 {
 		int size = values.Count;
 		for (int i = 0; i < size; ++i)
         {
-			Value value = values[i];
-			object data = GetContextValueData(values.GetCallback(), context, i);
-			value.Data = data;
+			values[i].Data = GetContextValueData(values.GetCallback(), context, i);
         }
     }
 
@@ -1788,9 +1738,8 @@ internal partial class Module1 {
 		for (int i = 0; i < size; ++i)
 		{
 			Value value = values[i];
-			object data = value.Data;
-			int type = value.TypeRaw;
-			SetContextValueData(values.GetCallback(), type, context, i, data);
+			SetContextValueData(values.GetCallback(), value.TypeRaw, context, i, value.Data);
+
 		}
 	}
 
@@ -1954,13 +1903,10 @@ internal partial class Module1 {
 					{
                         string fileNameAlias = ResolveAlias(callback, fileName);
 
-                        string fileNameEx; 
 						if (fileNameAlias != null && fileNameAlias.Length > 0)
-							fileNameEx = fileNameAlias;
+							result.Add(fileNameAlias);
 						else
-							fileNameEx = fileName;
-
-						result.Add(fileNameEx);
+							result.Add(fileName);
 					}
 				}
 			}
@@ -2003,8 +1949,7 @@ internal partial class Module1 {
 			if (exception == null) break;
 			if (exception.Message != null && exception.Message.Length > 0)
             {
-				string next = exception.Message;
-				error += "\r\n " + next;
+				error += "\r\n " + exception.Message;
             }
 		}
 		return error;
@@ -2071,8 +2016,7 @@ internal partial class Module1 {
 			MethodInfo setMethod = property.GetSetMethod();
 			if (setMethod != null)
             {
-				object[] args = new object[] { context };
-				setMethod.Invoke(null, args);
+				setMethod.Invoke(null, new object[] { context });
             }
         }
     }
@@ -2101,7 +2045,7 @@ internal partial class Module1 {
 			if (provider == null) return null;
 
             CompilerParameters parameters = new CompilerParameters();
-            string executable = assemblyScripting.Location.ToString();
+            string executable = assemblyScripting.Location;
             if (executable != null && executable.Length > 0) parameters.ReferencedAssemblies.Add(executable);
             parameters.GenerateInMemory = true;
 
@@ -2156,7 +2100,7 @@ internal partial class Module1 {
 
 		CompilerParameters parameters = new CompilerParameters();
 
-		string executable = Assembly.GetExecutingAssembly().Location.ToString();
+		string executable = Assembly.GetExecutingAssembly().Location;
 		if (executable != null && executable.Length > 0) parameters.ReferencedAssemblies.Add(executable);
 
 		foreach (string file in files) parameters.ReferencedAssemblies.Add(file);
@@ -2182,15 +2126,15 @@ internal partial class Module1 {
             { 
                 foreach (object obj in results.Errors)
 			    {
-				    CompilerError error_ = obj as CompilerError;
-				    if (error_ != null && error_.ErrorText.Length > 0)
+				    CompilerError compilerError = obj as CompilerError;
+				    if (compilerError != null && compilerError.ErrorText.Length > 0)
 					    error.Append(string.Format
 						    (
 							    "[{0}:{1}] {2}{3}\r\n", 
-							    error_.Line, 
-							    error_.Column,
-							    error_.IsWarning ? "[Warning] " : "",
-							    error_.ErrorText
+							    compilerError.Line, 
+							    compilerError.Column,
+							    compilerError.IsWarning ? "[Warning] " : "",
+							    compilerError.ErrorText
 						    ));
 			    }
             }
@@ -2231,8 +2175,9 @@ internal partial class Module1 {
 
 	internal static string RunScriptFromAssembly(string name, Wrappers.Callback callback)
     {
-		string name_alias = ResolveAlias(callback, name);
-		return RunScriptEntry(LoadAssembly(name_alias == null || name_alias.Length <= 0 ? name : name_alias), callback);
+		string nameAlias = ResolveAlias(callback, name);
+		return RunScriptEntry(LoadAssembly(nameAlias == null || nameAlias.Length <= 0 ? name : nameAlias), callback);
+
 	}
 
 	internal static object CreateIronPythonRuntime(string name)
@@ -2469,15 +2414,15 @@ internal partial class Module1 {
 
 						if (cins > 0)
 						{
-							bool sk = false;
+							bool skip = false;
 							for (int j = 0; j < cins; ++j)
 								if (p[j].IsOut || p[j].ParameterType != GetValueType(expression._ins, j))
 								{
-									sk = true;
+									skip = true;
 									break;
 								}
 							
-							if (sk) continue;
+							if (skip) continue;
 						}
 
 						if (method.ReturnType != GetValueType(expression._outs, 0))
@@ -2511,8 +2456,8 @@ internal partial class Module1 {
 
 	internal static string CreateNamedAssemblyExpression(string name, string entry, long ins, long outs, Wrappers.Callback callback, ref Scripting.Expression expression)
     {
-		string name_alias = ResolveAlias(callback, name);
-		return CreateAssemblyExpression(LoadAssembly(name_alias == null || name_alias.Length <= 0 ? name : name_alias), entry, ins, outs, callback, ref expression);
+		string nameAlias = ResolveAlias(callback, name);
+		return CreateAssemblyExpression(LoadAssembly(nameAlias == null || nameAlias.Length <= 0 ? name : nameAlias), entry, ins, outs, callback, ref expression);
 	}
 
 	internal static string CreateDynamicExpression(object scope, object operations, string entry, long ins, long outs, Wrappers.Callback callback, ref Scripting.Expression expression)
@@ -2532,17 +2477,14 @@ internal partial class Module1 {
 				return "Expression should return single value.";
 
             Type scopeType = scope.GetType();
-			object method = FindMethod(scopeType, "GetVariable", new Type[] { typeof(string) }).Invoke(scope, new object[] { entry });
-			result._entryFunc = method;
+			result._entryFunc = FindMethod(scopeType, "GetVariable", new Type[] { typeof(string) }).Invoke(scope, new object[] { entry });
 
 			if (result._entryFunc == null)
 				return string.Format("Can't run script, no entry point ({0}).", entry);
 
             scopeType.GetMethod("SetVariable", new Type[] { typeof(string), typeof(object) }).Invoke(scope, new object[] { "Callaren", CreateCallarenContext(expression._callback) });
 
-			Type operationsType = operations.GetType();
-			MethodInfo invokeMethod = operationsType.GetMethod("Invoke", new Type[] { typeof(object), typeof(object[]) });
-			result._method = invokeMethod;
+			result._method = operations.GetType().GetMethod("Invoke", new Type[] { typeof(object), typeof(object[]) });
 
 			result._operations = operations;
 
@@ -2580,10 +2522,7 @@ internal partial class Module1 {
 			{
 				pars = new object[cins];
 				for (int i = 0; i < cins; ++i)
-				{
-					object data = GetValueData(ins, i);
-					pars[i] = data;
-				}
+					pars[i] = GetValueData(ins, i);
 			}
 
 			object result = null;
@@ -2592,10 +2531,8 @@ internal partial class Module1 {
 				result = expression._method.Invoke(null, pars);
             else
             {
-				object[] args = new object[2];
-				args[0] = entryFunc;
-				args[1] = pars;
-				result = expression._method.Invoke(expression._operations, args);
+				result = expression._method.Invoke(expression._operations, new object[] { entryFunc, pars });
+
 			}
 
 			ValueSet outs = CopyValueSet(expression._outs, false);
