@@ -601,7 +601,7 @@ public partial class GeomBuilder : IDisposable {
     [HandleProcessCorruptedStateExceptions]
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
         if (disposing) {
-            ((IDisposable) _builder).Dispose();
+            _builder.Dispose();
         }
     }
 

@@ -52,10 +52,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                // Bit 0 of the option mask matches OptsTableDelete = 1. The other Can* properties
-                // test bits 1 to 4 (Insert = 2, Update = 4, Design = 8, Rename = 16), so each
-                // shift must stay in step with its constant.
-                return (this.GetOpts() & 1) != 0;
+                return (this.GetOpts() & OptsTableDelete) != 0;
             }
         }
 
@@ -64,10 +61,9 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                // The shift of 3 tests OptsTableDesign = 8. For example, an opts value of 10 has
-                // bits 1 and 3 set, so CanInsert and CanDesign are true and all the others are
-                // false.
-                return (this.GetOpts() >> 3 & 1) != 0;
+                // For example, an opts value of 10 has bits 1 and 3 set, so CanInsert and
+                // CanDesign are true and all the others are false.
+                return (this.GetOpts() & OptsTableDesign) != 0;
             }
         }
 
@@ -76,19 +72,10 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                bool flag;
                 // The "VersionTable" scope is queried with -1 as the fallback. A negative result
                 // therefore means the table reports no versions, while zero or more means versions
                 // can be read.
-                if (this.ControlGetVersion("VersionTable", (long)-1) < (long)0)
-                {
-                    flag = false;
-                }
-                else
-                {
-                    flag = true;
-                }
-                return flag;
+                return this.ControlGetVersion(VersionTable, -1) >= 0;
             }
         }
 
@@ -97,7 +84,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return (this.GetOpts() >> 1 & 1) != 0;
+                return (this.GetOpts() & OptsTableInsert) != 0;
             }
         }
 
@@ -106,7 +93,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return (this.GetOpts() >> 4 & 1) != 0;
+                return (this.GetOpts() & OptsTableRename) != 0;
             }
         }
 
@@ -115,7 +102,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return (this.GetOpts() >> 2 & 1) != 0;
+                return (this.GetOpts() & OptsTableUpdate) != 0;
             }
         }
 
@@ -163,12 +150,12 @@ namespace Callaren
             // Field versions are queried under the "VersionField." prefix, so field "Name" becomes
             // the scope "VersionField.Name". Zero is the fallback value here, so a result of zero
             // does not tell whether versioning is supported.
-            return this.ControlGetVersion(string.Concat("VersionField.", field), (long)0);
+            return this.ControlGetVersion(string.Concat(ActionValueVersionPrefixField, ".", field), 0);
         }
 
         public long GetVersionScope(string scope)
         {
-            return this.ControlGetVersion(scope, (long)0);
+            return this.ControlGetVersion(scope, 0);
         }
 
         public long Insert(object values)
@@ -206,12 +193,9 @@ namespace Callaren
 
         public Sequence Search(string index, object keys, object fields)
         {
-            ValueSet valueSet;
-            string[] strArrays = Module1.ToStringArray(fields);
             // A keys object that is not a ValueSet becomes null through "as" rather than throwing,
             // so COM callers get the same behaviour as passing no keys.
-            valueSet = keys as ValueSet;
-            Sequence sequence = this.SearchCore(index, valueSet, strArrays);
+            Sequence sequence = this.SearchCore(index, keys as ValueSet, Module1.ToStringArray(fields));
             // KeepAlive keeps this wrapper, and so its handle, reachable until the native search
             // has returned.
             GC.KeepAlive(this);
@@ -251,7 +235,7 @@ namespace Callaren
             else
             {
                 valueSet = new ValueSet(this._callback);
-                valueSet.AddValue("searchreverse", true);
+                valueSet.AddValue(NameValueSearchReverse, true);
             }
             return valueSet;
         }
@@ -270,7 +254,7 @@ namespace Callaren
             else
             {
                 valueSet = new ValueSet(this._callback);
-                valueSet.AddValue("searchcontained", true);
+                valueSet.AddValue(NameValueSearchContained, true);
             }
             return valueSet;
         }
@@ -293,15 +277,15 @@ namespace Callaren
                 valueSet = new ValueSet(this._callback);
                 if (!touching)
                 {
-                    valueSet.AddValue("searchcontained", true);
+                    valueSet.AddValue(NameValueSearchContained, true);
                 }
-                valueSet.AddValue("searchgridsizex", cx);
-                valueSet.AddValue("searchgridsizey", cy);
+                valueSet.AddValue(NameValueSearchGridSizeX, cx);
+                valueSet.AddValue(NameValueSearchGridSizeY, cy);
                 // "searchgridtruegeoms" is added only when reduction is not allowed. When
                 // reduction is allowed the option is left out and the engine's default applies.
                 if (!allowReduce)
                 {
-                    valueSet.AddValue("searchgridtruegeoms", true);
+                    valueSet.AddValue(NameValueSearchGridTrueGeoms, true);
                 }
             }
             return valueSet;
@@ -309,10 +293,7 @@ namespace Callaren
 
         public Sequence SearchBatch(string index, object keys, object fields)
         {
-            ValueSet valueSet;
-            string[] strArrays = Module1.ToStringArray(fields);
-            valueSet = keys as ValueSet;
-            Sequence sequence = this.SearchBatchCore(index, valueSet, strArrays, null);
+            Sequence sequence = this.SearchBatchCore(index, keys as ValueSet, Module1.ToStringArray(fields), null);
             GC.KeepAlive(this);
             return sequence;
         }
@@ -325,14 +306,7 @@ namespace Callaren
 
         public Sequence SearchBatchBTree(string index, object keys, object fields, [MarshalAs(UnmanagedType.U1)] bool ascending)
         {
-            ValueSet valueSet;
-            string[] strArrays;
-            // The options are built before the fields and keys are converted. Each conversion is
-            // independent, so changing the order has no effect on the result.
-            ValueSet valueSet1 = this.GetSearchOptsBTree(ascending);
-            strArrays = Module1.ToStringArray(fields);
-            valueSet = keys as ValueSet;
-            Sequence sequence = this.SearchBatchCore(index, valueSet, strArrays, valueSet1);
+            Sequence sequence = this.SearchBatchCore(index, keys as ValueSet, Module1.ToStringArray(fields), this.GetSearchOptsBTree(ascending));
             GC.KeepAlive(this);
             return sequence;
         }
@@ -345,12 +319,7 @@ namespace Callaren
 
         public Sequence SearchBatchRTree(string index, object keys, object fields, [MarshalAs(UnmanagedType.U1)] bool touching)
         {
-            ValueSet valueSet;
-            string[] strArrays;
-            ValueSet valueSet1 = this.GetSearchOptsRTree(touching);
-            strArrays = Module1.ToStringArray(fields);
-            valueSet = keys as ValueSet;
-            Sequence sequence = this.SearchBatchCore(index, valueSet, strArrays, valueSet1);
+            Sequence sequence = this.SearchBatchCore(index, keys as ValueSet, Module1.ToStringArray(fields), this.GetSearchOptsRTree(touching));
             GC.KeepAlive(this);
             return sequence;
         }
@@ -363,12 +332,7 @@ namespace Callaren
 
         public Sequence SearchBatchRTreeThin(string index, object keys, object fields, [MarshalAs(UnmanagedType.U1)] bool touching, int cx, int cy, [MarshalAs(UnmanagedType.U1)] bool allowReduce)
         {
-            ValueSet valueSet;
-            string[] strArrays;
-            ValueSet valueSet1 = this.GetSearchOptsRTreeThin(touching, cx, cy, allowReduce);
-            strArrays = Module1.ToStringArray(fields);
-            valueSet = keys as ValueSet;
-            Sequence sequence = this.SearchBatchCore(index, valueSet, strArrays, valueSet1);
+            Sequence sequence = this.SearchBatchCore(index, keys as ValueSet, Module1.ToStringArray(fields), this.GetSearchOptsRTreeThin(touching, cx, cy, allowReduce));
             GC.KeepAlive(this);
             return sequence;
         }
@@ -417,7 +381,7 @@ namespace Callaren
         {
             if (disposing)
             {
-                ((IDisposable)this._table).Dispose();
+                this._table.Dispose();
             }
         }
 
@@ -502,17 +466,17 @@ namespace Callaren
             {
                 try
                 {
-                    ((IDisposable)this._target).Dispose();
+                    this._target.Dispose();
                 }
                 finally
                 {
                     try
                     {
-                        ((IDisposable)this._source).Dispose();
+                        this._source.Dispose();
                     }
                     finally
                     {
-                        ((IDisposable)this._expression).Dispose();
+                        this._expression.Dispose();
                     }
                 }
             }
@@ -557,7 +521,7 @@ namespace Callaren
         {
             if (disposing)
             {
-                ((IDisposable)this._parser).Dispose();
+                this._parser.Dispose();
             }
         }
 
@@ -600,7 +564,7 @@ namespace Callaren
         {
             if (disposing)
             {
-                ((IDisposable)this._command).Dispose();
+                this._command.Dispose();
             }
         }
 
@@ -671,9 +635,8 @@ namespace Callaren
             get
             {
                 // The database mask uses different bits from the table mask: Delete = 1, Insert =
-                // 2, Design = 4, Rename = 8, Run = 16. Do not copy shifts between Table and
-                // Database.
-                return (this.GetOpts() & 1) != 0;
+                // 2, Design = 4, Rename = 8, Run = 16.
+                return (this.GetOpts() & OptsDatabaseDelete) != 0;
             }
         }
 
@@ -682,9 +645,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                // The shift of 2 tests OptsDatabaseDesign = 4. For tables the same shift tests
-                // Update.
-                return (this.GetOpts() >> 2 & 1) != 0;
+                return (this.GetOpts() & OptsDatabaseDesign) != 0;
             }
         }
 
@@ -693,7 +654,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return (this.GetOpts() >> 1 & 1) != 0;
+                return (this.GetOpts() & OptsDatabaseInsert) != 0;
             }
         }
 
@@ -702,7 +663,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return this.ControlCheck("ActionCheckMigrate");
+                return this.ControlCheck(ActionCheckMigrate);
             }
         }
 
@@ -711,7 +672,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return this.ControlCheck("ActionCheckRefresh");
+                return this.ControlCheck(ActionCheckRefresh);
             }
         }
 
@@ -720,8 +681,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                // The shift of 3 tests OptsDatabaseRename = 8. For tables, Rename is bit 4.
-                return (this.GetOpts() >> 3 & 1) != 0;
+                return (this.GetOpts() & OptsDatabaseRename) != 0;
             }
         }
 
@@ -730,9 +690,8 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                // The shift of 4 tests OptsDatabaseRun = 16. For example, an opts value of 17
-                // allows Run and Delete only.
-                return (this.GetOpts() >> 4 & 1) != 0;
+                // For example, an opts value of 17 allows Run and Delete only.
+                return (this.GetOpts() & OptsDatabaseRun) != 0;
             }
         }
 
@@ -741,7 +700,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return this.ControlCheck("ActionCheckSave");
+                return this.ControlCheck(ActionCheckSave);
             }
         }
 
@@ -750,7 +709,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return this.ControlCheck("ActionCheckSaveCompact");
+                return this.ControlCheck(ActionCheckSaveCompact);
             }
         }
 
@@ -758,7 +717,7 @@ namespace Callaren
         {
             get
             {
-                return this.GetPropertyDatabase("connection");
+                return this.GetPropertyDatabase(NameValueConnection);
             }
         }
 
@@ -767,7 +726,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return this.ControlCheck("ActionCheckMigrateNeeded");
+                return this.ControlCheck(ActionCheckMigrateNeeded);
             }
         }
 
@@ -776,7 +735,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return this.ControlCheck("ActionCheckReadOnly");
+                return this.ControlCheck(ActionCheckReadOnly);
             }
         }
 
@@ -785,7 +744,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return this.ControlCheck("ActionCheckSaveAsNeeded");
+                return this.ControlCheck(ActionCheckSaveAsNeeded);
             }
         }
 
@@ -794,7 +753,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return this.ControlCheck("ActionCheckSaveNeeded");
+                return this.ControlCheck(ActionCheckSaveNeeded);
             }
         }
 
@@ -803,7 +762,7 @@ namespace Callaren
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return this.ControlCheck("ActionCheckSaveCompactNeeded");
+                return this.ControlCheck(ActionCheckSaveCompactNeeded);
             }
         }
 
@@ -811,7 +770,7 @@ namespace Callaren
         {
             get
             {
-                return this.GetPropertyDatabase("technology");
+                return this.GetPropertyDatabase(NameValueTechnology);
             }
         }
 
@@ -819,7 +778,7 @@ namespace Callaren
         {
             get
             {
-                return this.GetPropertyDatabase("technologyresolved");
+                return this.GetPropertyDatabase(NameValueTechnologyResolved);
             }
         }
 
@@ -845,23 +804,20 @@ namespace Callaren
             // The export target is passed as a "Source" property serialized to JSON, and the
             // technology is chosen from the file path alone, without opening the file.
             PropertySet propertySet = new PropertySet(this._callback);
-            propertySet.SetPropertyCore("Source", path, (ushort)3);
+            propertySet.SetPropertyCore(MetaSource, path, PropertySet.TagString);
             string json = propertySet.ToJson();
-            string str = this._callback.GetTechnologyForFile(path, false);
-            this.Export(name, str, json);
+            string technology = this._callback.GetTechnologyForFile(path, false);
+            this.Export(name, technology, json);
             GC.KeepAlive(this);
         }
 
         public Database GetChild(string name, [Optional] object connect, [Optional] object forceDiscover)
         {
-            byte num;
             // A missing forceDiscover or connect argument counts as true, which matches the
             // single-argument overload.
-            byte num1 = (byte)(Module1.GetArgumentBool(forceDiscover, true) ? 1 : 0);
-            num = (byte)(Module1.GetArgumentBool(connect, true) ? 1 : 0);
-            Database childCore = this.GetChildCore(name, num != 0, num1 != 0);
+            Database child = this.GetChildCore(name, Module1.GetArgumentBool(connect, true), Module1.GetArgumentBool(forceDiscover, true));
             GC.KeepAlive(this);
-            return childCore;
+            return child;
         }
 
         [ComVisible(false)]
@@ -881,7 +837,7 @@ namespace Callaren
             PropertySet propertySet = new PropertySet(this._callback);
             // The property is first seeded with an empty value, so the query asks for exactly this
             // one property name and gets it back filled in.
-            propertySet.SetPropertyCore(prop, "", (ushort)3);
+            propertySet.SetPropertyCore(prop, "", PropertySet.TagString);
             propertySet = this.GetPropertiesCore(name, propertySet);
             return propertySet.GetProperty(prop);
         }
@@ -928,12 +884,12 @@ namespace Callaren
 
         public void Migrate()
         {
-            this.ControlBlank("ActionMigrate");
+            this.ControlBlank(ActionMigrate);
         }
 
         public void Refresh()
         {
-            this.ControlBlank("ActionRefresh");
+            this.ControlBlank(ActionRefresh);
         }
 
         public Table Run(string text, [Optional] object values)
@@ -974,36 +930,36 @@ namespace Callaren
         {
             // A path argument that is not a string becomes null, which gives the same result as
             // the overload with no path.
-            this.ControlSave("ActionSave", path as string);
+            this.ControlSave(ActionSave, path as string);
         }
 
         [ComVisible(false)]
         public void Save(string path)
         {
-            this.ControlSave("ActionSave", path);
+            this.ControlSave(ActionSave, path);
         }
 
         [ComVisible(false)]
         public void Save()
         {
-            this.ControlSave("ActionSave", null);
+            this.ControlSave(ActionSave, null);
         }
 
         public void SaveCompact([Optional] object path)
         {
-            this.ControlSave("ActionSaveCompact", path as string);
+            this.ControlSave(ActionSaveCompact, path as string);
         }
 
         [ComVisible(false)]
         public void SaveCompact(string path)
         {
-            this.ControlSave("ActionSaveCompact", path);
+            this.ControlSave(ActionSaveCompact, path);
         }
 
         [ComVisible(false)]
         public void SaveCompact()
         {
-            this.ControlSave("ActionSaveCompact", null);
+            this.ControlSave(ActionSaveCompact, null);
         }
 
         public void SetProperty(string name, string prop, string value)
@@ -1011,7 +967,7 @@ namespace Callaren
             PropertySet propertySet = new PropertySet(this._callback);
             // Only one property is sent, so other properties of the named item are not included in
             // the call.
-            propertySet.SetPropertyCore(prop, value, (ushort)3);
+            propertySet.SetPropertyCore(prop, value, PropertySet.TagString);
             this.SetPropertiesCore(name, propertySet);
         }
 
@@ -1035,7 +991,7 @@ namespace Callaren
         {
             if (disposing)
             {
-                ((IDisposable)this._database).Dispose();
+                this._database.Dispose();
             }
         }
 
@@ -1057,12 +1013,7 @@ namespace Callaren
 
         public Database CreateDatabase([Optional] object technology, [Optional] object connection, [Optional] object forceDiscover)
         {
-            string str;
-            string str1;
-            byte num = (byte)(Module1.GetArgumentBool(forceDiscover, true) ? 1 : 0);
-            str1 = Module1.GetArgumentString(connection, "");
-            str = Module1.GetArgumentString(technology, "callaren");
-            Database database = this.CreateDatabaseCore(str, str1, num != 0);
+            Database database = this.CreateDatabaseCore(Module1.GetArgumentString(technology, "callaren"), Module1.GetArgumentString(connection, ""), Module1.GetArgumentBool(forceDiscover, true));
             GC.KeepAlive(this);
             return database;
         }
@@ -1101,43 +1052,40 @@ namespace Callaren
 
         public Point<T> CreatePoint<T>(T x, T y)
         {
-            Point<T> _T= new Point<T>(x, y);
-            return _T;
+            return new Point<T>(x, y);
         }
 
         public PointWrapper CreatePointObj([Optional] object x, [Optional] object y)
         {
             // Missing or unconvertible coordinates default to 0. For example, CreatePointObj(5)
             // gives the point (5, 0).
-            PointWrapper _Wrapper = new PointWrapper(Module1.GetArgumentDouble(x, 0d), Module1.GetArgumentDouble(y, 0d));
+            PointWrapper point = new PointWrapper(Module1.GetArgumentDouble(x, 0d), Module1.GetArgumentDouble(y, 0d));
             GC.KeepAlive(this);
-            return _Wrapper;
+            return point;
         }
 
         public Point3<T> CreatePoint3<T>(T x, T y, T z)
         {
-            Point3<T> _T = new Point3<T>(x, y, z);
-            return _T;
+            return new Point3<T>(x, y, z);
         }
 
         public Point3Wrapper CreatePoint3Obj([Optional] object x, [Optional] object y, [Optional] object z)
         {
-            Point3Wrapper _Wrapper = new Point3Wrapper(Module1.GetArgumentDouble(x, 0d), Module1.GetArgumentDouble(y, 0d), Module1.GetArgumentDouble(z, 0d));
+            Point3Wrapper point = new Point3Wrapper(Module1.GetArgumentDouble(x, 0d), Module1.GetArgumentDouble(y, 0d), Module1.GetArgumentDouble(z, 0d));
             GC.KeepAlive(this);
-            return _Wrapper;
+            return point;
         }
 
         public Point4<T> CreatePoint4<T>(T x, T y, T z, T w)
         {
-            Point4<T> _T = new Point4<T>(x, y, z, w);
-            return _T;
+            return new Point4<T>(x, y, z, w);
         }
 
         public Point4Wrapper CreatePoint4Obj([Optional] object x, [Optional] object y, [Optional] object z, [Optional] object w)
         {
-            Point4Wrapper _Wrapper = new Point4Wrapper(Module1.GetArgumentDouble(x, 0d), Module1.GetArgumentDouble(y, 0d), Module1.GetArgumentDouble(z, 0d), Module1.GetArgumentDouble(w, 0d));
+            Point4Wrapper point = new Point4Wrapper(Module1.GetArgumentDouble(x, 0d), Module1.GetArgumentDouble(y, 0d), Module1.GetArgumentDouble(z, 0d), Module1.GetArgumentDouble(w, 0d));
             GC.KeepAlive(this);
-            return _Wrapper;
+            return point;
         }
 
         public PropertySet CreatePropertySet()
@@ -1147,11 +1095,9 @@ namespace Callaren
 
         public PropertySet CreatePropertySetParse(string packed, [Optional] object strict)
         {
-            PropertySet propertySet;
+            PropertySet propertySet = new PropertySet(this._callback);
             // Parsing is not strict unless the caller asks for strict mode.
-            bool flag = Module1.GetArgumentBool(strict, false);
-            propertySet = new PropertySet(this._callback);
-            propertySet.SetPropertiesParse(packed, flag);
+            propertySet.SetPropertiesParse(packed, Module1.GetArgumentBool(strict, false));
             GC.KeepAlive(this);
             return propertySet;
         }
@@ -1186,9 +1132,10 @@ namespace Callaren
 
         public string GetTechnologyForFile(string file, [MarshalAs(UnmanagedType.U1)] bool mayOpen)
         {
-            string technologyForFile = this._callback.GetTechnologyForFile(file, mayOpen);
+            string technology = this._callback.GetTechnologyForFile(file, mayOpen);
             GC.KeepAlive(this);
-            return technologyForFile;
+            return technology;
+
         }
     }
 

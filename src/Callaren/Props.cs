@@ -73,12 +73,12 @@ public partial class PropertySet : IEnumerable<Property>
     /// formatted double, String marks text, Vector marks a point, and Object marks nested set JSON.
     /// TagInvalid is never assigned here.
     /// </summary>
-    const int TagInvalid = 0;
-    const int TagLiteral = 1;
-    const int TagNumber = 2;
-    const int TagString = 3;
-    const int TagVector = 4;
-    const int TagObject = 5;
+    internal const int TagInvalid = 0;
+    internal const int TagLiteral = 1;
+    internal const int TagNumber = 2;
+    internal const int TagString = 3;
+    internal const int TagVector = 4;
+    internal const int TagObject = 5;
 
     internal PropertySet(Callback? callback)
     {
