@@ -151,9 +151,7 @@ public partial class PropertySet : IEnumerable<Property>
             if (obj.GetType() == typeof(string))
                 return this[(string)obj];
 
-            var iIndex = Convert.ToInt32(obj);
-            var result = _items[iIndex];
-            return result;
+            return _items[Convert.ToInt32(obj)];
         }
         finally
         {
@@ -196,14 +194,11 @@ public partial class PropertySet : IEnumerable<Property>
     {
         try
         {
-            Property? prop;
-
             // A null or empty name is rejected. An unknown name is ignored.
             if (string.IsNullOrEmpty(name))
                 Module1.Error(Module1.MSG_ERR_EMPTY_NAME);
 
-            prop = null;
-            if (_names.TryGetValue(name, out prop))
+            if (_names.TryGetValue(name, out Property? prop))
             {
                 _names.Remove(name);
                 // List.Remove finds the entry by reference, because Property does not override
@@ -303,8 +298,6 @@ public partial class PropertySet : IEnumerable<Property>
     {
         try
         {
-            Property? prop = null;
-
             if (string.IsNullOrEmpty(name))
                 Module1.Error(Module1.MSG_ERR_EMPTY_NAME);
 
@@ -314,8 +307,7 @@ public partial class PropertySet : IEnumerable<Property>
                 data = "";
             }
 
-            prop = null;
-            if (_names.TryGetValue(name, out prop))
+            if (_names.TryGetValue(name, out Property? prop))
             {
                 prop.SetDataTag(data, tag);
             }
@@ -376,35 +368,31 @@ public partial class PropertySet : IEnumerable<Property>
         {
             // A ConverterObject is unwrapped first, so the type checks below see the managed
             // value.
-            object? material = obj;
-            if (material != null)
-            {
-                if (material is ConverterObject co)
-                    material = co.ToObject();
-            }
+            object? value = obj;
+            if (value is ConverterObject co)
+                value = co.ToObject();
 
             // A null value has no type and falls through to the numeric branch, which reads it as 0.
-            var materialObjType = material?.GetType();
+            var valueType = value?.GetType();
 
             // Types are matched exactly. Subclasses of the listed types fall through to the
             // numeric branch.
-            if (materialObjType == typeof(bool))
-                SetPropertyCore(name, (bool)material ? "true" : "false", TagLiteral);
-            else if (materialObjType == typeof(string))
-                SetPropertyCore(name, (string)material, TagString);
-            else if (materialObjType == typeof(PointWrapper))
-                SetPropertyCore(name, material.ToString()!, TagVector);
-            else if (materialObjType == typeof(Point3Wrapper))
-                SetPropertyCore(name, material.ToString()!, TagVector);
-            else if (materialObjType == typeof(Point4Wrapper))
-                SetPropertyCore(name, material.ToString()!, TagVector);
-            else if (materialObjType == typeof(PropertySet))
-                SetPropertyCore(name, ((PropertySet)material).ToJson(), TagObject);
+            if (valueType == typeof(bool))
+                SetPropertyCore(name, (bool)value ? "true" : "false", TagLiteral);
+            else if (valueType == typeof(string))
+                SetPropertyCore(name, (string)value, TagString);
+            else if (valueType == typeof(PointWrapper))
+                SetPropertyCore(name, value.ToString()!, TagVector);
+            else if (valueType == typeof(Point3Wrapper))
+                SetPropertyCore(name, value.ToString()!, TagVector);
+            else if (valueType == typeof(Point4Wrapper))
+                SetPropertyCore(name, value.ToString()!, TagVector);
+            else if (valueType == typeof(PropertySet))
+                SetPropertyCore(name, ((PropertySet)value).ToJson(), TagObject);
             else
             {
                 // At this point we assume that argument is a number
-                var valNum = Convert.ToDouble(material);
-                SetPropertyCore(name, valNum.ToString(CultureInfo.InvariantCulture), TagNumber);
+                SetPropertyCore(name, Convert.ToDouble(value).ToString(CultureInfo.InvariantCulture), TagNumber);
             }
         }
         finally

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-using m = global::Module1;
-using w = global::Wrappers;
 
 namespace Callaren
 {
@@ -12,7 +10,7 @@ namespace Callaren
    /// </summary>
    public class Schema
    {
-      private w::Callback _callback;
+      private Wrappers.Callback _callback;
 
       // derived collections:
       private System.Collections.Generic.List<Schema.Constraint> _constraints;
@@ -42,14 +40,14 @@ namespace Callaren
       {
          // Null and "" are rejected, but a name made only of spaces passes.
          if ((name == null) || (name.Length == 0))
-            m.Error(m.MSG_ERR_EMPTY_NAME);
+            Module1.Error(Module1.MSG_ERR_EMPTY_NAME);
          // Constraints, fields and indexes share one namespace, so a field cannot take the name of
          // an index or a constraint. Names are compared ignoring case in the invariant culture, so
          // "Key" and "KEY" clash.
          if ((FindItem(_constraints, name) >= 0) ||
               (FindItem(_fields, name) >= 0) ||
                (FindItem(_indexes, name) >= 0))
-            m.Error(m.MSG_ERR_ALREADY_EXISTS);
+            Module1.Error(Module1.MSG_ERR_ALREADY_EXISTS);
          GC.KeepAlive(this);
       }
 
@@ -60,12 +58,12 @@ namespace Callaren
       private static void CheckNewItem(System.Collections.IList items, string name)
       {
          if ((name == null) || (name.Length == 0))
-            m.Error(m.MSG_ERR_EMPTY_NAME);
+            Module1.Error(Module1.MSG_ERR_EMPTY_NAME);
          if (FindItem(items, name) >= 0)
-            m.Error(m.MSG_ERR_ALREADY_EXISTS);
+            Module1.Error(Module1.MSG_ERR_ALREADY_EXISTS);
       }
 
-      internal Schema(w::Callback callback)
+      internal Schema(Wrappers.Callback callback)
       {
          _callback = callback;
          _constraints = new System.Collections.Generic.List<Schema.Constraint>();
@@ -134,7 +132,7 @@ namespace Callaren
       {
          // Plain fields get an empty expression and an empty context.
          AddFieldCore(
-            name, m.GetTypeId(type), "", "");
+            name, Module1.GetTypeId(type), "", "");
          GC.KeepAlive(this);
       }
 
@@ -146,7 +144,7 @@ namespace Callaren
          string type)
       {
          AddFieldCore(
-            name, m.TypeNameToRaw(type, true), "", "");
+            name, Module1.TypeNameToRaw(type, true), "", "");
          GC.KeepAlive(this);
       }
 
@@ -157,7 +155,7 @@ namespace Callaren
          string expressionContext)
       {
          AddFieldCore(
-            name, m.GetTypeId(type), expression, expressionContext);
+            name, Module1.GetTypeId(type), expression, expressionContext);
          GC.KeepAlive(this);
       }
 
@@ -167,7 +165,7 @@ namespace Callaren
          string expression)
       {
          AddFieldCore(
-            name, m.GetTypeId(type), expression, "");
+            name, Module1.GetTypeId(type), expression, "");
          GC.KeepAlive(this);
       }
 
@@ -177,7 +175,7 @@ namespace Callaren
          [Optional] object expressionContext)
       {
          AddFieldCore(
-            name, m.TypeNameToRaw(type, true), expression, (expressionContext as string));
+            name, Module1.TypeNameToRaw(type, true), expression, (expressionContext as string));
          GC.KeepAlive(this);
       }
 
@@ -188,7 +186,7 @@ namespace Callaren
          string expressionContext)
       {
          AddFieldCore(
-            name, m.TypeNameToRaw(type, true), expression, expressionContext);
+            name, Module1.TypeNameToRaw(type, true), expression, expressionContext);
          GC.KeepAlive(this);
       }
 
@@ -198,7 +196,7 @@ namespace Callaren
          string expression)
       {
          AddFieldCore(
-            name, m.TypeNameToRaw(type, true), expression, "");
+            name, Module1.TypeNameToRaw(type, true), expression, "");
          GC.KeepAlive(this);
       }
 
@@ -210,7 +208,7 @@ namespace Callaren
          CheckNewItem(name);
          // A negative raw type is treated as invalid.
          if (type < 0)
-            m.Error(m.qc);
+            Module1.Error(Module1.qc);
          if (expressionContext == null)
             expressionContext = "";
          _fields.Add(new Schema.Field(
@@ -229,9 +227,9 @@ namespace Callaren
          string type,
          [Optional] object fields)
       {
-         string[] fieldNames = m.ToStringArray(fields);
+         string[] fieldNames = Module1.ToStringArray(fields);
          AddIndexCore(
-            name, m.IndexTypeToRaw(type, true), fieldNames);
+            name, Module1.IndexTypeToRaw(type, true), fieldNames);
          GC.KeepAlive(this);
       }
 
@@ -241,7 +239,7 @@ namespace Callaren
          string[] fields)
       {
          AddIndexCore(
-            name, m.IndexTypeToRaw(type, true), fields);
+            name, Module1.IndexTypeToRaw(type, true), fields);
          GC.KeepAlive(this);
       }
 
@@ -250,7 +248,7 @@ namespace Callaren
          string type)
       {
          AddIndexCore(
-            name, m.IndexTypeToRaw(type, true), null);
+            name, Module1.IndexTypeToRaw(type, true), null);
          GC.KeepAlive(this);
       }
 
@@ -260,20 +258,17 @@ namespace Callaren
       {
          CheckNewItem(name);
          if (type < 0)
-            m.Error(m.qc);
-         int i,
-             n;
-         Schema.Index index;
+            Module1.Error(Module1.qc);
          // The index joins _indexes only after every field name has gone through Index.AddField. A
          // field name that stops the loop therefore leaves the schema without the index. Null
          // fields gives an index with no fields.
-         index = new Schema.Index(name, type);
+         Schema.Index index = new Schema.Index(name, type);
          if (fields != null)
          {
-            n = fields.Length;
-            for (i = 0; i < n; i++)
+            for (int i = 0; i < fields.Length; i++)
                index.AddField(fields[i]);
          }
+
          _indexes.Add(index);
          GC.KeepAlive(this);
       }
@@ -410,17 +405,13 @@ namespace Callaren
          {
             if (obj == null)
                return null;
-            int index;
-            System.Type t;
-            t = typeof(string);
-            if (obj.GetType() == t)
+            if (obj.GetType() == typeof(string))
             {
                GC.KeepAlive(this);
                return this[(string)obj];
             }
-            index = Convert.ToInt32(obj);
+            int index = Convert.ToInt32(obj);
             Schema.Constraint result = _items[index];
-            GC.KeepAlive(this);
             GC.KeepAlive(this);
             return result;
          }
@@ -496,13 +487,13 @@ namespace Callaren
          {
             get
             {
-               string result = m.TypeRawToName(_type, true);
+               string result = Module1.TypeRawToName(_type, true);
                GC.KeepAlive(this);
                return result;
             }
             set
             {
-               _type = m.TypeNameToRaw(value, true);
+               _type = Module1.TypeNameToRaw(value, true);
                GC.KeepAlive(this);
             }
          }
@@ -512,16 +503,16 @@ namespace Callaren
          {
             get
             {
-               System.Type result = m.GetTypeById(_type);
+               System.Type result = Module1.GetTypeById(_type);
                GC.KeepAlive(this);
                return result;
             }
             set
             {
                // A negative raw type is rejected before _type is written.
-               int i = m.GetTypeId(value);
+               int i = Module1.GetTypeId(value);
                if (i < 0)
-                  m.Error(m.qc);
+                  Module1.Error(Module1.qc);
                _type = i;
                GC.KeepAlive(this);
             }
@@ -575,17 +566,13 @@ namespace Callaren
          {
             if (obj == null)
                return null;
-            int index;
-            System.Type t;
-            t = typeof(string);
-            if (obj.GetType() == t)
+            if (obj.GetType() == typeof(string))
             {
                GC.KeepAlive(this);
                return this[(string)obj];
             }
-            index = Convert.ToInt32(obj);
+            int index = Convert.ToInt32(obj);
             Schema.Field result = _items[index];
-            GC.KeepAlive(this);
             GC.KeepAlive(this);
             return result;
          }
@@ -672,14 +659,14 @@ namespace Callaren
          {
             get
             {
-               string result = m.CollationTypeRawToName(
+               string result = Module1.CollationTypeRawToName(
                   (_opts >> OptsCompareCollateShift) & 0xffff, true);
                GC.KeepAlive(this);
                return result;
             }
             set
             {
-               CollationRaw = m.CollationTypeNameToRaw(value, true);
+               CollationRaw = Module1.CollationTypeNameToRaw(value, true);
                GC.KeepAlive(this);
             }
          }
@@ -703,7 +690,7 @@ namespace Callaren
          public bool IgnoreAccent
          {
             [return: MarshalAs(UnmanagedType.U1)]
-            get => (((uint)_opts >> 2) & 1) != 0;
+            get => (_opts & OptsCompareNoAccent) != 0;
             [param: MarshalAs(UnmanagedType.U1)]
             set
             {
@@ -717,7 +704,7 @@ namespace Callaren
          public bool IgnoreCase
          {
             [return: MarshalAs(UnmanagedType.U1)]
-            get => (((uint)_opts >> 1) & 1) != 0;
+            get => (_opts & OptsCompareNoCase) != 0;
             [param: MarshalAs(UnmanagedType.U1)]
             set
             {
@@ -731,7 +718,7 @@ namespace Callaren
          public bool IgnoreSymbols
          {
             [return: MarshalAs(UnmanagedType.U1)]
-            get => (((uint)_opts >> 3) & 1) != 0;
+            get => (_opts & OptsCompareNoSymbols) != 0;
             [param: MarshalAs(UnmanagedType.U1)]
             set
             {
@@ -770,14 +757,14 @@ namespace Callaren
             // the raw type code.
             get
             {
-               System.Type result = (_tileType != null) ? m.GetTypeById(
-                  m.TypeNameToRaw(_tileType, false)) : null;
+               System.Type result = (_tileType != null) ? Module1.GetTypeById(
+                  Module1.TypeNameToRaw(_tileType, false)) : null;
                GC.KeepAlive(this);
                return result;
             }
             set
             {
-               _tileType = (value != null) ? m.TypeRawToName(m.GetTypeId(value), false) : null;
+               _tileType = (value != null) ? Module1.TypeRawToName(Module1.GetTypeId(value), false) : null;
                GC.KeepAlive(this);
             }
          }
@@ -834,17 +821,13 @@ namespace Callaren
          {
             if (obj == null)
                return null;
-            int index;
-            System.Type t;
-            t = typeof(string);
-            if (obj.GetType() == t)
+            if (obj.GetType() == typeof(string))
             {
                GC.KeepAlive(this);
                return this[(string)obj];
             }
-            index = Convert.ToInt32(obj);
+            int index = Convert.ToInt32(obj);
             Schema.IndexField result = _items[index];
-            GC.KeepAlive(this);
             GC.KeepAlive(this);
             return result;
          }
@@ -908,13 +891,13 @@ namespace Callaren
          {
             get
             {
-               string result = m.IndexTypeRawToName(_type, true);
+               string result = Module1.IndexTypeRawToName(_type, true);
                GC.KeepAlive(this);
                return result;
             }
             set
             {
-               _type = m.IndexTypeToRaw(value, true);
+               _type = Module1.IndexTypeToRaw(value, true);
                GC.KeepAlive(this);
             }
          }
@@ -991,19 +974,15 @@ namespace Callaren
          {
             if (obj == null)
                return null;
-            int index;
-            System.Type t;
-            t = typeof(string);
 
-            if (obj.GetType() == t)
+            if (obj.GetType() == typeof(string))
             {
                GC.KeepAlive(this);
                return this[(string)obj];
             }
 
-            index = Convert.ToInt32(obj);
+            int index = Convert.ToInt32(obj);
             Schema.Index result = _items[index];
-            GC.KeepAlive(this);
             GC.KeepAlive(this);
             return result;
          }

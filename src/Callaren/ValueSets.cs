@@ -265,9 +265,7 @@ public class ValueSet : IEnumerable<Value>
 
             // A non-string index goes through Convert.ToInt32. An index outside 0..Count-1 throws
             // ArgumentOutOfRangeException.
-            var iIndex = Convert.ToInt32(obj);
-            var result = _items[iIndex];
-            return result;
+            return _items[Convert.ToInt32(obj)];
         }
         finally
         {
@@ -351,16 +349,10 @@ public class ValueSet : IEnumerable<Value>
     {
         try
         {
-            var obj = Module1.GetArgument(data);
-
-            object? material = obj;
-            if (material != null)
-            {
-                if (material is ConverterNative cn)
-                    material = cn.ToNative();
-            }
-
-            AddValueCore(name, material, null);
+            object? value = Module1.GetArgument(data);
+            if (value is ConverterNative cn)
+                value = cn.ToNative();
+            AddValueCore(name, value, null);
         }
         finally
         {
@@ -434,10 +426,7 @@ public class ValueSet : IEnumerable<Value>
     /// </summary>
     internal void CopyValues(ValueSet values, bool copyData)
     {
-        int i, count;
-
-        count = _items.Count;
-        for (i = 0; i < count; ++i)
+        for (int i = 0; i < _items.Count; ++i)
         {
             values._items!.Add(_items[i].CreateCopy(copyData));
         }
@@ -499,12 +488,10 @@ public class ValueSet : IEnumerable<Value>
     {
         // The local context is disposed on every path, including failures. The result's context
         // takes it through AssignBorrow before that happens.
-        h.HandleContext? context =default;
+        h.HandleContext? context = null;
         try
         {
-            ValueSetLocked result =default;
-
-            result = new ValueSetLocked(_callback);
+            ValueSetLocked result = new ValueSetLocked(_callback);
 
             // Values are copied before _sync is set, because any add after the set is locked would
             // be rejected.
@@ -552,17 +539,13 @@ public class ValueSet : IEnumerable<Value>
     {
         // Linear scan that returns the first case-insensitive match, or -1 if there is none. A
         // null name matches nothing unless a stored name is null.
-        int i, count;
-
-        count = _items.Count;
-        for (i = 0; i < count; i++)
+        for (int i = 0; i < _items.Count; i++)
         {
             if (string.Equals(_items[i].Name, name, StringComparison.InvariantCultureIgnoreCase))
                 return i;
         }
-
         GC.KeepAlive(this);
-        return (-1);
+        return -1;
     }
 
     /// <summary>
@@ -570,8 +553,6 @@ public class ValueSet : IEnumerable<Value>
     /// </summary>
     public string[]? GetValueNames()
     {
-        int i;
-
         // An empty set returns null, not an empty array.
         if (_items.Count <= 0)
         {
@@ -581,10 +562,9 @@ public class ValueSet : IEnumerable<Value>
 
         var names = new string[_items.Count];
 
-        for (i = 0; i < _items.Count; i++)
+        for (int i = 0; i < _items.Count; i++)
         {
-            var name = _items[i].Name;
-            names[i] = name;
+            names[i] = _items[i].Name;
         }
 
         GC.KeepAlive(this);
@@ -597,7 +577,7 @@ public class ValueSet : IEnumerable<Value>
     [return: MarshalAs(UnmanagedType.U1)]
     public bool HasValue(string name)
     {
-        return FindValue(name) >= 0 ? true : false;
+        return FindValue(name) >= 0;
     }
 
     public virtual IEnumerator<Value> GetEnumerator()
