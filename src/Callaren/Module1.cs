@@ -1164,7 +1164,7 @@ namespace Callaren
         private Callback _callback;
 
         /// <summary>
-        /// Release calls Helpers.Shutdown, the same as Dispose, so calling both shuts down twice.
+        /// Release calls the callback's Shutdown, the same as Dispose, so calling both shuts down twice.
         /// </summary>
         private void Release()
         {

@@ -201,8 +201,8 @@ public class Tile {
                 int cx = _cx;
                 if (((x < 0) || (x >= cx)) || ((y < 0) || (y >= _cy))) Module1.Error(Module1.qf);
 
-                ref T refToValue = ref _values[(cx * y) + x];
-                T result = refToValue;
+                T result = _values[(cx * y) + x];
+
                 GC.KeepAlive(this);
                 return result;
             }

@@ -25,12 +25,12 @@ public class TileBuilder : IDisposable
     /// </summary>
     static PixelSetObject? CreatePixelSetPartial<T>(TileDesc? desc)
     {
-        var ct = Module1.GetValueSize(desc._type);
-        if (ct == 2)
+        var size = Module1.GetValueSize(desc._type);
+        if (size == 2)
             return new PixelSetPoint<T>(desc);
-        if (ct == 3)
+        if (size == 3)
             return new PixelSetPoint3<T>(desc);
-        if (ct == 4)
+        if (size == 4)
             return new PixelSetPoint4<T>(desc);
         return new PixelSetNumber<T>(desc);
     }
@@ -336,9 +336,9 @@ public class TileBuilder : IDisposable
 
                 // Flat index is width * y + x. For example, with width 4, pixel (1, 2) is element
                 // 9.
-                var result = _masks[cx * y + x] == 0 ? 0 : 1;
+                var result = _masks[cx * y + x] != 0;
                 GC.KeepAlive(this);
-                return (result != 0);
+                return result;
             }
 
             set
@@ -421,7 +421,7 @@ public class TileBuilder : IDisposable
 
         public virtual void SetPixel(int x, int y, object value)
         {
-            // GetNumber converts the boxed argument to T before the range check and the store.
+            // ChangeType converts the boxed argument to T before the range check and the store.
             this[x, y] = Module1.ChangeType<T>(value);
         }
     }
@@ -480,8 +480,7 @@ public class TileBuilder : IDisposable
 
         public virtual void SetPixel(int x, int y, object value)
         {
-            var pt = Module1.ToPointOf<T>(value);
-            this[x, y] = pt;
+            this[x, y] = Module1.ToPointOf<T>(value);
         }
     }
 
@@ -533,8 +532,7 @@ public class TileBuilder : IDisposable
 
         public virtual void SetPixel(int x, int y, object value)
         {
-            var pt = Module1.ToPoint3Of<T>(value);
-            this[x, y] = pt;
+            this[x, y] = Module1.ToPoint3Of<T>(value);
         }
     }
 
@@ -586,8 +584,8 @@ public class TileBuilder : IDisposable
 
         public virtual void SetPixel(int x, int y, object value)
         {
-            var pt = Module1.ToPoint4Of<T>(value);
-            this[x, y] = pt;
+            this[x, y] = Module1.ToPoint4Of<T>(value);
+
         }
     }
 

@@ -169,7 +169,7 @@ public class Value
     }
 
     /// <summary>
-    /// TypeClr mapped to the integer type code used by TileType.
+    /// TypeClr mapped to the integer type code of Module1.GetTypeId.
     /// </summary>
     internal int TypeRaw
     {
