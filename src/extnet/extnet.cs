@@ -32,11 +32,9 @@ namespace extnet
     public AssemblyBinder(System.Reflection.Assembly assembly) 
     {
       this._assembly = assembly;
-      global::System.AppDomain @object = global::System.AppDomain.CurrentDomain;
-      System.ResolveEventHandler value = new System.ResolveEventHandler(this.Resolve);
       // The handler stays attached for the life of the domain until Dispose runs, keeping this
       // binder and its assembly reachable.
-      @object.AssemblyResolve += value;
+      AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(this.Resolve);
     }
     
     #endregion
@@ -51,11 +49,9 @@ namespace extnet
     
     private void Unregister() 
     {
-      global::System.AppDomain @object = global::System.AppDomain.CurrentDomain;
       // A new delegate over the same target and method compares equal to the one added in the
       // constructor, so this removal detaches that handler.
-      System.ResolveEventHandler value = new System.ResolveEventHandler(this.Resolve);
-      @object.AssemblyResolve -= value;
+      AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(this.Resolve);
     }
     
     #endregion
@@ -64,13 +60,11 @@ namespace extnet
     
     protected virtual void Dispose(bool disposing) 
     {
+      // Unregistering only when disposing; with no finalizer declared, a binder never disposed
+      // keeps resolving.
+      if (disposing) 
       {
-        // Unregistering only when disposing; with no finalizer declared, a binder never disposed
-        // keeps resolving.
-        if (disposing) 
-        {
-          this.Unregister();
-        }
+        this.Unregister();
       }
     }
     #endregion
@@ -81,17 +75,14 @@ namespace extnet
     {
       if (args != null && null != args.Name && null != this._assembly) 
       {
-        string otherName = this._assembly.FullName;
+        // Only an exact full-name match (case ignored) is answered; a request for another
+        // version or a partial name falls through to null, letting other handlers or the default
+        // probe decide.
+        if (string.Equals(args.Name, this._assembly.FullName, StringComparison.OrdinalIgnoreCase)) 
         {
-          // Only an exact full-name match (case ignored) is answered; a request for another
-          // version or a partial name falls through to null, letting other handlers or the default
-          // probe decide.
-          if (string.Equals(args.Name, otherName, StringComparison.OrdinalIgnoreCase)) 
-          {
-            return this._assembly;
-          }
-          
+          return this._assembly;
         }
+
         
       }
       
