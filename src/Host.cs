@@ -81,7 +81,7 @@ namespace Wrappers
 	}
 }
 
-namespace h
+namespace Handles
 {
 	/// <summary>
 	/// Owns a host handle and gives it back to the host on Dispose.

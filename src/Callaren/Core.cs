@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using h;
+using Handles;
 using Wrappers;
 
 namespace Callaren

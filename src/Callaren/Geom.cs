@@ -36,7 +36,7 @@ public class Geom {
     /// </summary>
     private unsafe void Unpack() {
         if (_desc == null) {
-            using (var lock_ = new h.LockSync(_sync)) {
+            using (var lock_ = new Handles.LockSync(_sync)) {
                 if (_desc == null) {
                     GeomDesc desc = new GeomDesc(_callback, _data);
 
@@ -463,7 +463,7 @@ public class Geom {
 public partial class GeomBuilder : IDisposable {
     
     private Wrappers.Callback _callback;
-    private readonly h.HandleGeomBuilder _builder;
+    private readonly Handles.HandleGeomBuilder _builder;
 
     /// <summary>
     /// Unknown or null type names reach StartGeomCore as -1.

@@ -1,5 +1,5 @@
 using Wrappers;
-using h;
+using Handles;
 using System;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;

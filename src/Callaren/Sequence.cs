@@ -14,10 +14,10 @@ public partial class Sequence : IDisposable
     /// </summary>
     private Callback? _callback;
 
-    private readonly h.Handle _sequence;
+    private readonly Handles.Handle _sequence;
 
-    private readonly h.HandleContext _context;
-    private readonly h.HandleContext _contextSec;
+    private readonly Handles.HandleContext _context;
+    private readonly Handles.HandleContext _contextSec;
 
     private ValueSet? _fields;
     private ValueSet? _fieldsSec;

@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using Wrappers;
-using h;
+using Handles;
 
 namespace Callaren;
 
@@ -291,7 +291,7 @@ public class ValueSet : IEnumerable<Value>
     /// </summary>
     public IEnumerable? EnumObj => new EnumWrapper(GetEnumerator());
 
-    internal virtual h.HandleContext? GetLockedContext()
+    internal virtual Handles.HandleContext? GetLockedContext()
     {
         return null;
     }
@@ -440,7 +440,7 @@ public class ValueSet : IEnumerable<Value>
     /// Otherwise, including when the set is unlocked, a new context is assigned and pointed at this
     /// set.
     /// </summary>
-    internal long CreateContext(h.LockSync valuesLock, h.HandleContext context)
+    internal long CreateContext(Handles.LockSync valuesLock, Handles.HandleContext context)
     {
         object? sync = _sync;
         if (sync != null)
@@ -488,7 +488,7 @@ public class ValueSet : IEnumerable<Value>
     {
         // The local context is disposed on every path, including failures. The result's context
         // takes it through AssignBorrow before that happens.
-        h.HandleContext? context = null;
+        Handles.HandleContext? context = null;
         try
         {
             ValueSetLocked result = new ValueSetLocked(_callback);
@@ -497,7 +497,7 @@ public class ValueSet : IEnumerable<Value>
             // be rejected.
             CopyValues(result, false);
 
-            context = new h.HandleContext();
+            context = new Handles.HandleContext();
             context.AssignNew();
             HandleUtil.SetTarget(result, context.Data);
             result._sync = new object();
@@ -607,9 +607,9 @@ partial class ValueSetLocked : ValueSet, IDisposable
     /// <summary>
     /// Holds the context that CreateLocked fills through AssignBorrow. Dispose releases it.
     /// </summary>
-    readonly h.HandleContext _context;
+    readonly Handles.HandleContext _context;
 
-    internal override h.HandleContext GetLockedContext()
+    internal override Handles.HandleContext GetLockedContext()
     {
         return _context;
     }

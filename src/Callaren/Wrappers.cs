@@ -9,7 +9,7 @@ namespace Callaren
     using System.Runtime.ExceptionServices;
     using System.Runtime.InteropServices;
     using System.Runtime.InteropServices.ComTypes;
-    using h;
+    using Handles;
 
     /// <summary>
     /// Table representation.
@@ -24,7 +24,7 @@ namespace Callaren
         /// <summary>
         /// C# handle wrapping C ap_table.
         /// </summary>
-        private readonly h.Handle _table;
+        private readonly Handles.Handle _table;
 
         /// <summary>
         /// Can records be deleted from table?
@@ -1109,17 +1109,17 @@ namespace Callaren
         /// Handle for <code>source</code> parameter expected to hold
         /// ValueSet object for source parameter.
         /// </summary>
-        private readonly h.HandleContext _source;
+        private readonly Handles.HandleContext _source;
 
         /// <summary>
         /// Handle for value holding values of target values for expression.
         /// </summary>
-        private readonly h.HandleContext _target;
+        private readonly Handles.HandleContext _target;
 
         /// <summary>
         /// Handle holding a C <see cref="E_MF_EXPRESSION"/>.
         /// </summary>
-        private readonly h.Handle _expression;
+        private readonly Handles.Handle _expression;
 
         /// <summary>
         /// Source text.
@@ -1296,7 +1296,7 @@ namespace Callaren
         /// <summary>
         /// Handle wrapping a C <see cref="E_MF_EXPRESSION_PARSER"/>.
         /// </summary>
-        private readonly h.Handle _parser;
+        private readonly Handles.Handle _parser;
 
         /// <summary>
         /// Create expression.
@@ -1403,7 +1403,7 @@ namespace Callaren
         /// <summary>
         /// C# handle wrapping C command.
         /// </summary>
-        private readonly h.Handle _command;
+        private readonly Handles.Handle _command;
 
         /// <summary>
         /// Run command.
@@ -1499,7 +1499,7 @@ namespace Callaren
         /// <summary>
         /// C# handle wrapping C ap_database.
         /// </summary>
-        private readonly h.Handle _database;
+        private readonly Handles.Handle _database;
 
         /// <summary>
         /// Lock to read properties.
