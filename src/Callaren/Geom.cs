@@ -36,7 +36,7 @@ public class Geom {
     /// </summary>
     private unsafe void Unpack() {
         if (_desc == null) {
-            using (var lock_ = new Handles.LockSync(_sync)) {
+            using (new Handles.LockSync(_sync)) {
                 if (_desc == null) {
                     GeomDesc desc = new GeomDesc(_callback, _data);
 
@@ -232,11 +232,10 @@ public class Geom {
                 if (index < 0 || begin + index >= _end) Module1.Error(Module1.qf);
 
                 GeomDesc desc = _desc;
-                int[] shifts = desc._gluesShifts;
-                byte[] glues = desc._glues;
                 // The lookup uses the absolute point index, so a branch's curves line up with the
                 // same points as its coordinates.
-                Curve result = Module1.ReadCurve(desc._callback, glues, shifts, begin + index);
+                Curve result = Module1.ReadCurve(desc._callback, desc._glues, desc._gluesShifts, begin + index);
+
 
                 GC.KeepAlive(this);
                 return result;

@@ -63,7 +63,7 @@ public class Tile {
     /// </summary>
     private unsafe void Unpack() {
         if (_desc == null) {
-            using (var lock_ = new Handles.LockSync(_sync)) {
+            using (new Handles.LockSync(_sync)) {
                 if (_desc == null) {
                     TileDesc desc = new TileDesc(_callback, _data);
                     _pixelSet = CreatePixelSet(desc);
