@@ -99,12 +99,12 @@ namespace Callaren
                     // Rejects negative indexes and any index at or past the range end. Index 0
                     // maps to absolute slot begin.
                     if(unchecked(index < 0 || _begin + index >= _end))
-                            Module1.aaq(Module1.qf);
+                            Module1.Error(Module1.qf);
                     
                     int[] shifts = desc._gluesShifts;
                     byte[] data = desc._glues;
                     
-                    Curve glue = Module1.afy(desc._callback, data, shifts,
+                    Curve glue = Module1.ReadCurve(desc._callback, data, shifts,
                         _begin + index);
                     // Keeps this view alive until the native-backed read has finished.
                     GC.KeepAlive(this);
@@ -140,9 +140,9 @@ namespace Callaren
                 get
                 {
                     if(unchecked(index < 0 || _begin + index >= _end))
-                            Module1.aaq(Module1.qf);
+                            Module1.Error(Module1.qf);
                     
-                    Point<double> point = Module1.afl<double>(_desc._coords, _begin + index);
+                    Point<double> point = Module1.GetPoint<double>(_desc._coords, _begin + index);
                     GC.KeepAlive(this);
                     return point;
                 }
@@ -202,9 +202,9 @@ namespace Callaren
                     GeomDesc desc = _desc;
                     
                     if(unchecked(index < 0 || _begin + index >= _end))
-                            Module1.aaq(Module1.qf);
+                            Module1.Error(Module1.qf);
                     
-                    Point3<double> coord = Module1.afn<double>(desc._coords,
+                    Point3<double> coord = Module1.GetPoint3<double>(desc._coords,
                         desc._zs, _begin + index);
                     GC.KeepAlive(this);
                     return coord;

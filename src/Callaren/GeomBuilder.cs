@@ -55,7 +55,7 @@ namespace Callaren
         /// </summary>
         public void AddCoord(object coord)
         {
-            Point<double> coord1 = Module1.aew(coord);
+            Point<double> coord1 = Module1.ToPoint(coord);
             AddCoordCore(coord1);
             GC.KeepAlive(this);
         }
@@ -68,7 +68,7 @@ namespace Callaren
         
         public void AddCoord3(object coord)
         {
-            Point3<double> coord1 = Module1.aey(coord);
+            Point3<double> coord1 = Module1.ToPoint3(coord);
             AddCoord3Core(coord1);
             GC.KeepAlive(this);
         }
@@ -84,7 +84,7 @@ namespace Callaren
         /// </summary>
         public void AddCurveCircle(object coord)
         {
-            Point<double> coord1 = Module1.aew(coord);
+            Point<double> coord1 = Module1.ToPoint(coord);
             AddCurveCore(new CurveCircle(coord1));
             GC.KeepAlive(this);
         }
@@ -97,7 +97,7 @@ namespace Callaren
         
         public void AddCurveCircle3(object coord)
         {
-            Point3<double> coord1 = Module1.aey(coord);
+            Point3<double> coord1 = Module1.ToPoint3(coord);
             AddCurveCore(new CurveCircle3(coord1));
             GC.KeepAlive(this);
         }
@@ -115,8 +115,8 @@ namespace Callaren
         public void AddCurveEllipse(object coord, object center, double axis,
             double axisRot)
         {
-            Point<double> center1 = Module1.aew(center);
-            Point<double> coord1 = Module1.aew(coord);
+            Point<double> center1 = Module1.ToPoint(center);
+            Point<double> coord1 = Module1.ToPoint(coord);
             AddCurveCore(new CurveEllipse(coord1, center1, axis, axisRot));
             GC.KeepAlive(this);
         }
@@ -131,8 +131,8 @@ namespace Callaren
         public void AddCurveEllipse3(object coord, object center, double axis,
             double axisRot)
         {
-            Point3<double> center1 = Module1.aey(center);
-            Point3<double> coord1 = Module1.aey(coord);
+            Point3<double> center1 = Module1.ToPoint3(center);
+            Point3<double> coord1 = Module1.ToPoint3(coord);
             AddCurveCore(new CurveEllipse3(coord1, center1, axis, axisRot));
             GC.KeepAlive(this);
         }
@@ -150,8 +150,8 @@ namespace Callaren
         /// </summary>
         public void AddCurveSpline(int order, object coords, object weights, object knots)
         {
-            AddCurveCore(new CurveSpline(order, Module1.aex(coords), Module1.aev(weights),
-                Module1.aev(knots)));
+            AddCurveCore(new CurveSpline(order, Module1.ToPointArray(coords), Module1.ToDoubleArray(weights),
+                Module1.ToDoubleArray(knots)));
             GC.KeepAlive(this);
         }
         
@@ -165,8 +165,8 @@ namespace Callaren
         public void AddCurveSpline3(int order, object coords, object weights,
             object knots)
         {
-            AddCurveCore(new CurveSpline3(order, Module1.aez(coords),
-                Module1.aev(weights), Module1.aev(knots)));
+            AddCurveCore(new CurveSpline3(order, Module1.ToPoint3Array(coords),
+                Module1.ToDoubleArray(weights), Module1.ToDoubleArray(knots)));
             GC.KeepAlive(this);
         }
         

@@ -22,12 +22,12 @@ namespace Callaren
         private const int TypePoint4 = 4;
 
         /// <summary>
-        /// Chooses the pixel view from the component count that Module1.abh derives from the tile
+        /// Chooses the pixel view from the component count that Module1.GetValueSize derives from the tile
         /// type. Counts other than 2, 3 or 4 are read as single numbers.
         /// </summary>
         private static PixelSetObject CreatePixelSetPartial<T>(TileDesc desc)
         {
-            int type = Module1.abh(desc._type);
+            int type = Module1.GetValueSize(desc._type);
             if (type == TypePoint)
                 return new PixelSetPoint<T>(desc);
             else if (type == TypePoint3)
@@ -132,11 +132,11 @@ namespace Callaren
                     // covers both below-zero and past-the-end cases.
                     int cx = _cx; // Reordered intentionally for wrap checking optimization
                     if(unchecked((uint) x >= (uint) cx || (uint) y >= (uint) _cy))
-                        Module1.aaq(Module1.qf);
+                        Module1.Error(Module1.qf);
                     
                     // Row-major index. For example, in a 4-wide tile, x = 1 and y = 2 gives index
                     // 9.
-                    Point<T> value = Module1.afl<T>(_values, y * cx + x);
+                    Point<T> value = Module1.GetPoint<T>(_values, y * cx + x);
                     
                     GC.KeepAlive(this);
                     
@@ -171,9 +171,9 @@ namespace Callaren
                 {
                     int cx = _cx; // Reordered intentionally for wrap checking optimization
                     if(unchecked((uint) x >= (uint) cx || (uint) y >= (uint) _cy))
-                        Module1.aaq(Module1.qf);
+                        Module1.Error(Module1.qf);
                     
-                    Point3<T> value = Module1.afn<T>(_values, y * cx + x);
+                    Point3<T> value = Module1.GetPoint3<T>(_values, y * cx + x);
                     
                     GC.KeepAlive(this);
                     
@@ -208,9 +208,9 @@ namespace Callaren
                 {
                     int cx = _cx; // Reordered intentionally for wrap checking optimization
                     if(unchecked((uint) x >= (uint) cx || (uint) y >= (uint) _cy))
-                        Module1.aaq(Module1.qf);
+                        Module1.Error(Module1.qf);
                     
-                    Point4<T> value = Module1.afp<T>(_values, y * cx + x);
+                    Point4<T> value = Module1.GetPoint4<T>(_values, y * cx + x);
                     
                     GC.KeepAlive(this);
                     
@@ -245,7 +245,7 @@ namespace Callaren
                 {
                     int cx = _cx; // Reordered intentionally for wrap checking optimization
                     if(unchecked((uint) x >= (uint) cx || (uint) y >= (uint) _cy))
-                        Module1.aaq(Module1.qf);
+                        Module1.Error(Module1.qf);
                     
                     T value = _values[y * cx + x];
                     
@@ -285,7 +285,7 @@ namespace Callaren
                 {
                     int cx = _cx; // Reordered intentionally for wrap checking optimization
                     if(unchecked((uint) x >= (uint) cx || (uint) y >= (uint) _cy))
-                        Module1.aaq(Module1.qf);
+                        Module1.Error(Module1.qf);
                     
                     bool value = _masks[y * cx + x] != 0;
                     
@@ -383,7 +383,7 @@ namespace Callaren
             get
             {
                 Unpack();
-                string ret = Module1.afx(Thread.VolatileRead(ref _desc._type),
+                string ret = Module1.TypeRawToName(Thread.VolatileRead(ref _desc._type),
                     true);
                 GC.KeepAlive(this);
                 return ret;
@@ -396,7 +396,7 @@ namespace Callaren
             get
             {
                 Unpack();
-                Type ret = Module1.abb(Thread.VolatileRead(ref _desc._type));
+                Type ret = Module1.GetTypeById(Thread.VolatileRead(ref _desc._type));
                 GC.KeepAlive(this);
                 return ret;
             }

@@ -505,7 +505,7 @@ namespace Callaren
         {
             // fields arrives from COM as an untyped object and is turned into a string array here.
             // Both overloads then reach SearchCore with the same argument types.
-            string[] fieldNames = Module1.afb(fields);
+            string[] fieldNames = Module1.ToStringArray(fields);
             Sequence ret = this.SearchCore(index, keys as ValueSet, fieldNames);
             // Keeps the table reachable through the field conversion and the search.
             GC.KeepAlive(this);
@@ -552,7 +552,7 @@ namespace Callaren
         public Sequence SearchAll(object fields)
         {
             // Same field conversion as Search, so COM and typed callers reach SearchAllCore alike.
-            string[] fieldNames = Module1.afb(fields);
+            string[] fieldNames = Module1.ToStringArray(fields);
             Sequence ret = this.SearchAllCore(fieldNames);
             GC.KeepAlive(this);
             return ret;
@@ -720,7 +720,7 @@ namespace Callaren
         /// </returns>
         public Sequence SearchBatch(string index, object keys, object fields)
         {
-            string[] fieldNames = Module1.afb(fields);
+            string[] fieldNames = Module1.ToStringArray(fields);
             // Null options give the plain batch search, which is the same as an ascending B-tree
             // search or a touching R-tree search.
             Sequence ret = this.SearchBatchCore(index, keys as ValueSet, fieldNames, null);
@@ -781,7 +781,7 @@ namespace Callaren
             // Options and field names are independent of each other, so the order of these two
             // steps does not matter.
             ValueSet opts = this.GetSearchOptsBTree(ascending);
-            string[] fieldNames = Module1.afb(fields);
+            string[] fieldNames = Module1.ToStringArray(fields);
 
             return this.SearchBatchCore(index, keys as ValueSet, fieldNames, opts);
         }
@@ -843,7 +843,7 @@ namespace Callaren
         {
             // touching true leaves opts null, so this call then matches SearchBatch.
             ValueSet opts = this.GetSearchOptsRTree(touching);
-            string[] fieldNames = Module1.afb(fields);
+            string[] fieldNames = Module1.ToStringArray(fields);
 
             return this.SearchBatchCore(index, keys as ValueSet, fieldNames, opts);
         }
@@ -918,7 +918,7 @@ namespace Callaren
             // When either grid size is not positive, opts is null here. This overload then behaves
             // like SearchBatchRTree with touching true, even if touching was passed as false.
             ValueSet opts = this.GetSearchOptsRTreeThin(touching, cx, cy, allowReduce);
-            string[] fieldNames = Module1.afb(fields);
+            string[] fieldNames = Module1.ToStringArray(fields);
 
             return this.SearchBatchCore(index, keys as ValueSet, fieldNames, opts);
         }
@@ -1948,8 +1948,8 @@ namespace Callaren
             // Both optional flags go through the same conversion. An omitted COM argument arrives
             // as a Missing value and is handled by that conversion, not by the cast used
             // elsewhere.
-            byte forceDiscoverFlag = (Module1.aeq(forceDiscover, true) ? (byte)1 : (byte)0);
-            byte connectFlag = (Module1.aeq(connect, true) ? (byte)1 : (byte)0);
+            byte forceDiscoverFlag = (Module1.GetArgumentBool(forceDiscover, true) ? (byte)1 : (byte)0);
+            byte connectFlag = (Module1.GetArgumentBool(connect, true) ? (byte)1 : (byte)0);
             // The byte flags are compared with zero, so only 0 and 1 values become booleans here.
             Database ret = this.GetChildCore(name, connectFlag != 0, forceDiscoverFlag != 0);
             GC.KeepAlive(this);
@@ -2531,9 +2531,9 @@ namespace Callaren
             // Each optional argument goes through its own conversion. The technology and
             // connection strings supplied to these conversions are the same ones the parameterless
             // overload passes directly.
-            byte forceDiscoverFlag = (Module1.aeq(forceDiscover, true) ? (byte)1 : (byte)0);
-            string connectionText = Module1.aes(connection, "");
-            string technologyText = Module1.aes(technology, "callaren");
+            byte forceDiscoverFlag = (Module1.GetArgumentBool(forceDiscover, true) ? (byte)1 : (byte)0);
+            string connectionText = Module1.GetArgumentString(connection, "");
+            string technologyText = Module1.GetArgumentString(technology, "callaren");
             Database ret = this.CreateDatabaseCore(technologyText, connectionText, forceDiscoverFlag != 0);
             GC.KeepAlive(this);
             return ret;
@@ -2657,7 +2657,7 @@ namespace Callaren
         {
             // Each coordinate is converted from object separately, with the same second argument,
             // so an omitted x and an omitted y are handled alike.
-            PointWrapper ret = new PointWrapper(Module1.aer(x, 0), Module1.aer(y, 0));
+            PointWrapper ret = new PointWrapper(Module1.GetArgumentDouble(x, 0), Module1.GetArgumentDouble(y, 0));
             GC.KeepAlive(this);
             return ret;
         }
@@ -2713,7 +2713,7 @@ namespace Callaren
         public Point3Wrapper CreatePoint3Obj([OptionalAttribute] object x, [OptionalAttribute] object y, [OptionalAttribute] object z)
         {
             // Same per-coordinate conversion as CreatePointObj, applied to z as well.
-            Point3Wrapper ret = new Point3Wrapper(Module1.aer(x, 0), Module1.aer(y, 0), Module1.aer(z, 0));
+            Point3Wrapper ret = new Point3Wrapper(Module1.GetArgumentDouble(x, 0), Module1.GetArgumentDouble(y, 0), Module1.GetArgumentDouble(z, 0));
             GC.KeepAlive(this);
             return ret;
         }
@@ -2776,7 +2776,7 @@ namespace Callaren
         public Point4Wrapper CreatePoint4Obj([OptionalAttribute] object x, [OptionalAttribute] object y, [OptionalAttribute] object z, [OptionalAttribute] object w)
         {
             // Same per-coordinate conversion, applied to all four values.
-            Point4Wrapper ret = new Point4Wrapper(Module1.aer(x, 0), Module1.aer(y, 0), Module1.aer(z, 0), Module1.aer(w, 0));
+            Point4Wrapper ret = new Point4Wrapper(Module1.GetArgumentDouble(x, 0), Module1.GetArgumentDouble(y, 0), Module1.GetArgumentDouble(z, 0), Module1.GetArgumentDouble(w, 0));
             GC.KeepAlive(this);
             return ret;
         }
@@ -2806,7 +2806,7 @@ namespace Callaren
         /// </returns>
         public PropertySet CreatePropertySetParse(string packed, [OptionalAttribute] object strict)
         {
-            bool strictFlag = Module1.aeq(strict, false);
+            bool strictFlag = Module1.GetArgumentBool(strict, false);
             PropertySet ret = new PropertySet(this._callback);
             // If strict ends up false, a value that cannot be parsed is kept as a string instead
             // of failing the parse.
