@@ -1426,15 +1426,15 @@ internal partial class Module1 {
 	internal static object ToNative(object obj)
 	{
 		if (obj == null) return null;
-		Callaren.ConverterNative cvnt = obj as Callaren.ConverterNative;
-		return cvnt == null ? obj : cvnt.ToNative();
+		ConverterNative converter = obj as ConverterNative;
+		return converter == null ? obj : converter.ToNative();
 	}
 
 	internal static object ToObject(object obj)
 	{
 		if (obj == null) return null;
-		ConverterObject cvnt = obj as ConverterObject;
-		return cvnt == null ? obj : cvnt.ToObject();
+		ConverterObject converter = obj as ConverterObject;
+		return converter == null ? obj : converter.ToObject();
 	}
 
 	internal static object GetArgument(object obj)
@@ -1484,11 +1484,11 @@ internal partial class Module1 {
 
 		if (obj != null)
 		{
-			ConverterNative cvnt = obj as ConverterNative;
-			if (cvnt == null)
+			ConverterNative converter = obj as ConverterNative;
+			if (converter == null)
 				native = obj;
 			else
-				native = cvnt.ToNative();
+				native = converter.ToNative();
 		}
 
 		return (Point<double>)native;
@@ -1513,11 +1513,11 @@ internal partial class Module1 {
 
 		if (obj != null)
 		{
-			ConverterNative cvnt = obj as ConverterNative;
-			if (cvnt == null)
+			ConverterNative converter = obj as ConverterNative;
+			if (converter == null)
 				native = obj;
 			else
-				native = cvnt.ToNative();
+				native = converter.ToNative();
 		}
 
 		return (Point3<double>)native;
@@ -1542,11 +1542,11 @@ internal partial class Module1 {
 
 		if (obj != null)
 		{
-			ConverterNative cvnt = obj as ConverterNative;
-			if (cvnt == null)
+			ConverterNative converter = obj as ConverterNative;
+			if (converter == null)
 				native = obj;
 			else
-				native = cvnt.ToNative();
+				native = converter.ToNative();
 		}
 
 		return (Point4<double>)native;
